@@ -1,0 +1,35 @@
+#region using directives
+
+using System;
+using System.Runtime.Serialization;
+
+#endregion
+
+namespace Platform.Tasks
+{
+    /// <summary>
+    /// Exception type for exceeding a lock count. None of the files here throw it, so callers
+    /// cannot rely on any class raising it.
+    /// </summary>
+    public class AsyncLockCountExceededException : Exception
+    {
+        public AsyncLockCountExceededException()
+        {
+        }
+
+        public AsyncLockCountExceededException(String message)
+            : base(message)
+        {
+        }
+
+        public AsyncLockCountExceededException(String message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+
+        public AsyncLockCountExceededException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Platform.Sql.ChangeMonitor.Abstract;
+
+public interface IQueryChangeNotificationFactory
+{
+    /// <summary>
+    /// Returns a new, unstarted notification.
+    /// </summary>
+    IQueryChangeNotification Create();
+}

@@ -1,0 +1,9 @@
+namespace Platform.Asp.FileTransfer
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class FileDownloader
+    {
+    }
+}

@@ -1,0 +1,81 @@
+using System;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Platform.Modules.Implementation;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Hosting;
+using System.Threading;
+
+namespace Platform.Asp.Implementation
+{
+    public class WebModuleHost<TStartup> : ModuleHost where TStartup : class
+    {
+        
+        public WebModuleHost(string name, params string[] args)
+            : base(name, args) { }
+
+        public IWebHost WebHost { get; private set; }
+
+        public void AddWebHost(WebHostBuilder builder)
+        {
+            // This builder ignores the configuration.
+            _WebHostBuilder = c => builder;
+        }
+
+        public void AddWebHost(Func<IConfiguration, WebHostBuilder> callback)
+        {
+            _WebHostBuilder = callback;
+        }
+
+        public override void Initialize()
+        {
+            var c = new ConfigurationBuilder();
+
+            BuildConfiguration(c);
+
+            Configuration = c.Build();
+
+            // Without an InstanceName setting, the machine name is used.
+            Instance = Configuration["InstanceName"] ?? Environment.MachineName;
+
+            // The factory receives the configuration built above, so AddWebHost must be called
+            // before Initialize for its callback to run.
+            var whb = _WebHostBuilder?.Invoke(Configuration);
+
+            // The module's services go into the web host's container, so one provider serves both.
+            whb?.ConfigureServices(s => BuildServices(s));
+
+            whb?.UseStartup<TStartup>();
+
+            WebHost = whb.Build();
+
+            Provider = WebHost.Services;
+
+            // The shared providers are initialized from the web host's services, so this must
+            // follow Build.
+            LoggingProvider.Initialize(Provider);
+
+            ServiceProvider.Initialize(Provider);
+        }
+
+        public override async Task StartAsync()
+        {
+            await base.StartAsync();
+
+            _Cancellation = new CancellationTokenSource();
+            _WebTask = WebHost.RunAsync(_Cancellation.Token);
+        }
+
+        public override async Task StopAsync()
+        {
+            // The web server is cancelled and awaited before the base module stops.
+            _Cancellation.Cancel();
+            _WebTask.Wait();
+            await base.StopAsync();
+        }
+
+        private Task _WebTask;
+        private CancellationTokenSource _Cancellation;
+        private Func<IConfiguration, WebHostBuilder> _WebHostBuilder;
+    }
+}

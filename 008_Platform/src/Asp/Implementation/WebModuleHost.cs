@@ -1,0 +1,80 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Platform.Modules.Abstract;
+using Platform.Modules.Implementation;
+using Platform.Services;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Platform.Asp.Implementation
+{
+    /// <summary>
+    /// Module host that builds and runs an ASP.NET Core web host inside the module lifecycle.
+    /// </summary>
+    public class WebModuleHost : ModuleHost
+    {
+        Task _WebTask;
+        CancellationTokenSource _Cancellation;
+
+        public IWebHost WebHost { get; private set; }
+
+        public WebModuleHost(string name, params string[] args) : base(name, args) { }
+        Func<IConfiguration, WebHostBuilder> _WebHostBuilder;
+
+        public void AddWebHost(WebHostBuilder builder)
+        {
+            // The same builder instance is returned whatever configuration is passed in.
+            _WebHostBuilder = configuration => builder;           
+        }
+
+
+        public void AddWebHost(Func<IConfiguration,WebHostBuilder> callback)
+        {
+            _WebHostBuilder = callback;
+        }
+
+        /// <summary>
+        /// Configuration has to be built before the web host, because the callback receives it.
+        /// </summary>
+        public override void Initialize()
+        {
+            var configurationBuilder=new ConfigurationBuilder();
+            BuildConfiguration(configurationBuilder);
+            Configuration=configurationBuilder.Build();
+            Instance=Configuration["InstanceName"]??System.Environment.MachineName;
+            var p = _WebHostBuilder?.Invoke(Configuration);
+            p?.ConfigureServices(s=> {
+                BuildServices(s);
+            });
+            // Throws if no web host builder was set, since p is then null.
+            WebHost=p.Build();
+            Provider=WebHost.Services;
+            LoggingProvider.Initialize(Provider);
+            // The service provider is published globally only after logging has been initialised
+            // from it.
+            ServiceLocator.Provider= Provider;
+
+            StateSubject.OnNext(ModuleHostState.Initialized);
+        }
+
+        public override async Task StartAsync()
+        {
+            await base.StartAsync();
+            _Cancellation=new CancellationTokenSource();
+            // The web host runs in the background, so StartAsync returns without waiting for it to
+            // stop.
+            _WebTask = WebHost.RunAsync(_Cancellation.Token);
+        }
+
+        public override async Task StopAsync()
+        {
+            // Requires StartAsync to have run first, otherwise both fields are null.
+            _Cancellation.Cancel();
+            // Blocks until the web host has shut down, and only then stops the base host.
+            _WebTask.Wait();
+            await base.StopAsync();
+        }
+    }
+}

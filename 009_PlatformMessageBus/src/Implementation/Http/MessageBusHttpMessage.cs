@@ -1,0 +1,13 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Platform.MessageBus.Implementation.Http
+{
+    internal class MessageBusHttpMessage
+    {
+        public int Size { get; set; }
+        public byte[] Buffer { get; set; }
+        public CancellationToken CancellationToken { get; set; }
+        public TaskCompletionSource<bool> Tcs { get; set; }
+    }
+}
