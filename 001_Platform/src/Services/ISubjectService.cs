@@ -1,0 +1,11 @@
+using System.Reactive.Subjects;
+
+namespace Platform.Services
+{
+	///<summary>
+	/// An injection friendly subject
+	///</summary>
+	public interface ISubjectService<T> : ISubject<T>
+	{
+	}
+}
