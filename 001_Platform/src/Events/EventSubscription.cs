@@ -41,7 +41,7 @@ namespace Platform.Events
 				if ( disposing )
 				{
 					// Remove subscription
-					_GlobalEvents -= _InstanceEvents;
+					if ( _InstanceEvents != null ) foreach ( EventHandler<TEventArgs> handler in _InstanceEvents.GetInvocationList() ) _GlobalEvents -= handler;
 				}
 
 				disposedValue = true;

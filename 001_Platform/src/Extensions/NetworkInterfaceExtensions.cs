@@ -17,10 +17,10 @@ namespace Platform.Extensions
             var ips = new List<IPAddress>();
             foreach (var info in NetworkInterface.GetAllNetworkInterfaces())
             {
-                // Unicast, anycast and multicast addresses are all included, so the result is not
-                // limited to addresses the host can bind to.
+                // Unicast, anycast (Windows only) and multicast addresses are all included, so the
+                // result is not limited to addresses the host can bind to.
                 ips.AddRange(info.GetIPProperties().UnicastAddresses.ToArray().Select(t => t.Address));
-                ips.AddRange(info.GetIPProperties().AnycastAddresses.ToArray().Select(t => t.Address));
+                if (OperatingSystem.IsWindows()) ips.AddRange(info.GetIPProperties().AnycastAddresses.ToArray().Select(t => t.Address));
                 ips.AddRange(info.GetIPProperties().MulticastAddresses.ToArray().Select(t => t.Address));
             }
             return ips.ToArray();
@@ -31,7 +31,7 @@ namespace Platform.Extensions
         {
             var ips = new List<IPAddress>();
             ips.AddRange(nic.GetIPProperties().UnicastAddresses.ToArray().Select(t => t.Address));
-            ips.AddRange(nic.GetIPProperties().AnycastAddresses.ToArray().Select(t => t.Address));
+            if (OperatingSystem.IsWindows()) ips.AddRange(nic.GetIPProperties().AnycastAddresses.ToArray().Select(t => t.Address));
             ips.AddRange(nic.GetIPProperties().MulticastAddresses.ToArray().Select(t => t.Address));
             return ips.ToArray();
         }

@@ -74,10 +74,10 @@ namespace Platform.Extensions
             {
                 action();
             }
-            catch (OperationCanceledException err)
+            catch (Exception err) when (err is OperationCanceledException || err is ObjectDisposedException || (err as SocketException)?.SocketErrorCode == SocketError.OperationAborted)
             {
-                // The linked token cancels when either source does, so the timer is the only way
-                // to know which one it was.
+                // Either source disposes the socket, so End* fails as aborted; the timer is the
+                // only way to know which one it was.
                 if (timer.IsCancellationRequested)
                 {
                     tcs.SetException(new TimeoutException("Socket Send Timeout", err));
@@ -112,10 +112,18 @@ namespace Platform.Extensions
         /// <summary>
         /// Writes three 32-bit values in this order: the on/off flag, the keep-alive time and the
         /// interval. BitConverter uses the machine's byte order, so the buffer matches the native
-        /// layout that IOControl passes through.
+        /// layout that IOControl passes through. Off Windows the keep-alive socket options are set
+        /// instead, with the milliseconds given in whole seconds.
         /// </summary>
         public static void SetKeepAlive(this Socket socket, bool enable, int timeout = 0, int interval = 0)
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, enable);
+                if (enable && timeout > 0) socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, Math.Max(1, timeout / 1000));
+                if (enable && interval > 0) socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, Math.Max(1, interval / 1000));
+                return;
+            }
             // 12 bytes: three 4-byte integers.
             var keepAliveData = new byte[3 * 4];
             var keepAlive = BitConverter.GetBytes(enable ? 1 : 0);
@@ -132,7 +140,7 @@ namespace Platform.Extensions
         /// The socket is stored as the task's AsyncState and tcs as the Begin call's state. This
         /// lets the callback recover both objects from iar without capturing locals.
         /// </summary>
-        public static Task<int> ReceiveAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task<int> ReceiveAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, CancellationToken cancellationToken = default(CancellationToken))
         {
             // ReSharper disable once AccessToDisposedClosure
             using (cancellationToken.Register(() => socket.Dispose()))
@@ -146,7 +154,7 @@ namespace Platform.Extensions
                     // the task instead of throwing on the I/O callback thread.
                     ProcessAsyncResult(t, () => t.SetResult(s.EndReceive(iar)));
                 }, tcs);
-                return tcs.Task;
+                return await tcs.Task;
             }
         }
 
@@ -155,7 +163,7 @@ namespace Platform.Extensions
         /// disposes the socket. The timer is also passed to ProcessAsyncResult to report a timeout
         /// separately from cancellation.
         /// </summary>
-        public static Task<int> ReceiveAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task<int> ReceiveAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
         {
             // The timer starts counting as soon as it is created, before the receive is issued.
             using (var timer = new CancellationTokenSource(timeout))
@@ -173,7 +181,7 @@ namespace Platform.Extensions
                             var s = (Socket) t.Task.AsyncState;
                             ProcessAsyncResult(t, timer, () => t.SetResult(s.EndReceive(iar)));
                         }, tcs);
-                        return tcs.Task;
+                        return await tcs.Task;
                     }
                     finally
                     {
@@ -189,7 +197,7 @@ namespace Platform.Extensions
         /// Same pattern as ReceiveAsync: the socket travels in the task's AsyncState, and
         /// cancellation disposes the socket.
         /// </summary>
-        public static Task<int> SendAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task<int> SendAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, CancellationToken cancellationToken = default(CancellationToken))
         {
             // ReSharper disable once AccessToDisposedClosure
             using (cancellationToken.Register(() => socket.Dispose()))
@@ -204,7 +212,7 @@ namespace Platform.Extensions
                     ProcessAsyncResult(t, () => 
                         t.SetResult(s.EndSend(iar)));
                 }, tcs);
-                return tcs.Task;
+                return await tcs.Task;
             }
         }
 
@@ -212,7 +220,7 @@ namespace Platform.Extensions
         /// Timeout overload of SendAsync; either the timer or the caller's token disposes the
         /// socket.
         /// </summary>
-        public static Task<int> SendAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task<int> SendAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
         {
             using (var timer = new CancellationTokenSource(timeout))
             {
@@ -229,7 +237,7 @@ namespace Platform.Extensions
                             var s = (Socket) t.Task.AsyncState;
                             ProcessAsyncResult(t, timer, () => t.SetResult(s.EndSend(iar)));
                         }, tcs);
-                        return tcs.Task;
+                        return await tcs.Task;
                     }
                     finally
                     {
@@ -243,7 +251,7 @@ namespace Platform.Extensions
         /// Cancellation disposes the socket while the registration is active, as in the other
         /// overloads.
         /// </summary>
-        public static Task<int> SendToAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, EndPoint endPoint, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task<int> SendToAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, EndPoint endPoint, CancellationToken cancellationToken = default(CancellationToken))
         {
             using (cancellationToken.Register(() => socket.Dispose()))
             {
@@ -255,14 +263,14 @@ namespace Platform.Extensions
                     // EndSendTo returns the byte count sent to endPoint.
                     ProcessAsyncResult(t, () => t.SetResult(s.EndSendTo(iar)));
                 }, tcs);
-                return tcs.Task;
+                return await tcs.Task;
             }
         }
 
         /// <summary>
         /// Timeout overload of SendToAsync, structured the same as the other timeout overloads.
         /// </summary>
-        public static Task<int> SendToAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, EndPoint endPoint, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task<int> SendToAsync(this Socket socket, byte[] buffer, int offset, int count, SocketFlags flags, EndPoint endPoint, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
         {
             using (var timer = new CancellationTokenSource(timeout))
             {
@@ -279,7 +287,7 @@ namespace Platform.Extensions
                             var s = (Socket) t.Task.AsyncState;
                             ProcessAsyncResult(t, timer, () => t.SetResult(s.EndSendTo(iar)));
                         }, tcs);
-                        return tcs.Task;
+                        return await tcs.Task;
                     }
                     finally
                     {
@@ -293,7 +301,7 @@ namespace Platform.Extensions
         /// The result is the newly accepted socket. Cancelling disposes the listening socket
         /// itself, not the accepted one.
         /// </summary>
-        public static Task<Socket> AcceptAsync(this Socket socket, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task<Socket> AcceptAsync(this Socket socket, CancellationToken cancellationToken = default(CancellationToken))
         {
             // ReSharper disable once AccessToDisposedClosure
             using (cancellationToken.Register(() => socket.Dispose()))
@@ -305,14 +313,14 @@ namespace Platform.Extensions
                     var s = (Socket) t.Task.AsyncState;
                     ProcessAsyncResult(t, () => t.SetResult(s.EndAccept(iar)));
                 }, tcs);
-                return tcs.Task;
+                return await tcs.Task;
             }
         }
 
         /// <summary>
         /// Timeout overload of AcceptAsync; when the timer fires, the listening socket is disposed.
         /// </summary>
-        public static Task<Socket> AcceptAsync(this Socket socket, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task<Socket> AcceptAsync(this Socket socket, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
         {
             using (var timer = new CancellationTokenSource(timeout))
             {
@@ -329,7 +337,7 @@ namespace Platform.Extensions
                             var s = (Socket) t.Task.AsyncState;
                             ProcessAsyncResult(t, timer, () => t.SetResult(s.EndAccept(iar)));
                         }, tcs);
-                        return tcs.Task;
+                        return await tcs.Task;
                     }
                     finally
                     {
@@ -343,7 +351,7 @@ namespace Platform.Extensions
         /// There is no result value, so Unit stands in for the TaskCompletionSource type argument;
         /// the returned Task carries no result.
         /// </summary>
-        public static Task ConnectAsync(this Socket socket, IPEndPoint endpoint, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task ConnectAsync(this Socket socket, IPEndPoint endpoint, CancellationToken cancellationToken = default(CancellationToken))
         {
             using (cancellationToken.Register(() => socket.Dispose()))
             {
@@ -361,7 +369,7 @@ namespace Platform.Extensions
                     });
                 }, tcs);
 
-                return tcs.Task;
+                await tcs.Task;
             }
         }
 
@@ -369,7 +377,7 @@ namespace Platform.Extensions
         /// Timeout overload of ConnectAsync; when the timer fires, the socket being connected is
         /// disposed.
         /// </summary>
-        public static Task ConnectAsync(this Socket socket, IPEndPoint endpoint, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task ConnectAsync(this Socket socket, IPEndPoint endpoint, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
         {
             using (var timer = new CancellationTokenSource(timeout))
             {
@@ -391,7 +399,7 @@ namespace Platform.Extensions
                             });
                         }, tcs);
 
-                        return tcs.Task;
+                        await tcs.Task;
                     }
                     finally
                     {
@@ -405,7 +413,7 @@ namespace Platform.Extensions
         /// reuseSocket is passed straight to BeginDisconnect. Cancelling disposes the socket, so it
         /// cannot be reused afterwards.
         /// </summary>
-        public static Task DisconnectAsync(this Socket socket, bool reuseSocket, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task DisconnectAsync(this Socket socket, bool reuseSocket, CancellationToken cancellationToken = default(CancellationToken))
         {
             using (cancellationToken.Register(() => socket.Dispose()))
             {
@@ -422,14 +430,14 @@ namespace Platform.Extensions
                     });
                 }, tcs);
 
-                return tcs.Task;
+                await tcs.Task;
             }
         }
 
         /// <summary>
         /// Timeout overload of DisconnectAsync, with the same linked-token pattern as the others.
         /// </summary>
-        public static Task DisconnectAsync(this Socket socket, bool reuseSocket, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
+        public static async Task DisconnectAsync(this Socket socket, bool reuseSocket, TimeSpan timeout, CancellationToken cancellationToken = default(CancellationToken))
         {
             using (var timer = new CancellationTokenSource(timeout))
             {
@@ -450,7 +458,7 @@ namespace Platform.Extensions
                                 t.SetResult(Unit.Default);
                             });
                         }, tcs);
-                        return tcs.Task;
+                        await tcs.Task;
                     }
                     finally
                     {

@@ -386,6 +386,8 @@ namespace Platform.Extensions
 				switch ( pattern[ti] )
 				{
 					case '*': 
+						// The char matching the next pattern char is left for that pattern char.
+						if ( ti+1 < pattern.Length && source[si] == pattern[ti+1] ) { ti++; continue; }
 						// On the last source char '*' is also ended, so a trailing '*' still
 						// reaches the end of the pattern.
 						if ( (ti+1 < pattern.Length && source[si] == pattern[ti+1] ) || si == source.Length-1 ) ti++;

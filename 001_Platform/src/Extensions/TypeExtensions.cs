@@ -23,7 +23,7 @@ namespace Platform.Extensions
 			if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>) && IsSimpleType(type.GetGenericArguments()[0])) return true;
 
 			// Catches other types with a built-in TypeCode, such as DBNull.
-			if (Convert.GetTypeCode(type) != TypeCode.Object) return true;
+			if (Type.GetTypeCode(type) != TypeCode.Object) return true;
 
 			return false;
 		}

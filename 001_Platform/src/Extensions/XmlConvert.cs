@@ -20,10 +20,6 @@ namespace Platform.Extensions
 		/// <exception cref="Exception"></exception>
 		public static object Convert( string source, Type type )
 		{
-			// The name is taken before Nullable unwrapping, so a Nullable<T> falls to the default
-			// branch and goes through Convert.ChangeType.
-			string typename = type.Name;
-
 			if ( Nullable.GetUnderlyingType( type ) != null ) 
 			{
 				// An empty string for a nullable type means null rather than a parse error.
@@ -33,6 +29,7 @@ namespace Platform.Extensions
 				}
 				type = Nullable.GetUnderlyingType( type );
 			}
+			string typename = type.Name;
 
 			if ( type == typeof(byte[]) ) 
 			{
