@@ -510,7 +510,7 @@ namespace Platform.Tests
             Assert.Equal(new[] { 3, 4, 9 }, Enumerable.Range(0, 12).Where(either.Compile()));
             Assert.Same(below5, ((Expression<Func<int, bool>>)null).And(null, below5));
             Assert.Equal(new[] { 1 }, new[] { 1, 2 }.Where(DynamicLinqFilter.False<int>().Or(DynamicLinqFilter.Start<int>(v => v == 1)).Compile()));
-            Assert.Empty(new[] { 1, 2 }.Where(DynamicLinqFilter.True<int>().And(DynamicLinqFilter.False<int>()).Compile()));
+            Assert.False(DynamicLinqFilter.True<int>().And(DynamicLinqFilter.False<int>()).Compile()(1));
         }
 
         // ---------- Collections ----------
