@@ -320,7 +320,7 @@ namespace Platform.Tests
             }
         }
 
-        private static async Task<T> Within<T>(Task<T> task)
+        private static async Task<T> Bounded<T>(Task<T> task)
         {
             Assert.Same(task, await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(10))));
             return await task;
@@ -336,7 +336,7 @@ namespace Platform.Tests
                 Assert.Equal(3, await client.SendAsync(new byte[] { 1, 2, 3 }, 0, 3, SocketFlags.None, TimeSpan.FromSeconds(10)));
                 var buffer = new byte[3];
                 for (int read = 0; read < 3;)
-                    read += await Within(server.ReceiveAsync(buffer, read, 3 - read, SocketFlags.None, CancellationToken.None));
+                    read += await Bounded(server.ReceiveAsync(buffer, read, 3 - read, SocketFlags.None, CancellationToken.None));
                 Assert.Equal(new byte[] { 1, 2, 3 }, buffer);
             }
 
@@ -358,13 +358,13 @@ namespace Platform.Tests
             var (client, server) = await TcpPairAsync();
             using (client)
             using (server)
-                await Assert.ThrowsAsync<TimeoutException>(() => Within(server.ReceiveAsync(buffer, 0, 4, SocketFlags.None, TimeSpan.FromMilliseconds(200))));
+                await Assert.ThrowsAsync<TimeoutException>(() => Bounded(server.ReceiveAsync(buffer, 0, 4, SocketFlags.None, TimeSpan.FromMilliseconds(200))));
 
             (client, server) = await TcpPairAsync();
             using (client)
             using (server)
             using (var cancel = new CancellationTokenSource(200))
-                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Within(server.ReceiveAsync(buffer, 0, 4, SocketFlags.None, TimeSpan.FromSeconds(60), cancel.Token)));
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Bounded(server.ReceiveAsync(buffer, 0, 4, SocketFlags.None, TimeSpan.FromSeconds(60), cancel.Token)));
 
             (client, server) = await TcpPairAsync();
             using (client)
