@@ -198,6 +198,16 @@ namespace Platform.Logging
 
             while (true)
             {
+                // The worker sleeps until the flush period ends, a flush is requested or Dispose is called.
+                try
+                {
+                    await _Wake.WaitAsync(FlushPeriod);
+                }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
+
                 // Everything queued when the worker wakes is written, one batch at a time.
                 while (_Queue.TryTake(out PlatformBatchLoggerMessage message))
                 {
@@ -214,15 +224,6 @@ namespace Platform.Logging
 
                 if (_Queue.IsCompleted)
                     return;
-
-                try
-                {
-                    await _Wake.WaitAsync(FlushPeriod);
-                }
-                catch (ObjectDisposedException)
-                {
-                    return;
-                }
             }
         }
 
