@@ -58,7 +58,7 @@ namespace Platform.Logging.DatabaseLogger
                     using (SqlCommand command = connection.CreateCommand())
                     {
                         command.CommandText = "IF OBJECT_ID(@TableName, N'U') IS NULL CREATE TABLE " + table
-                            + " ([Timestamp] datetime2 NOT NULL, [Level] nvarchar(16) NOT NULL, [Category] nvarchar(512) NULL, [EventId] int NOT NULL,"
+                            + " ([Timestamp] datetime NOT NULL, [Level] nvarchar(16) NOT NULL, [Category] nvarchar(512) NULL, [EventId] int NOT NULL,"
                             + " [ThreadId] int NOT NULL, [Message] nvarchar(max) NULL, [Exception] nvarchar(max) NULL)";
                         command.Parameters.Add("@TableName", SqlDbType.NVarChar, 512).Value = tableName;
                         await command.ExecuteNonQueryAsync(cancellationToken);
@@ -75,13 +75,13 @@ namespace Platform.Logging.DatabaseLogger
                             command.Transaction = transaction;
                             command.CommandText = "INSERT INTO " + table + " ([Timestamp], [Level], [Category], [EventId], [ThreadId], [Message], [Exception])"
                                 + " VALUES (@Timestamp, @Level, @Category, @EventId, @ThreadId, @Message, @Exception)";
-                            command.Parameters.Add("@Timestamp", SqlDbType.DateTime2).Value = message.Timestamp;
+                            command.Parameters.Add("@Timestamp", SqlDbType.DateTime).Value = message.Timestamp;
                             command.Parameters.Add("@Level", SqlDbType.NVarChar, 16).Value = message.LogLevel.ToString();
                             command.Parameters.Add("@Category", SqlDbType.NVarChar, 512).Value = (object)message.Category ?? DBNull.Value;
                             command.Parameters.Add("@EventId", SqlDbType.Int).Value = message.EventId.Id;
                             command.Parameters.Add("@ThreadId", SqlDbType.Int).Value = message.ThreadId;
-                            command.Parameters.Add("@Message", SqlDbType.NVarChar, -1).Value = (object)message.Message ?? DBNull.Value;
-                            command.Parameters.Add("@Exception", SqlDbType.NVarChar, -1).Value = (object)message.Exception?.ToString() ?? DBNull.Value;
+                            command.Parameters.Add("@Message", SqlDbType.NVarChar).Value = (object)message.Message ?? DBNull.Value;
+                            command.Parameters.Add("@Exception", SqlDbType.NVarChar).Value = (object)message.Exception?.ToString() ?? DBNull.Value;
                             await command.ExecuteNonQueryAsync(cancellationToken);
                         }
                     }
@@ -95,7 +95,7 @@ namespace Platform.Logging.DatabaseLogger
                     using (SqlCommand command = connection.CreateCommand())
                     {
                         command.CommandText = "DELETE FROM " + table + " WHERE [Timestamp] < @Oldest";
-                        command.Parameters.Add("@Oldest", SqlDbType.DateTime2).Value = DateTime.Today.AddDays(-retention);
+                        command.Parameters.Add("@Oldest", SqlDbType.DateTime).Value = DateTime.Today.AddDays(-retention);
                         await command.ExecuteNonQueryAsync(cancellationToken);
                     }
                     _RetentionDate = DateTime.Today;
