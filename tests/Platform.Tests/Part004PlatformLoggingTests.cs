@@ -12,6 +12,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Platform.Logging;
+using Platform.Stubs.SqlServer;
 using Xunit;
 
 namespace Platform.Tests
@@ -159,6 +160,31 @@ namespace Platform.Tests
             Assert.False(File.Exists(old));
             Assert.True(File.Exists(kept));
             Assert.True(File.Exists(other));
+        }
+
+        [Fact]
+        public void DatabaseOutput_CreatesMissingTable_InsertsWithParameters_AndDeletesRowsPastRetention()
+        {
+            using (SqlServerStub server = new SqlServerStub())
+            {
+                LogThrough(b => b.AddPlatformDatabaseLogger(Logging(("Database:IsEnabled", "true"), ("Database:ConnectionString", server.ConnectionString),
+                    ("Database:TableName", "dbo.AppLog"), ("Database:RetentionInDays", "7"))), "to database");
+
+                IReadOnlyList<SqlStatement> statements = server.Statements;
+                SqlStatement create = Assert.Single(statements, st => st.Sql.Contains("CREATE TABLE [dbo].[AppLog]"));
+                Assert.StartsWith("IF OBJECT_ID(@TableName, N'U') IS NULL", create.Sql);
+                Assert.Equal("dbo.AppLog", create.Parameters["@TableName"]);
+
+                SqlStatement insert = Assert.Single(statements, st => st.Sql.StartsWith("INSERT INTO [dbo].[AppLog]"));
+                Assert.Equal("to database", insert.Parameters["@Message"]);
+                Assert.Equal("Information", insert.Parameters["@Level"]);
+                Assert.Equal("Part004", insert.Parameters["@Category"]);
+                Assert.Equal(Environment.CurrentManagedThreadId, insert.Parameters["@ThreadId"]);
+                Assert.True(statements.ToList().IndexOf(create) < statements.ToList().IndexOf(insert));
+
+                SqlStatement delete = Assert.Single(statements, st => st.Sql.StartsWith("DELETE FROM [dbo].[AppLog] WHERE [Timestamp] < @Oldest"));
+                Assert.Equal(DateTime.Today.AddDays(-7), delete.Parameters["@Oldest"]);
+            }
         }
 
         [Fact]
