@@ -75,7 +75,8 @@ public class QueryChangeConnection : IQueryChangeConnection
 				QueueName = notification.NotificationQueue;
 
 				// Launch connection management
-				Task = Task.Run(() => RunAsync(CancellationSource.Token));
+				CancellationToken token = CancellationSource.Token;
+				Task = Task.Run(() => RunAsync(token));
 			}
 		}
 

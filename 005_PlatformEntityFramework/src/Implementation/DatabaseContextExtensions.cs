@@ -24,20 +24,22 @@ namespace Platform.EntityFramework.Implementation
         public static async Task<object> GetSqlSingleResponseAsync(this DbContext context, string sql,
             CancellationToken cancellationToken)
         {
-            // The connection comes from the context and is disposed when this block ends, so the
-            // context's connection is closed afterwards.
-            using (DbConnection connection = context.Database.GetDbConnection())
+            // The connection comes from the context, so it is left as it was found: closed again
+            // only when this method opened it, never disposed.
+            DbConnection connection = context.Database.GetDbConnection();
+            bool opened = connection.State == ConnectionState.Closed;
+            try
             {
                 // Opens only when closed so a connection the context already opened is reused as
                 // is.
-                if (connection.State == ConnectionState.Closed) connection.Open();
+                if (opened) connection.Open();
                 using (DbCommand command = connection.CreateCommand())
                 {
                     command.CommandType = CommandType.Text;
                     command.CommandText = sql;
                     // Uses the context's command timeout when set, otherwise 60 seconds.
                     command.CommandTimeout = context.Database.GetCommandTimeout() ?? 60;
-                    DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
+                    using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
 
                     // Only the first column of the first row is read; an empty result returns
                     // null.
@@ -49,6 +51,10 @@ namespace Platform.EntityFramework.Implementation
 
                     return null;
                 }
+            }
+            finally
+            {
+                if (opened) connection.Close();
             }
         }
 

@@ -104,7 +104,7 @@ namespace Platform.EntityFramework.Implementation
         protected virtual async Task BackupDatabase(CancellationToken cancellationToken = default)
         {
             Logger.LogDebug(new EventId(1, nameof(BackupDatabase)), $"{MigrationName} Create backup of database");
-            var context = new SqlTools(Settings.ConnectionString);
+            var context = new SqlTools(Settings.GetConnectionString());
             await context.BackupCatalogIfExistsAsync(MigrationName, cancellationToken);
         }
 
@@ -210,7 +210,7 @@ namespace Platform.EntityFramework.Implementation
             // Reloads options on every run, so a reloaded configuration takes effect and replaces
             // the defaults set in the constructor.
             Settings = ContextSettingsMonitor.CurrentValue;
-            SqlTools = new SqlTools(Settings.ConnectionString);
+            SqlTools = new SqlTools(Settings.GetConnectionString());
             Logger.LogInformation(new EventId(2, nameof(MigrateAsync)), "Environment       : {0}", Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT"));
             Logger.LogInformation(new EventId(2, nameof(MigrateAsync)), "Using database    : {0}", Settings.GetConnectionString());
             Logger.LogInformation(new EventId(2, nameof(MigrateAsync)), "Logged in as      : {0}\\{1}", Environment.UserDomainName, Environment.UserName);

@@ -9,7 +9,7 @@ namespace Platform.EntityFramework.Implementation
     /// Creates contexts of T from one stored options builder, so every context shares the same
     /// options and connection string.
     /// </summary>
-    public class DbContextFactory<T> : IDbContextFactory<T> where T : DbContext
+    public class DbContextFactory<T> : Platform.EntityFramework.Abstract.IDbContextFactory<T> where T : DbContext
     {
         protected readonly DbContextOptionsBuilder<T> Options;
 

@@ -8,9 +8,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking.Internal;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Internal;
 using Microsoft.EntityFrameworkCore.Query;
-using Microsoft.EntityFrameworkCore.Query.Expressions;
 using Microsoft.EntityFrameworkCore.Query.Internal;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;
@@ -32,8 +32,7 @@ namespace Platform.EntityFramework.Implementation
         private static readonly TypeInfo QueryCompilerTypeInfo = typeof(QueryCompiler).GetTypeInfo();
         private static readonly FieldInfo QueryCompilerField = typeof(EntityQueryProvider).GetField("_queryCompiler", BindingFlags.Instance | BindingFlags.NonPublic);
         /// <summary>
-        /// Whether this non-public property exists selects which group of internal members the
-        /// static constructor resolves and which branch GetDbContext and GetSql take.
+        /// The query context factory's non-public Dependencies property, which holds the current context.
         /// </summary>
         private static readonly PropertyInfo DependenciesProperty = typeof(RelationalQueryContextFactory).GetProperty("Dependencies", BindingFlags.Instance | BindingFlags.NonPublic);
         /// <summary>
@@ -42,30 +41,7 @@ namespace Platform.EntityFramework.Implementation
         /// </summary>
         private static readonly FieldInfo DataBaseField = QueryCompilerTypeInfo.DeclaredFields.Single(x => x.Name == "_database");
         private static readonly PropertyInfo DatabaseDependenciesField = typeof(Database).GetTypeInfo().DeclaredProperties.Single(x => x.Name == "Dependencies");
-        private static readonly PropertyInfo NodeTypeProviderField;
-        private static readonly MethodInfo CreateQueryParserMethod;
-        private static readonly PropertyInfo StateManagerField;
-        private static readonly FieldInfo QueryModelGeneratorField;
-        private static readonly PropertyInfo QueryContextFactoryDependenciesProperty;
-
-        /// <summary>
-        /// Only one group of members is resolved here, and the other group stays null. GetDbContext
-        /// and GetSql must therefore branch on the same test.
-        /// </summary>
-        static IQueryableSqlExtensions()
-        {
-            if (DependenciesProperty == null)
-            {
-                NodeTypeProviderField = QueryCompilerTypeInfo.DeclaredProperties.Single(x => x.Name == "NodeTypeProvider");
-                CreateQueryParserMethod = QueryCompilerTypeInfo.DeclaredMethods.First(x => x.Name == "CreateQueryParser");
-                StateManagerField = typeof(QueryContextFactory).GetProperty("StateManager", BindingFlags.Instance | BindingFlags.NonPublic);
-            }
-            else
-            {
-                QueryModelGeneratorField = QueryCompilerTypeInfo.DeclaredFields.First(x => x.Name == "_queryModelGenerator");
-                QueryContextFactoryDependenciesProperty = typeof(QueryContextFactory).GetTypeInfo().DeclaredProperties.Single(x => x.Name == "Dependencies");
-            }
-        }
+        private static readonly PropertyInfo QueryContextFactoryDependenciesProperty = DependenciesProperty;
 
         public static string GetConnectionString(this DbContext context)
         {
@@ -85,45 +61,11 @@ namespace Platform.EntityFramework.Implementation
 
         public static DbContext GetDbContext(this IQueryable query)
         {
-            // Each branch reads only the members the static constructor set for that branch.
-            if (DependenciesProperty != null)
-                return query.GetDbContext2();
-            else
-                return query.GetDbContext1();
+            return query.GetDbContext2();
         }
 
         /// <summary>
-        /// Reads the state manager from the query context factory. Returns null when the value is
-        /// neither a LazyRef of a state manager nor a state manager.
-        /// </summary>
-        private static DbContext GetDbContext1(this IQueryable query)
-        {
-            // The provider must be an EntityQueryProvider, or GetValue throws ArgumentException.
-            // The cast below also requires a relational provider.
-            var queryCompiler = (QueryCompiler)QueryCompilerField.GetValue(query.Provider);
-
-            var queryContextFactory = (RelationalQueryContextFactory)queryCompiler.GetType().GetField("_queryContextFactory", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(queryCompiler);
-
-            var _queryContextFactoryProperty = typeof(QueryContextFactory).GetProperty("StateManager", BindingFlags.Instance | BindingFlags.NonPublic);
-            object value = StateManagerField.GetValue(queryContextFactory);
-            // The state manager may be wrapped in a LazyRef. It is unwrapped so the check below
-            // sees the manager itself.
-            if (value is LazyRef<IStateManager> lazyRef)
-            {
-                value = lazyRef.Value;
-            }
-
-            if (value is IStateManager stateManager)
-            {
-                return stateManager.Context;
-            }
-
-
-            return null;
-        }
-
-        /// <summary>
-        /// Reads CurrentDbContext from the factory's Dependencies object by name. If that value is
+        /// Reads CurrentContext from the factory's Dependencies object by name. If that value is
         /// not an ICurrentDbContext, the as-cast yields null and the return line throws.
         /// </summary>
         private static DbContext GetDbContext2(this IQueryable query)
@@ -133,7 +75,7 @@ namespace Platform.EntityFramework.Implementation
             var queryContextFactory = (RelationalQueryContextFactory)queryCompiler.GetType().GetField("_queryContextFactory", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(queryCompiler);
 
             var _dependcncies = QueryContextFactoryDependenciesProperty.GetValue(queryContextFactory);
-            var _currentDbContext = _dependcncies.GetType().GetProperty("CurrentDbContext", BindingFlags.Instance | BindingFlags.Public).GetValue(_dependcncies) as ICurrentDbContext;
+            var _currentDbContext = _dependcncies.GetType().GetProperty("CurrentContext", BindingFlags.Instance | BindingFlags.Public).GetValue(_dependcncies) as ICurrentDbContext;
             return _currentDbContext.Context;
         }
 
@@ -148,62 +90,16 @@ namespace Platform.EntityFramework.Implementation
             if (!(query is EntityQueryable<TEntity>) && !(query is InternalDbSet<TEntity>))
                 throw new ArgumentException("Invalid query");
 
-            if (DependenciesProperty != null)
-                return GetSql2<TEntity>(query);
-            else
-                return GetSql1<TEntity>(query);
+            return GetSql2<TEntity>(query);
         }
 
         /// <summary>
-        /// Parses the expression with the compiler's own Remotion.Linq parser, compiles it with a
-        /// relational model visitor and returns the first generated statement.
-        /// </summary>
-        private static string GetSql1<TEntity>(IQueryable<TEntity> query) where TEntity : class
-        {
-            var queryCompiler = (IQueryCompiler)QueryCompilerField.GetValue(query.Provider);
-            var database = (Database)DataBaseField.GetValue(queryCompiler);
-            var nodeTypeProvider = (Remotion.Linq.Parsing.Structure.INodeTypeProvider)NodeTypeProviderField.GetValue(queryCompiler);
-            var queryParser = (Remotion.Linq.Parsing.Structure.IQueryParser)CreateQueryParserMethod.Invoke(queryCompiler, new object[] { nodeTypeProvider });
-            //don't use extension method!
-            var queryModel = queryParser.GetParsedQuery(query.Expression);
-
-            var compilerDependencies = (DatabaseDependencies)DatabaseDependenciesField.GetValue(database);
-            var modelVisitor = (RelationalQueryModelVisitor)compilerDependencies.QueryCompilationContextFactory.Create(false).CreateQueryModelVisitor();
-            // Compiling the executor fills modelVisitor.Queries as a side effect, so this call
-            // must come before the line that reads them.
-            modelVisitor.CreateQueryExecutor<TEntity>(queryModel); //use tentity type if is interface (linq)
-            
-            // First throws InvalidOperationException when no statement was generated. Any
-            // statement after the first is dropped.
-            var sql = modelVisitor.Queries.First().ToString();
-
-            // Adds the schema to names right after FROM or JOIN, e.g. "FROM [Orders] AS [o]"
-            // becomes "FROM [dbo].[Orders] AS [o]". Matching is case-sensitive.
-            sql = Regex.Replace(sql, @"(FROM\s+)\[", @"$1[dbo].[");
-            sql = Regex.Replace(sql, @"(JOIN\s+)\[", @"$1[dbo].[");
-
-            return sql;
-        }
-
-        /// <summary>
-        /// Same steps as GetSql1, but the query model comes from the compiler's QueryModelGenerator
-        /// instead of a parser built here.
+        /// Takes the SQL from EF's ToQueryString() and adds the schema to names right after FROM or
+        /// JOIN, e.g. "FROM [Orders] AS [o]" becomes "FROM [dbo].[Orders] AS [o]". Matching is case-sensitive.
         /// </summary>
         private static string GetSql2<TEntity>(IQueryable<TEntity> query) where TEntity : class
         {
-            var queryCompiler = (QueryCompiler)QueryCompilerField.GetValue(query.Provider);
-            var _querymodelgeneratorpropertydepent = new Func<QueryCompiler, QueryModelGenerator>(i => (QueryModelGenerator)QueryModelGeneratorField.GetValue(i));
-
-            var ex = query.Expression;
-
-            var p = _querymodelgeneratorpropertydepent(queryCompiler);
-            var querymodel=p.ParseQuery(ex);
-            var database = (IDatabase)DataBaseField.GetValue(queryCompiler);
-
-            var visitor = (RelationalQueryModelVisitor)((DatabaseDependencies)DatabaseDependenciesField.GetValue(database)).QueryCompilationContextFactory.Create(false).CreateQueryModelVisitor();
-            // Fills visitor.Queries and must run before it is read.
-            visitor.CreateQueryExecutor<TEntity>(querymodel);
-            var sql = visitor.Queries.First().ToString();
+            var sql = query.ToQueryString();
                        
             sql = Regex.Replace(sql, @"(FROM\s+)\[", @"$1[dbo].[");
             sql = Regex.Replace(sql, @"(JOIN\s+)\[", @"$1[dbo].[");

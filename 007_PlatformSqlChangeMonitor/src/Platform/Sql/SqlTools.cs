@@ -307,7 +307,7 @@ END
                             command.CommandText = strCommand;
                             command.CommandTimeout = 480;
                             command.Transaction = transaction;
-                            var reader = command.ExecuteReader();
+                            using var reader = command.ExecuteReader();
                             if (reader.Read())
                             {
                                 var result = reader[0];
@@ -349,7 +349,7 @@ END
                             command.CommandText = strCommand;
                             command.CommandTimeout = 480;
                             command.Transaction = transaction;
-                            var reader = await command.ExecuteReaderAsync();
+                            using var reader = await command.ExecuteReaderAsync();
                             if (await reader.ReadAsync())
                             {
                                 var result = reader[0];
@@ -385,13 +385,11 @@ END
                             command.CommandText = strCommand;
                             command.CommandTimeout = 480;
                             command.Transaction = transaction;
-                            var reader = command.ExecuteReader();
-                            if (reader.Read())
-                            {
-                                var result = reader[0];
-                                return reader[0];
-                            }
-                            return null;
+                            using var reader = command.ExecuteReader();
+                            var result = reader.Read() ? reader[0] : null;
+                            reader.Close();
+                            transaction.Commit();
+                            return result;
                         }
                     }
                     transaction.Commit();
@@ -418,13 +416,11 @@ END
                             command.CommandText = strCommand;
                             command.CommandTimeout = 480;
                             command.Transaction = transaction;
-                            var reader = await command.ExecuteReaderAsync();
-                            if (await reader.ReadAsync())
-                            {
-                                var result = reader[0];
-                                return reader[0];
-                            }
-                            return null;
+                            using var reader = await command.ExecuteReaderAsync();
+                            var result = await reader.ReadAsync() ? reader[0] : null;
+                            reader.Close();
+                            transaction.Commit();
+                            return result;
                         }
                     }
                     transaction.Commit();

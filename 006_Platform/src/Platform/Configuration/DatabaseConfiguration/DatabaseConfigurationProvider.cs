@@ -7,7 +7,6 @@ using Platform.EntityFramework.Implementation;
 using Platform.Logging;
 using Platform.Services;
 using Platform.Sql.ChangeMonitor.Abstract;
-using Platform.Sql.ChangeMonitor.MessageBroker;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Platform.Configuration.DatabaseConfiguration
