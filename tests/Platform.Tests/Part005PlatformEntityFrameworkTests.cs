@@ -10,9 +10,16 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Platform.EntityFramework.Abstract;
+using Platform.EntityFramework.Enums;
 using Platform.EntityFramework.Implementation;
+using Platform.Services;
+using Platform.Sql.ChangeMonitor;
+using Platform.Stubs.SqlServer;
 using Xunit;
 
 namespace Platform.Tests
@@ -47,12 +54,31 @@ namespace Platform.Tests
         public void Configure(DbContextOptionsBuilder builder) => builder.UseSqlServer(Cs);
     }
 
+    [DbContext(typeof(Shop))]
+    [Migration("20240101000000_Init")]
+    public class ShopInit : Migration
+    {
+        protected override void Up(MigrationBuilder b) => b.CreateTable("Orders",
+            c => new { Id = c.Column<int>(), Name = c.Column<string>(nullable: true), Version = c.Column<int>() },
+            constraints: t => t.PrimaryKey("PK_Orders", x => x.Id));
+    }
+
+    public class ShopMigration : DatabaseMigration<Shop, ShopSettings>
+    {
+        public ShopMigration(IDatabaseContextFactory<Shop> factory, IOptionsMonitor<ShopSettings> settings)
+            : base(factory, settings, NullLogger<DatabaseMigration<Shop, ShopSettings>>.Instance, new DatabaseMigrationConsoleInput()) { }
+        protected override string MigrationName => "nm";
+        protected override string MigrationTableName => "__EFMigrationsHistory";
+    }
+
     public class Part005PlatformEntityFrameworkTests : IDisposable
     {
+        private readonly SqlServerStub Stub = new SqlServerStub("Shop");
         private readonly string File = Path.Combine(Path.GetTempPath(), "p005_" + Guid.NewGuid().ToString("N") + ".db");
 
         public void Dispose()
         {
+            Stub.Dispose();
             SqliteConnection.ClearAllPools();
             try { System.IO.File.Delete(File); } catch (IOException) { }
         }
@@ -62,6 +88,43 @@ namespace Platform.Tests
             var ctx = new Shop(new DbContextOptionsBuilder<Shop>().UseSqlite("Data Source=" + File).Options);
             ctx.Database.EnsureCreated();
             return ctx;
+        }
+
+        private Shop StubContext() => new Shop(new DbContextOptionsBuilder<Shop>().UseSqlServer(Stub.ConnectionString).Options);
+
+        private string[] Sent(int skip = 0) => Stub.Statements.Skip(skip).Select(s => s.Sql).ToArray();
+
+        private sealed class Fixed<T> : IOptionsMonitor<T>
+        {
+            public T CurrentValue { get; init; }
+            public T Get(string name) => CurrentValue;
+            public IDisposable OnChange(Action<T, string> listener) => null;
+        }
+
+        private (ShopMigration, DatabseContextFactory<Shop>) Migration(DatabaseMigrationMode migrate, DatabaseBackupMode backup, DatabaseAccountCreationMode account, string cs)
+        {
+            if (Environment.GetEnvironmentVariable("TERM") == null) Environment.SetEnvironmentVariable("TERM", "xterm");
+            var factory = new DatabseContextFactory<Shop>(new DbContextOptionsBuilder<Shop>().UseSqlite("Data Source=" + File)
+                .ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning)));
+            var settings = new ShopSettings { ConnectionString = cs, DatabaseMigrationMode = migrate, DatabaseBackupMode = backup, DatabaseAccountCreationMode = account };
+            return (new ShopMigration(factory, new Fixed<ShopSettings> { CurrentValue = settings }), factory);
+        }
+
+        private static async Task<string> WithConsole(string input, Func<Task> run)
+        {
+            var (stdin, stdout) = (Console.In, Console.Out);
+            var output = new StringWriter();
+            Console.SetIn(new StringReader(input));
+            Console.SetOut(output);
+            try { await run(); }
+            finally { Console.SetIn(stdin); Console.SetOut(stdout); }
+            return output.ToString();
+        }
+
+        private static bool Pending(DatabseContextFactory<Shop> factory)
+        {
+            using var ctx = factory.CreateContext();
+            return ctx.Database.GetPendingMigrations().Any();
         }
 
         private static Shop SqlServer() => new Shop(new DbContextOptionsBuilder<Shop>().UseSqlServer(ShopSqlServerConfigure.Cs).Options);
@@ -98,6 +161,12 @@ namespace Platform.Tests
             await ctx.Database.OpenConnectionAsync();
             await ctx.GetSqlSingleResponseAsync("SELECT 1", CancellationToken.None);
             Assert.Equal(System.Data.ConnectionState.Open, ctx.Database.GetDbConnection().State);
+
+            Stub.Answer(@"^SELECT DB_ID\(\)$", new[] { "id" }, new object[] { 5 });
+            using var server = StubContext();
+            Assert.Equal("5", await server.GetDatabaseIdAsync(CancellationToken.None));
+            Assert.Equal("5", await server.GetDatabaseIdAsync(CancellationToken.None));
+            Assert.Equal("SELECT DB_ID()", Stub.Statements.Last().Sql);
         }
 
         [Fact]
@@ -155,6 +224,104 @@ namespace Platform.Tests
             await ctx.SaveChangesAsync();
             var set = await Platform.Extensions.IQueryableExtensions.ToHashSetAsync(ctx.Orders.Select(o => o.Name));
             Assert.Equal(new HashSet<string> { "n", "m" }, set);
+        }
+
+        [Fact]
+        public async Task MigrateAsync_WithConsentBacksUpMigratesCreatesLoginAndChecksBroker()
+        {
+            Stub.Answer(@"^SELECT 1 FROM sys\.databases WHERE name = N'Shop'$", new[] { "x" }, new object[] { 1 });
+            Stub.Answer(@"FROM \[__EFMigrationsHistory\]", new[] { "MigrationId" }, new object[] { "20230101000000_Old" });
+            var (migration, factory) = Migration(DatabaseMigrationMode.MigrateOnRequest, DatabaseBackupMode.BackupOnStart, DatabaseAccountCreationMode.CreateOnMigrationAndRequest, Stub.ConnectionString);
+
+            var output = await WithConsole("y\nYes\n", () => migration.MigrateAsync());
+
+            Assert.Contains("Run database migrations (Y/[N]): ", output);
+            Assert.Contains("Create System account (Y/[N])  : ", output);
+            var sent = Sent();
+            Assert.Equal(10, sent.Length);
+            Assert.Equal(new[] { "BEGIN TRANSACTION", "SELECT 1 FROM sys.databases WHERE name = N'Shop'", "ROLLBACK TRANSACTION" }, sent.Take(3));
+            Assert.Matches(@"^IF EXISTS\(SELECT name FROM sys\.databases WHERE name = N'Shop'\) BEGIN BACKUP DATABASE \[Shop\] TO DISK = 'Shop_\d{14}_nm_v", sent[3]);
+            Assert.Contains("SELECT TOP 1 MigrationId FROM [__EFMigrationsHistory]", sent[5]);
+            Assert.Contains(@"CREATE LOGIN[NT AUTHORITY\SYSTEM] FROM WINDOWS", sent[7]);
+            Assert.Equal(@"exec sp_addsrvrolemember 'NT AUTHORITY\SYSTEM', 'sysadmin';", sent[8]);
+            Assert.StartsWith("IF (SELECT is_broker_enabled FROM sys.databases WHERE name = 'Shop') <> 1", sent[9]);
+            Assert.False(Pending(factory));
+        }
+
+        [Fact]
+        public async Task MigrateAsync_ModesAndConsentDecideWhatRuns()
+        {
+            // Migrations pending (fresh database) but forbidden or refused: nothing is backed up or applied
+            var (never, factory) = Migration(DatabaseMigrationMode.MigrateNever, DatabaseBackupMode.BackupBeforeMigration, DatabaseAccountCreationMode.CreateNever, Stub.ConnectionString);
+            await Assert.ThrowsAsync<ApplicationException>(() => never.MigrateAsync());
+            var (refused, _) = Migration(DatabaseMigrationMode.MigrateOnRequest, DatabaseBackupMode.BackupBeforeMigration, DatabaseAccountCreationMode.CreateNever, Stub.ConnectionString);
+            Assert.Contains("Run database migrations", await WithConsole("n\n", () => Assert.ThrowsAsync<ApplicationException>(() => refused.MigrateAsync())));
+            Assert.DoesNotContain(Sent(), s => s.Contains("BACKUP"));
+            Assert.True(Pending(factory));
+
+            // Mend: SqlTools uses DefaultConnectionString when the settings hold none
+            DatabaseContextSettings.DefaultConnectionString = Stub.ConnectionString;
+            try
+            {
+                // Catalog missing: no backup on start, migrations run, CreateOnMigration creates the login
+                int mark = Stub.Statements.Count;
+                var (missing, _) = Migration(DatabaseMigrationMode.MigrateOnStart, DatabaseBackupMode.BackupOnStart, DatabaseAccountCreationMode.CreateOnMigration, null);
+                await missing.MigrateAsync();
+                Assert.DoesNotContain(Sent(mark), s => s.Contains("BACKUP"));
+                Assert.Contains(Sent(mark), s => s.Contains("CREATE LOGIN"));
+                Assert.False(Pending(factory));
+
+                // Up to date: MigrateNever passes, BackupBeforeMigration and CreateOnMigration do nothing
+                Stub.Answer(@"^SELECT 1 FROM sys\.databases", new[] { "x" }, new object[] { 1 });
+                Stub.Answer(@"FROM \[__EFMigrationsHistory\]", new[] { "MigrationId" }, new object[] { "20240101000000_Init" });
+                mark = Stub.Statements.Count;
+                var (current, _) = Migration(DatabaseMigrationMode.MigrateNever, DatabaseBackupMode.BackupBeforeMigration, DatabaseAccountCreationMode.CreateOnMigration, null);
+                await current.MigrateAsync();
+                Assert.DoesNotContain(Sent(mark), s => s.Contains("BACKUP") || s.Contains("LOGIN"));
+                Assert.StartsWith("IF (SELECT is_broker_enabled", Sent(mark).Last());
+            }
+            finally
+            {
+                DatabaseContextSettings.DefaultConnectionString = null;
+            }
+        }
+
+        [Fact]
+        public async Task EfQueryNotifications_RegisterTheQuerySqlAndCallBack()
+        {
+            using var services = Part007PlatformSqlChangeMonitorTests.NotificationServices(s => s.AddQueryChangeNotificationsEF());
+            Stub.BindService("ChangeNotifications", "ChangeMessages");
+            using var ctx = StubContext();
+            var query = ctx.Orders.Where(o => o.Name == "x");
+            var notification = services.GetRequiredService<IQueryChangeNotificationFactoryEF>().Create();
+            var received = new TaskCompletionSource<List<QueryChangeMessage>>(TaskCreationOptions.RunContinuationsAsynchronously);
+            notification.Callback = m => received.TrySetResult(m);
+
+            await notification.StartAsync(query, CancellationToken.None);
+            var subscription = Assert.Single(Stub.Subscriptions);
+            Assert.Contains("FROM [dbo].[Orders] AS [o]", subscription.Sql);
+            Assert.Contains("WHERE [o].[Name] = N'x'", subscription.Sql);
+            Stub.Change("Orders", "update");
+            Assert.Equal(System.Data.SqlClient.SqlNotificationInfo.Update, Assert.Single(await received.Task.WaitAsync(TimeSpan.FromSeconds(20))).Info);
+            await notification.StopAsync(CancellationToken.None);
+
+            ServiceLocator.Provider = null;
+            var e = await Assert.ThrowsAsync<NullReferenceException>(() => query.SetNotificationAsync(m => { }));
+            Assert.Equal("ServiceLocator is not initialized", e.Message);
+            ServiceLocator.Provider = services;
+            try
+            {
+                var set = await query.SetNotificationAsync(m => { });
+                Assert.Equal(set.NotificationId, Stub.Subscriptions.Last().Id);
+                await set.StopAsync(CancellationToken.None);
+            }
+            finally
+            {
+                ServiceLocator.Provider = null;
+            }
+
+            await query.RequestNotificationAsync("svc", "nm", TimeSpan.FromSeconds(60));
+            Assert.Equal(("nm", "Service=svc"), (Stub.Subscriptions.Last().Id, Stub.Subscriptions.Last().Options));
         }
     }
 }
