@@ -366,7 +366,8 @@ END
         }
 
         /// <summary>
-        /// This behaves like GetResult, but it always uses the catalog from the connection string.
+        /// This behaves like GetResult, but it always uses the catalog from the connection string
+        /// and commits the transaction once the reader is closed.
         /// </summary>
         public object CallProcedure(string sql)
         {
