@@ -1,9 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Platform.Console;
-using Platform.Diagnostics;
-using Platform.IO;
-using Platform.Linq;
 using Platform.Logging;
 using Platform.Modules.Abstract;
 using Platform.Services;

@@ -185,10 +185,15 @@ namespace Platform.Modules.Implementation
             //  Get the current exe name
             var exe = Path.GetFullPath(Assembly.GetEntryAssembly().Location);
             // When the entry assembly is a .dll, the sibling .exe of the same name is launched
-            // instead.
-            if (exe.EndsWith(".dll", StringComparison.InvariantCultureIgnoreCase))
+            // instead; that exists on Windows only, so elsewhere the program itself is started.
+            if (exe.EndsWith(".dll", StringComparison.InvariantCultureIgnoreCase) && System.OperatingSystem.IsWindows())
             {
                 exe = exe.Substring(0, exe.Length-3) + "exe";
+            }
+            else if (!System.OperatingSystem.IsWindows())
+            {
+                args = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? args.Prepend(exe).ToArray() : args;
+                exe = Environment.ProcessPath;
             }
 
             Console.WriteLine("Starting application elevated: ");
@@ -200,7 +205,7 @@ namespace Platform.Modules.Implementation
             // The arguments are joined with spaces without quoting, so an argument that contains
             // spaces is split in the new process.
             info.Arguments = string.Join(" ", args.Where(a => a != ElevateFlag));
-            info.UseShellExecute = true;
+            info.UseShellExecute = System.OperatingSystem.IsWindows();
             info.Verb = "runas";
             try
             {
@@ -396,9 +401,9 @@ namespace Platform.Modules.Implementation
 
             var module = Process.GetCurrentProcess().MainModule;
             var app = module.FileName;
-            // When hosted by dotnet.exe, the first argument (the program path) must stay after
-            // dotnet.exe. For a native exe it duplicates the module path, so it is dropped.
-            if (!app.EndsWith("dotnet.exe", StringComparison.OrdinalIgnoreCase))
+            // When hosted by dotnet, the first argument (the program path) must stay after
+            // dotnet. For a native exe it duplicates the module path, so it is dropped.
+            if (!string.Equals(Path.GetFileNameWithoutExtension(app), "dotnet", StringComparison.OrdinalIgnoreCase))
             {
                 args.RemoveAt(0);
             }

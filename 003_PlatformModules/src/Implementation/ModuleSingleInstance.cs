@@ -102,8 +102,14 @@ namespace Platform.Modules.Implementation
             try
             {
                 // Index 0 is the exit event and index 1 is the mutex, which the switch below
-                // relies on.
-                var which = WaitHandle.WaitAny(new WaitHandle[] { ProcessExit, mutex }, Timeout);
+                // relies on. A named mutex cannot join WaitAny off Windows, so the mutex alone is
+                // waited on in short steps, checking the exit event and the timeout in between.
+                var which = WaitHandle.WaitTimeout;
+                for (var watch = System.Diagnostics.Stopwatch.StartNew(); which == WaitHandle.WaitTimeout
+                    && (Timeout == System.Threading.Timeout.InfiniteTimeSpan || watch.Elapsed < Timeout);)
+                {
+                    which = ProcessExit.WaitOne(0) ? 0 : mutex.WaitOne(100) ? 1 : WaitHandle.WaitTimeout;
+                }
                 switch (which)
                 {
                     //  Process exit signalled

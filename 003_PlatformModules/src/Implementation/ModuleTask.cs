@@ -57,11 +57,11 @@ namespace Platform.Modules.Implementation
         /// A missing logger factory means no logging at all. A missing random service falls back to
         /// a new RandomService.
         /// </summary>
-        public ModuleTask(ILoggerFactory loggerFactory = null, IRandomService random = null)
+        public ModuleTask(ILoggerFactory loggerFactory = null, IRandomService randomService = null)
         {
             loggerFactory = loggerFactory ?? ServiceLocator.Provider?.GetService<ILoggerFactory>();
 
-            random = random ?? ServiceLocator.Provider?.GetService<IRandomService>();
+            var random = randomService ?? ServiceLocator.Provider?.GetService<IRandomService>();
             random = random ?? new RandomService();
 
             Logger = loggerFactory?.CreateLogger<ModuleTask>();
@@ -420,7 +420,7 @@ namespace Platform.Modules.Implementation
         protected virtual async Task OnWorkAsync(CancellationToken cancellationToken)
         {
             //  Does nothing
-            var tcs = new TaskCompletionSource();
+            var tcs = new System.Threading.Tasks.TaskCompletionSource();
             using (cancellationToken.Register(() => tcs.TrySetCanceled()))
             {
                 await tcs.Task;

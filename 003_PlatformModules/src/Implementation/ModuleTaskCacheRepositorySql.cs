@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Platform.Services;
 using Platform.Sql.ChangeMonitor.Abstract;
-using Platform.Sql.ChangeMonitor.Implementation;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Platform.EntityFramework.Implementation;
 using Platform.Services;
+using Platform.Sql.ChangeMonitor;
 using Platform.Sql.ChangeMonitor.Abstract;
 using System.Collections.Generic;
 using System.Threading;
