@@ -16,6 +16,7 @@ using Platform.Modules.Abstract;
 using System.Reflection;
 using Platform.Logging;
 using Platform.Extensions;
+using Platform.Sql.ChangeMonitor;
 
 namespace Platform.Modules.Implementation
 {
@@ -125,6 +126,9 @@ namespace Platform.Modules.Implementation
             builder.AddSingleton<IModuleHost>(this);
             builder.AddSingleton<IInteractiveSettingsService>(this);
             builder.AddSingleton<IConfiguration>(Configuration);
+            // The database configuration provider takes the notification factory from
+            // ServiceLocator.Provider to reload.
+            builder.AddQueryChangeNotifications();
 
             // Modules register themselves here, so AddModule after Initialize leaves a module out
             // of the provider.
