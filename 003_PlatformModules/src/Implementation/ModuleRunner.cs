@@ -159,7 +159,7 @@ namespace Platform.Modules.Implementation
             }
             catch (Exception ex)
             {
-                // Logger is only set in interactive mode, so it is still null in the other modes.
+                // Logger is only set in interactive and service modes, so it is null in the others.
                 // Pending log output is flushed before the error so the two are not interleaved on
                 // the console.
                 if (!IsSilent)
@@ -230,10 +230,13 @@ namespace Platform.Modules.Implementation
             Host.Folder = AppDomain.CurrentDomain.BaseDirectory;
             Host.IsRunningInteractive = false;
             Host.Initialize();
+            Logger = Host.Provider?.GetService<ILogger<ModuleRunner>>();
 
             var service = new Win32ServiceHost(this);
-            // Blocks until the service is stopped.
+            // Blocks until the service is stopped; then pending log output is flushed, as in
+            // interactive mode, so the last lines are not lost at exit.
             service.Run();
+            Logger?.FlushAsync().GetAwaiter().GetResult();
         }
 
         private async Task RunInteractive(string[] args)
