@@ -87,6 +87,11 @@ namespace Platform.Modules.Implementation
 					if (await _RecalculateEvent.WaitAsync(duration.Value, cancellationToken))
 						continue;
 				}
+				// A stop (cancellation) ends the loop; it is not an error of the timer.
+				catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+				{
+					throw;
+				}
 				catch (Exception ex)
 				{
 					Logger?.Error(LoggerContext, ex, "Error calculating next timer run");
@@ -102,6 +107,10 @@ namespace Platform.Modules.Implementation
 					Logger?.Debug(LoggerContext, "Running timer action");
 
 					await OnTimerAsync(cancellationToken);
+				}
+				catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+				{
+					throw;
 				}
 				catch (Exception ex)
 				{

@@ -1,0 +1,616 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Platform.Delays;
+using Platform.Logging;
+using Platform.Modules.Abstract;
+using Platform.Modules.Implementation;
+using Platform.Services;
+using Platform.Sql.ChangeMonitor.Abstract;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Platform.Tests
+{
+    public class Part003PlatformModulesTests
+    {
+        static readonly TimeSpan Long = TimeSpan.FromSeconds(30);
+
+        // ---------- helpers ----------
+
+        static string TempFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "p3-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        static async Task Until(Func<bool> condition, string what)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed < Long, "timed out waiting for " + what);
+                await Task.Delay(20);
+            }
+        }
+
+        class Capture : ILoggerProvider, ILogger
+        {
+            public readonly List<(LogLevel Level, string Text)> Entries = new List<(LogLevel, string)>();
+            public ILogger CreateLogger(string categoryName) => this;
+            public void Dispose() { }
+            public IDisposable BeginScope<TState>(TState state) => null;
+            public bool IsEnabled(LogLevel logLevel) => true;
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+            {
+                lock (Entries) Entries.Add((logLevel, formatter(state, exception)));
+            }
+        }
+
+        /// <summary>Always picks slot 0 and records the upper bound asked for, which grows with each backoff step.</summary>
+        class SlotRecorder : IRandomService
+        {
+            public readonly List<int> Maxima = new List<int>();
+            public int Next() => 0;
+            public int Next(int max) => 0;
+            public int Next(int min, int max) { lock (Maxima) Maxima.Add(max); return min; }
+            public double NextDouble() => 0;
+        }
+
+        // ---------- the example as a child process ----------
+
+        static string HelloDll()
+        {
+            // tests/Platform.Tests/bin/<Configuration>/<tfm>/ -> examples/Hello/bin/<Configuration>/<tfm>/Hello.dll
+            var baseDir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            var root = baseDir.Parent.Parent.Parent.Parent.Parent.FullName;
+            return Path.Combine(root, "examples", "Hello", "bin", baseDir.Parent.Name, baseDir.Name, "Hello.dll");
+        }
+
+        class Child : IDisposable
+        {
+            readonly StringBuilder Output = new StringBuilder();
+            public readonly Process Process;
+
+            public Child(string folder, Dictionary<string, string> environment, params string[] args)
+            {
+                var info = new ProcessStartInfo("dotnet")
+                {
+                    WorkingDirectory = folder,
+                    UseShellExecute = false,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                };
+                info.ArgumentList.Add(HelloDll());
+                foreach (var arg in args) info.ArgumentList.Add(arg);
+                info.Environment["Logging__File__IsEnabled"] = "false";
+                foreach (var pair in environment ?? new Dictionary<string, string>()) info.Environment[pair.Key] = pair.Value;
+                Process = new Process { StartInfo = info };
+                Process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+                Process.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+                Process.Start();
+                Process.BeginOutputReadLine();
+                Process.BeginErrorReadLine();
+            }
+
+            public string Text { get { lock (Output) return Output.ToString(); } }
+
+            public Task WaitForText(string text) => Until(() => Text.Contains(text), text + " in " + Text);
+
+            public int Exit()
+            {
+                Assert.True(Process.WaitForExit(60000), "child did not exit: " + Text);
+                Process.WaitForExit();
+                return Process.ExitCode;
+            }
+
+            public void Dispose()
+            {
+                if (!Process.HasExited) Process.Kill(true);
+                Process.Dispose();
+            }
+        }
+
+        static (int Code, string Text) RunHello(string folder, Dictionary<string, string> environment, params string[] args)
+        {
+            using (var child = new Child(folder, environment, args))
+            {
+                return (child.Exit(), child.Text);
+            }
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        static extern int kill(int pid, int sig);
+
+        static bool IsAlive(int pid)
+        {
+            try { using (var p = Process.GetProcessById(pid)) return !p.HasExited; }
+            catch (ArgumentException) { return false; }
+        }
+
+        // ---------- job 1: ModuleHost ----------
+
+        class RecordingModule : ModuleBase
+        {
+            public readonly List<string> Calls = new List<string>();
+            public override string Name => "P3";
+
+            public override void Initialize(IModuleHost host, IServiceCollection services)
+            {
+                base.Initialize(host, services);
+                services.AddSingleton<IModuleTask>(new RawTask(Calls));
+                services.AddSingleton<IModuleTask, NoStartTask>();
+            }
+
+            public override Task StartAsync() { lock (Calls) Calls.Add("module start"); return Task.CompletedTask; }
+            public override Task StopAsync() { lock (Calls) Calls.Add("module stop"); return Task.CompletedTask; }
+        }
+
+        class RawTask : IModuleTask
+        {
+            readonly List<string> Calls;
+            public RawTask(List<string> calls) { Calls = calls; }
+
+            public async Task RunAsync(CancellationToken cancellationToken)
+            {
+                lock (Calls) Calls.Add("task run");
+                try { await Task.Delay(-1, cancellationToken); }
+                catch (OperationCanceledException) { lock (Calls) Calls.Add("task stop"); }
+            }
+        }
+
+        [ModuleTaskRegistration(DependencyInjectionRegistrationScope.Singleton, true)]
+        class NoStartTask : IModuleTask
+        {
+            public Task RunAsync(CancellationToken cancellationToken) => throw new InvalidOperationException("NoStart task was run");
+        }
+
+        [Fact]
+        public async Task ModuleHost_LayersConfiguration_StartsModulesThenTasks_StopsInReverse_Restarts()
+        {
+            var folder = TempFolder();
+            File.WriteAllText(Path.Combine(folder, "P3Host.json"), "{ \"K\": { \"2\": \"json\", \"3\": \"json\", \"4\": \"json\", \"5\": \"json\" }, \"P3\": { \"X\": \"module\" } }");
+            File.WriteAllText(Path.Combine(folder, "P3Host.P3Env.json"), "{ \"K\": { \"3\": \"envjson\", \"4\": \"envjson\", \"5\": \"envjson\" } }");
+            Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", "P3Env");
+            Environment.SetEnvironmentVariable("K__4", "env");
+            Environment.SetEnvironmentVariable("K__5", "env");
+            ModuleHost host;
+            try
+            {
+                host = new ModuleHost("P3Host", "K:5=cmd", "-silent") { Folder = folder };
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", null);
+            }
+            foreach (var k in new[] { "1", "2", "3", "4", "5" }) host.DefaultSettings["K:" + k] = "default";
+            host.DefaultSettings["Logging:Console:IsEnabled"] = "false";
+            host.DefaultSettings["Logging:File:Path"] = folder;
+            var module = new RecordingModule();
+            host.AddModule(module);
+            var states = new List<ModuleHostState>();
+            host.StateObservable.Subscribe(s => { lock (states) states.Add(s); });
+
+            try
+            {
+                host.Initialize();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("K__4", null);
+                Environment.SetEnvironmentVariable("K__5", null);
+            }
+
+            Assert.Equal(new[] { "default", "json", "envjson", "env", "cmd" }, new[] { "1", "2", "3", "4", "5" }.Select(k => host.Configuration["K:" + k]));
+            Assert.Equal("module", module.Configuration["X"]);
+            Assert.Same(module, host.Provider.GetServices<IModule>().Single());
+            // The notification services the database configuration provider reloads through.
+            Assert.NotNull(host.Provider.GetService<IQueryChangeNotificationFactory>());
+            Assert.NotNull(host.Provider.GetService<IQueryChangeNotification>());
+
+            await host.StartAsync();
+            Assert.Equal(new[] { "module start", "task run" }, module.Calls);
+            Assert.False(await host.WaitAsync(TimeSpan.FromMilliseconds(50)));
+
+            await host.RestartAsync();
+            await host.StopAsync();
+            Assert.True(await host.WaitAsync(TimeSpan.Zero));
+
+            Assert.Equal(new[] { "module start", "task run", "task stop", "module stop", "module start", "task run", "task stop", "module stop" }, module.Calls);
+            Assert.Equal(new[]
+            {
+                ModuleHostState.Initialized, ModuleHostState.Starting, ModuleHostState.Started, ModuleHostState.Stopping, ModuleHostState.Stopped,
+                ModuleHostState.Starting, ModuleHostState.Started, ModuleHostState.Stopping, ModuleHostState.Stopped,
+            }, states);
+
+            // The Logging section's file output, under the configured path.
+            await host.Provider.GetService<ILogger<ModuleHost>>().FlushAsync();
+            var log = string.Concat(Directory.GetFiles(folder, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
+            Assert.Contains("STARTED SERVICE P3Host", log);
+            Assert.Contains("STOPPED SERVICE P3Host", log);
+        }
+
+        // ---------- job 2: ModuleRunner with the example ----------
+
+        [Fact]
+        public void Runner_Help_PrintsTheOptions()
+        {
+            var (code, text) = RunHello(TempFolder(), null, "-help");
+
+            Assert.Equal(0, code);
+            Assert.Contains("-register", text);
+            Assert.Contains("-unregister", text);
+        }
+
+        [Fact]
+        public async Task Runner_Service_RunsUntilSigtermAndExitsZero()
+        {
+            using (var child = new Child(TempFolder(), null, "-service"))
+            {
+                await child.WaitForText("Hello at");
+
+                Assert.Equal(0, kill(child.Process.Id, 15));
+
+                Assert.Equal(0, child.Exit());
+                // Flushed at exit: the host was stopped, tasks first.
+                Assert.Contains("Task Stopped", child.Text);
+                Assert.Contains("STOPPED SERVICE Hello", child.Text);
+            }
+        }
+
+        [Fact]
+        public async Task Runner_RegisterStartStopUnregister_ThroughTheServiceManager()
+        {
+            var root = TempFolder();
+            var environment = new Dictionary<string, string> { ["PLATFORM_SERVICE_ROOT"] = root };
+            var json = Path.Combine(root, "Hello.json");
+            var pidFile = Path.Combine(root, "Hello.pid");
+            var log = Path.Combine(root, "Hello.log");
+            string Log() => File.Exists(log) ? File.ReadAllText(log) : "";
+            var pids = new List<int>();
+            try
+            {
+                var register = RunHello(root, environment, "-register", "Greeting=hi");
+                Assert.True(register.Code == 0, register.Text);
+                // Run through dotnet, the service command line keeps the program's dll.
+                var registration = File.ReadAllText(json);
+                Assert.Contains("Hello.dll", registration);
+                Assert.Contains("Greeting=hi", registration);
+                Assert.Contains("-service", registration);
+                pids.Add(int.Parse(File.ReadAllText(pidFile)));
+                await Until(() => Log().Contains("Hello at"), "the registered service to run");
+
+                Assert.Equal(0, RunHello(root, environment, "-stop").Code);
+                Assert.False(File.Exists(pidFile));
+                Assert.False(IsAlive(pids[0]));
+                Assert.Contains("STOPPED SERVICE Hello", Log());
+
+                Assert.Equal(0, RunHello(root, environment, "-start").Code);
+                pids.Add(int.Parse(File.ReadAllText(pidFile)));
+                Assert.True(IsAlive(pids[1]));
+
+                Assert.Equal(0, RunHello(root, environment, "-unregister").Code);
+                Assert.False(File.Exists(json));
+                Assert.False(IsAlive(pids[1]));
+            }
+            finally
+            {
+                foreach (var pid in pids.Where(IsAlive)) kill(pid, 9);
+            }
+        }
+
+        [Fact]
+        public void Runner_Failure_ExitsMinusOne_PrintsTheErrorUnlessSilent()
+        {
+            var root = TempFolder();
+            var environment = new Dictionary<string, string> { ["PLATFORM_SERVICE_ROOT"] = root };
+
+            var loud = RunHello(root, environment, "-stop");
+            var silent = RunHello(root, environment, "-stop", "-silent");
+
+            Assert.Equal(255, loud.Code);
+            Assert.Contains("ERROR: ", loud.Text);
+            Assert.Equal(255, silent.Code);
+            Assert.DoesNotContain("ERROR", silent.Text);
+        }
+
+        [Fact]
+        public async Task Runner_Elevate_StartsTheProgramItselfWithTheOtherArguments()
+        {
+            using (var child = new Child(TempFolder(), null, "-elevate", "-help"))
+            {
+                Assert.Equal(0, child.Exit());
+                // The relaunched program writes to the same output.
+                await child.WaitForText("Use one of the following options");
+                Assert.Contains("Starting application elevated", child.Text);
+            }
+        }
+
+        // ---------- job 7: SingleInstance ----------
+
+        [Fact]
+        public async Task SingleInstance_SecondProcessFailsWhileTheFirstRuns()
+        {
+            var environment = new Dictionary<string, string> { ["SingleInstance"] = "true" };
+            using (var first = new Child(TempFolder(), environment, "-service"))
+            {
+                await first.WaitForText("STARTED SERVICE Hello");
+
+                var second = RunHello(TempFolder(), environment, "-service");
+
+                Assert.Equal(255, second.Code);
+                Assert.Contains(new SingleInstanceException().Message, second.Text);
+                Assert.DoesNotContain("STARTED SERVICE", second.Text);
+                Assert.Equal(0, kill(first.Process.Id, 15));
+                Assert.Equal(0, first.Exit());
+            }
+        }
+
+        [Fact]
+        public async Task SingleInstance_TimesOutWhileHeld_IsTakenAfterStop()
+        {
+            var name = "p3-" + Guid.NewGuid().ToString("N");
+            var first = new ModuleSingleInstance();
+            var second = new ModuleSingleInstance();
+            var third = new ModuleSingleInstance();
+
+            await first.StartAsync(name, TimeSpan.FromSeconds(5), CancellationToken.None);
+            await Assert.ThrowsAsync<SingleInstanceException>(() => second.StartAsync(name, TimeSpan.FromMilliseconds(300), CancellationToken.None));
+            await first.StopAsync();
+            await third.StartAsync(name, TimeSpan.FromSeconds(5), CancellationToken.None);
+            await third.StopAsync();
+        }
+
+        // ---------- job 3: ModuleTask ----------
+
+        class Resource : IDisposable
+        {
+            public bool IsDisposed;
+            public void Dispose() => IsDisposed = true;
+        }
+
+        class RetryingTask : ModuleTask
+        {
+            public int CanStartCalls, StartCalls;
+            public volatile bool Enabled = true;
+            public readonly List<Resource> Resources = new List<Resource>();
+
+            public RetryingTask(ILoggerFactory loggerFactory, IRandomService random) : base(loggerFactory, random)
+            {
+                var fast = new ExponentialBackoffDelaySettings { SlotDuration = TimeSpan.FromMilliseconds(10) };
+                StartDelay = new ExponentialBackoffDelayAlgorithm(random, fast);
+                RetryDelay = new ExponentialBackoffDelayAlgorithm(random, fast);
+            }
+
+            protected override bool IsEnabled => Enabled;
+
+            protected override Task<bool> CanStartAsync(CancellationToken cancellationToken) => Task.FromResult(++CanStartCalls > 2);
+
+            protected override Task OnStartAsync(CancellationToken cancellationToken)
+            {
+                var resource = new Resource();
+                lock (Resources) Resources.Add(resource);
+                AddDisposable(resource);
+                if (++StartCalls == 1) throw new InvalidOperationException("first start fails");
+                return Task.CompletedTask;
+            }
+        }
+
+        [Fact]
+        public async Task ModuleTask_RetriesStartWithBackoff_RestartsAndDisposesOnStop()
+        {
+            var random = new SlotRecorder();
+            var task = new RetryingTask(null, random);
+            var started = new List<bool>();
+            task.IsStartedObservable.Subscribe(s => { lock (started) started.Add(s); });
+            using (var cts = new CancellationTokenSource())
+            {
+                var run = task.RunAsync(cts.Token);
+                Assert.True(await task.IsStarted.WaitAsync(Long, CancellationToken.None));
+
+                // Two refusals (start backoff 1, 2 slots), one failed start (retry backoff 1 slot), then started.
+                Assert.Equal(4, task.CanStartCalls);
+                Assert.Equal(2, task.StartCalls);
+                Assert.Equal(new[] { 1, 2, 1 }, random.Maxima);
+                Assert.True(task.Resources[0].IsDisposed);
+                Assert.False(task.Resources[1].IsDisposed);
+
+                task.Restart();
+                await Until(() => task.StartCalls == 3 && task.IsStarted.IsSet, "the restart");
+                Assert.True(task.Resources[1].IsDisposed);
+
+                cts.Cancel();
+                await run.WaitAsync(Long);
+                Assert.True(task.Resources[2].IsDisposed);
+                Assert.False(task.IsStarted.IsSet);
+                Assert.Equal(new[] { true, false, true, false }, started);
+            }
+        }
+
+        [Fact]
+        public async Task ModuleTask_Disabled_WaitsForRestart()
+        {
+            var task = new RetryingTask(null, new SlotRecorder()) { Enabled = false, CanStartCalls = 2, StartCalls = 1 };
+            using (var cts = new CancellationTokenSource())
+            {
+                var run = task.RunAsync(cts.Token);
+                await Task.Delay(200);
+                Assert.Equal(2, task.CanStartCalls);
+
+                task.Enabled = true;
+                task.Restart();
+                Assert.True(await task.IsStarted.WaitAsync(Long, CancellationToken.None));
+
+                cts.Cancel();
+                await run.WaitAsync(Long);
+            }
+        }
+
+        class TimerTask : ModuleTaskWithTimerAction
+        {
+            public volatile int Runs;
+            public TimeSpan? Idle;
+
+            public TimerTask(ILoggerFactory loggerFactory) : base(loggerFactory) { }
+
+            protected override Task<TimeSpan?> GetIdleDurationAsync(CancellationToken cancellationToken) => Task.FromResult(Idle);
+
+            protected override Task OnTimerAsync(CancellationToken cancellationToken)
+            {
+                Runs++;
+                return Task.CompletedTask;
+            }
+        }
+
+        [Fact]
+        public async Task ModuleTaskWithTimerAction_RunsAtTheComputedIdleTime_StopsWithoutError()
+        {
+            var capture = new Capture();
+            var task = new TimerTask(LoggerFactory.Create(b => b.AddProvider(capture).SetMinimumLevel(LogLevel.Trace)));
+            using (var cts = new CancellationTokenSource())
+            {
+                var run = task.RunAsync(cts.Token);
+                Assert.True(await task.IsStarted.WaitAsync(Long, CancellationToken.None));
+                await Task.Delay(200);
+                Assert.Equal(0, task.Runs); // no idle time: no run
+
+                task.Idle = TimeSpan.FromMilliseconds(20);
+                task.RecalculateTimer();
+                await Until(() => task.Runs >= 3, "three timer runs");
+
+                cts.Cancel();
+                await run.WaitAsync(Long);
+            }
+            Assert.DoesNotContain(capture.Entries, e => e.Level >= LogLevel.Error);
+        }
+
+        // ---------- job 4 / 5: cache repository and store monitor ----------
+
+        class CountingCache : ModuleTaskCacheRepository<string>
+        {
+            public int Loads;
+            protected override Task<string> LoadCacheAsync(CancellationToken cancellationToken) => Task.FromResult((++Loads).ToString());
+        }
+
+        [Fact]
+        public async Task CacheRepository_LoadsReloadsAndReplaces()
+        {
+            var cache = new CountingCache();
+            var reloaded = new List<string>();
+            cache.ReloadedObservable.Subscribe(c => { lock (reloaded) reloaded.Add(c); });
+            Assert.Throws<CacheNotReadyException>(() => cache.GetCache());
+            using (var cts = new CancellationTokenSource())
+            {
+                var run = cache.RunAsync(cts.Token);
+
+                Assert.Equal("1", await cache.GetCleanCacheAsync(cts.Token).WaitAsync(Long));
+                cache.Reload();
+                Assert.Equal("2", await cache.GetCleanCacheAsync(cts.Token).WaitAsync(Long));
+                cache.ReplaceCache("99", notify: true);
+                Assert.Equal("99", cache.GetCache());
+                Assert.Equal(new[] { "1", "2", "99" }, reloaded);
+
+                cts.Cancel();
+                await run.WaitAsync(Long);
+            }
+        }
+
+        class SignallingMonitor : ModuleTaskStoreMonitor<List<string>>
+        {
+            public void Signal(List<string> changes) => SignalChanged(changes);
+        }
+
+        [Fact]
+        public void StoreMonitor_SignalChanged_ReachesSubscribers()
+        {
+            var monitor = new SignallingMonitor();
+            var seen = new List<List<string>>();
+            monitor.StoreChangedObservable.Subscribe(seen.Add);
+            var changes = new List<string> { "Orders" };
+
+            monitor.Signal(changes);
+
+            Assert.Same(changes, seen.Single());
+        }
+
+        // ---------- job 6: registration ----------
+
+        interface IP3Marker { }
+        interface IP3Named : IModuleTask { }
+
+        class PlainTask : IModuleTask, IP3Marker
+        {
+            public Task RunAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        }
+
+        [ModuleTaskRegistration(DependencyInjectionRegistrationScope.Transient)]
+        class TransientTask : PlainTask { }
+
+        [ModuleTaskRegistration(DependencyInjectionRegistrationScope.Singleton)]
+        class SharedTask : PlainTask { }
+
+        [ModuleTaskRegistration(typeof(IP3Named), DependencyInjectionRegistrationScope.Scoped)]
+        class NamedTask : PlainTask, IP3Named { }
+
+        [Fact]
+        public void Registration_FollowsTheAttributeLifetimes()
+        {
+            var services = new ServiceCollection().AddAllModuleTasks();
+            var marked = new ServiceCollection().AddAllTypesFromAssembly<IP3Marker>(GetType().Assembly);
+            ServiceLifetime? Lifetime(IServiceCollection s, Type key, Type type = null) =>
+                s.FirstOrDefault(d => d.ServiceType == key && (type == null || d.ImplementationType == type))?.Lifetime;
+
+            // No assembly given: the caller's (this) assembly is scanned.
+            Assert.Equal(ServiceLifetime.Singleton, Lifetime(services, typeof(IModuleTask), typeof(PlainTask)));
+            Assert.Equal(ServiceLifetime.Transient, Lifetime(services, typeof(TransientTask)));
+            Assert.Equal(ServiceLifetime.Scoped, Lifetime(services, typeof(IP3Named)));
+            Assert.Equal(ServiceLifetime.Singleton, Lifetime(marked, typeof(IP3Marker), typeof(PlainTask)));
+            Assert.Equal(ServiceLifetime.Transient, Lifetime(marked, typeof(TransientTask)));
+
+            using (var provider = marked.AddSubjectService<int>().BuildServiceProvider())
+            using (var scope = provider.CreateScope())
+            {
+                var all = scope.ServiceProvider.GetServices<IP3Marker>().ToList();
+                Assert.Same(provider.GetService<SharedTask>(), all.OfType<SharedTask>().Single());
+                Assert.NotSame(provider.GetService<TransientTask>(), all.OfType<TransientTask>().Single());
+                Assert.Same(scope.ServiceProvider.GetService<IP3Named>(), all.OfType<NamedTask>().Single());
+
+                var subject = provider.GetService<ISubjectService<int>>();
+                var values = new List<int>();
+                subject.Subscribe(values.Add);
+                provider.GetService<ISubjectService<int>>().OnNext(7);
+                Assert.Equal(new[] { 7 }, values);
+            }
+        }
+
+        // ---------- job 8: static access and interactive settings ----------
+
+        [Fact]
+        public void StaticProviders_AndInteractiveSettings()
+        {
+            var host = new ModuleHost("P3Settings", "P3:K=cmd") { Folder = TempFolder() };
+            host.DefaultSettings["Logging:Console:IsEnabled"] = "false";
+            host.DefaultSettings["Logging:File:IsEnabled"] = "false";
+            host.Initialize();
+
+            ((IInteractiveSettingsService)host).GetProvider().Set("P3:K", "typed");
+            Assert.Equal("typed", host.Configuration["P3:K"]);
+            Assert.Same(host, host.Provider.GetService<IInteractiveSettingsService>());
+
+            Assert.NotNull(LoggingProvider.Create<Part003PlatformModulesTests>());
+            Assert.NotNull(LoggingProvider.Create("P3"));
+            Platform.Modules.Implementation.ServiceProvider.Initialize(host.Provider);
+            Assert.Same(host.Provider, Platform.Modules.Implementation.ServiceProvider.GetProvider());
+        }
+    }
+}
