@@ -6,7 +6,9 @@ using Platform.Logging;
 using Platform.Modules.Abstract;
 using Platform.Modules.Implementation;
 using Platform.Services;
+using Platform.Sql.ChangeMonitor;
 using Platform.Sql.ChangeMonitor.Abstract;
+using Platform.Stubs.SqlServer;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -179,21 +181,27 @@ namespace Platform.Tests
         public async Task ModuleHost_LayersConfiguration_StartsModulesThenTasks_StopsInReverse_Restarts()
         {
             var folder = TempFolder();
-            File.WriteAllText(Path.Combine(folder, "P3Host.json"), "{ \"K\": { \"2\": \"json\", \"3\": \"json\", \"4\": \"json\", \"5\": \"json\" }, \"P3\": { \"X\": \"module\" } }");
-            File.WriteAllText(Path.Combine(folder, "P3Host.P3Env.json"), "{ \"K\": { \"3\": \"envjson\", \"4\": \"envjson\", \"5\": \"envjson\" } }");
+            var keys = new[] { "1", "2", "3", "4", "5", "6" };
+            string Json(string value, int from) => "\"K\": { " + string.Join(", ", keys.Skip(from).Select(k => $"\"{k}\": \"{value}\"")) + " }";
+            File.WriteAllText(Path.Combine(folder, "P3Host.json"), "{ " + Json("json", 1) + ", \"P3\": { \"X\": \"module\" } }");
+            File.WriteAllText(Path.Combine(folder, "P3Host.P3Env.json"), "{ " + Json("envjson", 2) + " }");
+            using var sql = new SqlServerStub();
+            sql.BindService("ChangeNotifications", "ChangeMessages");
+            object[][] Rows(string value) => keys.Skip(3).Select(k => new object[] { "K:" + k, value }).ToArray();
+            sql.Answer("ConfigurationSettings", new[] { "Name", "Value" }, Rows("db"));
             Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", "P3Env");
-            Environment.SetEnvironmentVariable("K__4", "env");
-            Environment.SetEnvironmentVariable("K__5", "env");
             ModuleHost host;
             try
             {
-                host = new ModuleHost("P3Host", "K:5=cmd", "-silent") { Folder = folder };
+                host = new ModuleHost("P3Host", "K:6=cmd", "-silent") { Folder = folder };
             }
             finally
             {
                 Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", null);
             }
-            foreach (var k in new[] { "1", "2", "3", "4", "5" }) host.DefaultSettings["K:" + k] = "default";
+            foreach (var k in keys) host.DefaultSettings["K:" + k] = "default";
+            host.DefaultSettings["Configuration:IsEnabled"] = "true";
+            host.DefaultSettings["Configuration:ConnectionString"] = sql.ConnectionString;
             host.DefaultSettings["Logging:Console:IsEnabled"] = "false";
             host.DefaultSettings["Logging:File:Path"] = folder;
             var module = new RecordingModule();
@@ -201,22 +209,30 @@ namespace Platform.Tests
             var states = new List<ModuleHostState>();
             host.StateObservable.Subscribe(s => { lock (states) states.Add(s); });
 
+            // The database provider takes its notification from the provider the host sets.
+            ServiceLocator.Provider = null;
+            Environment.SetEnvironmentVariable("K__5", "env");
+            Environment.SetEnvironmentVariable("K__6", "env");
             try
             {
                 host.Initialize();
             }
             finally
             {
-                Environment.SetEnvironmentVariable("K__4", null);
                 Environment.SetEnvironmentVariable("K__5", null);
+                Environment.SetEnvironmentVariable("K__6", null);
             }
 
-            Assert.Equal(new[] { "default", "json", "envjson", "env", "cmd" }, new[] { "1", "2", "3", "4", "5" }.Select(k => host.Configuration["K:" + k]));
+            Assert.Equal(new[] { "default", "json", "envjson", "db", "env", "cmd" }, keys.Select(k => host.Configuration["K:" + k]));
             Assert.Equal("module", module.Configuration["X"]);
             Assert.Same(module, host.Provider.GetServices<IModule>().Single());
-            // The notification services the database configuration provider reloads through.
-            Assert.NotNull(host.Provider.GetService<IQueryChangeNotificationFactory>());
-            Assert.NotNull(host.Provider.GetService<IQueryChangeNotification>());
+
+            // A change of the settings table reloads the database layer (needs AddQueryChangeNotifications).
+            await Until(() => sql.Subscriptions.Any(s => s.Sql.Contains("ConfigurationSettings")), "the configuration subscription");
+            sql.Answer("ConfigurationSettings", new[] { "Name", "Value" }, Rows("db2"));
+            sql.Change("ConfigurationSettings");
+            await Until(() => host.Configuration["K:4"] == "db2", "the database configuration to reload");
+            host.Configuration.Providers.OfType<IDisposable>().ToList().ForEach(p => p.Dispose());
 
             await host.StartAsync();
             Assert.Equal(new[] { "module start", "task run" }, module.Calls);
@@ -541,6 +557,51 @@ namespace Platform.Tests
             monitor.Signal(changes);
 
             Assert.Same(changes, seen.Single());
+        }
+
+        class SqlCache : ModuleTaskCacheRepositorySql<string>
+        {
+            readonly string ConnectionString;
+            public int Loads;
+            public SqlCache(IQueryChangeNotificationFactory factory, string connectionString) : base(factory) { ConnectionString = connectionString; }
+            protected override string SqlConnectionString => ConnectionString;
+            protected override IEnumerable<string> GetSqlMonitorQueries() => new[] { "SELECT Id FROM dbo.Orders" };
+            protected override Task<string> LoadCacheAsync(CancellationToken cancellationToken) => Task.FromResult((++Loads).ToString());
+        }
+
+        class SqlMonitor : ModuleTaskStoreMonitorSql
+        {
+            readonly string ConnectionString;
+            public SqlMonitor(IQueryChangeNotification notification, string connectionString) : base(notification) { ConnectionString = connectionString; }
+            protected override string SqlConnectionString => ConnectionString;
+            protected override IEnumerable<string> GetSqlMonitorQueries() => new[] { "SELECT Id FROM dbo.Customers" };
+        }
+
+        [Fact]
+        public async Task SqlVariants_ReloadAndSignalOnAQueryChangeNotification()
+        {
+            using var sql = new SqlServerStub();
+            sql.BindService("ChangeNotifications", "ChangeMessages");
+            using var provider = new ServiceCollection().AddLogging().AddOptions().AddQueryChangeNotifications().BuildServiceProvider();
+            var cache = new SqlCache(provider.GetService<IQueryChangeNotificationFactory>(), sql.ConnectionString);
+            var monitor = new SqlMonitor(provider.GetService<IQueryChangeNotification>(), sql.ConnectionString);
+            var changes = new List<List<QueryChangeMessage>>();
+            monitor.StoreChangedObservable.Subscribe(c => { lock (changes) changes.Add(c); });
+            using (var cts = new CancellationTokenSource())
+            {
+                var runs = new[] { cache.RunAsync(cts.Token), monitor.RunAsync(cts.Token) };
+                Assert.Equal("1", await cache.GetCleanCacheAsync(cts.Token).WaitAsync(Long));
+                await Until(() => sql.Subscriptions.Count == 2, "both subscriptions");
+
+                sql.Change("Orders");
+                sql.Change("Customers");
+                await Until(() => cache.Loads == 2, "the cache to reload");
+                await Until(() => { lock (changes) return changes.Count == 1; }, "the store change");
+                Assert.NotEmpty(changes[0]);
+
+                cts.Cancel();
+                await Task.WhenAll(runs).WaitAsync(Long);
+            }
         }
 
         // ---------- job 6: registration ----------
