@@ -22,17 +22,28 @@ using Xunit;
 
 namespace Platform.Tests
 {
-    public class Part003PlatformModulesTests
+    public class Part003PlatformModulesTests : IDisposable
     {
         static readonly TimeSpan Long = TimeSpan.FromSeconds(30);
 
         // ---------- helpers ----------
 
-        static string TempFolder()
+        readonly List<string> Folders = new List<string>();
+
+        string TempFolder()
         {
             var folder = Path.Combine(Path.GetTempPath(), "p3-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
+            Folders.Add(folder);
             return folder;
+        }
+
+        public void Dispose()
+        {
+            foreach (var folder in Folders)
+            {
+                try { Directory.Delete(folder, true); } catch (IOException) { }
+            }
         }
 
         static async Task Until(Func<bool> condition, string what)
