@@ -177,7 +177,7 @@ namespace Platform.Modules.Implementation
         }
 
         /// <summary>
-        /// Relaunches this program through the shell with the "runas" verb and the same arguments
+        /// Relaunches this program (on Windows through the shell with the "runas" verb) with the same arguments
         /// minus -elevate. The current process does not wait for the new one.
         /// </summary>
         private void RunElevated(string[] args)
