@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Platform.Tests
 {
-    public class Part001PlatformTests
+    public partial class Part001PlatformTests
     {
         [Fact]
         public void ToTimeSpan_ReadsUnitsAndClockText()

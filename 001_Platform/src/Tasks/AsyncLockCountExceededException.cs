@@ -8,8 +8,8 @@ using System.Runtime.Serialization;
 namespace Platform.Tasks
 {
     /// <summary>
-    /// Exception type for exceeding a lock count. None of the files here throw it, so callers
-    /// cannot rely on any class raising it.
+    /// Exception type for exceeding a lock count. AsyncReaderWriterLock throws it when a request
+    /// would exceed its maximum pending tasks.
     /// </summary>
     public class AsyncLockCountExceededException : Exception
     {

@@ -81,9 +81,8 @@ namespace Platform.Tasks
                 tcs.TrySetCanceled();
             }, false))
             {
-                // WhenAny never throws here, so cancellation makes this method return normally
-                // instead of throwing. Callers must check the token themselves.
-                await Task.WhenAny(tcs.Task, this._Tcs.Task);
+                // The inner await rethrows the cancellation when the token wins.
+                await await Task.WhenAny(tcs.Task, this._Tcs.Task);
             }
         }
 

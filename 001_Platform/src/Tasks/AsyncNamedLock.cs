@@ -34,8 +34,6 @@ namespace Platform.Tasks
             }
 
             this._MaximumReadTasks = maximumReadTasks;
-            // Stored only. The per-key locks are built with 0 and 0, so neither limit reaches
-            // them.
             this._MaximumPendingTasks = maximumPendingTasks;
             this._Subjects = new Dictionary<object, AsyncReaderWriterLock>();
         }
@@ -62,9 +60,8 @@ namespace Platform.Tasks
                 // lock.
                 if (!this._Subjects.TryGetValue(index ?? DefaultKey, out var subject))
                 {
-                    // Each key gets a lock with no reader cap and no pending limit, regardless of
-                    // the constructor arguments.
-                    this._Subjects[index ?? DefaultKey] = subject = new AsyncReaderWriterLock(0, 0);
+                    // Each key gets a lock with the reader cap and pending limit given to the constructor.
+                    this._Subjects[index ?? DefaultKey] = subject = new AsyncReaderWriterLock(this._MaximumReadTasks, this._MaximumPendingTasks);
                 }
 
                 return subject;

@@ -292,6 +292,11 @@ namespace Platform.Tasks
                     }
                 }
 
+                if ((this._MaximumPendingTasks != 0) && (this._Queue.Count >= this._MaximumPendingTasks))
+                {
+                    throw new AsyncLockCountExceededException();
+                }
+
                 var tcs = new CompletionFlag()
                 {
                     LockType = type
@@ -369,19 +374,21 @@ namespace Platform.Tasks
         internal void Release()
         {
             // The loop repeats when granted waiters had already cancelled or timed out, so their
-            // slots pass to the next in line.
+            // slots pass to the next in line. Only the first pass releases the caller's own hold.
+            var first = true;
+
             while (true)
             {
                 List<CompletionFlag> subjects = null;
 
                 lock (this._Queue)
                 {
-                    if (this._LockType == AsyncReaderWriterLockType.None)
+                    if (first && this._LockType == AsyncReaderWriterLockType.None)
                     {
                         throw new Exception("Lock Unlock Mismatch");
                     }
 
-                    if (this._LockType == AsyncReaderWriterLockType.Read)
+                    if (first && this._LockType == AsyncReaderWriterLockType.Read)
                     {
                         // Read release lowers the count. A write release keeps it at 0 and lets
                         // scheduling pick the next owner.
@@ -392,6 +399,7 @@ namespace Platform.Tasks
                     }
 
                     subjects = this.SchedulePendingTasks().ToList();
+                    first = false;
                 }
 
                 // Sources are completed outside the lock so continuations do not run while the

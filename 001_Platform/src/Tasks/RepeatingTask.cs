@@ -61,11 +61,12 @@ namespace Platform.Tasks
                         await settings.WorkerTask();
                     }
 
-                    // Recovery is logged after every success once any error has occurred.
-                    // lasterror is never cleared, so the log repeats on later passes.
+                    // Recovery is logged once, after the first success following an error.
                     if (lasterror != null)
                     {
                         settings.RecoveryLogger?.Invoke();
+
+                        lasterror = null;
                     }
                 }
                 catch (OperationCanceledException)

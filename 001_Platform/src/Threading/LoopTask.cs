@@ -65,9 +65,8 @@ namespace Platform.Threading
                         await settings.WorkerTask();
                     }
 
-                    // Reported after any cycle that completes following an error; lasterror is not
-                    // cleared, so later clean cycles report it again.
-                    if (lasterror != null) { settings.RecoveryLogger?.Invoke(); }
+                    // Reported after the first cycle that completes following an error.
+                    if (lasterror != null) { settings.RecoveryLogger?.Invoke(); lasterror = null; }
                 }
 
                 catch (OperationCanceledException)
