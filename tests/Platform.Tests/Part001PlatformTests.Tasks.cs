@@ -82,7 +82,7 @@ namespace Platform.Tests
             Func<Task> failing = () => { calls++; throw new InvalidOperationException("x"); };
 
             // Cancelled before an attempt: throws, the action never runs.
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => RetryTask.RetryAsync(failing, null, new CancellationToken(true)));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Within(RetryTask.RetryAsync(failing, null, new CancellationToken(true))));
             Assert.Equal(0, calls);
 
             // Cancelled during the back-off: returns normally.
@@ -95,7 +95,7 @@ namespace Platform.Tests
             // Cancellation thrown by the action: cleanup runs, then it is rethrown without a retry.
             var cleaned = 0;
             var settings = new RetryTaskSettings { Cleanup = () => { cleaned++; return Task.CompletedTask; } };
-            await Assert.ThrowsAsync<OperationCanceledException>(() => RetryTask.RetryAsync(() => throw new OperationCanceledException(), settings));
+            await Assert.ThrowsAsync<OperationCanceledException>(() => Within(RetryTask.RetryAsync(() => throw new OperationCanceledException(), settings)));
             Assert.Equal(1, cleaned);
 
             // Different errors are each logged.
@@ -186,7 +186,7 @@ namespace Platform.Tests
         public async Task AsyncMonitorAndSemaphore_GrantInQueueOrder()
         {
             var monitor = new AsyncMonitor();
-            var first = await monitor.LockAsync();
+            var first = await Within(monitor.LockAsync());
             var second = monitor.LockAsync();
             var third = monitor.LockAsync(CancellationToken.None);
             Assert.False(second.IsCompleted || third.IsCompleted);
@@ -199,8 +199,8 @@ namespace Platform.Tests
             Assert.False(monitor.IsBussy);
 
             var semaphore = new AsyncSemaphore(2);
-            var a = await semaphore.LockAsync();
-            var b = await semaphore.LockAsync();
+            var a = await Within(semaphore.LockAsync());
+            var b = await Within(semaphore.LockAsync());
             var c = semaphore.LockAsync();
             Assert.False(c.IsCompleted);
             a.Dispose();
@@ -215,8 +215,8 @@ namespace Platform.Tests
         public async Task AsyncMonitorAndSemaphore_TimeoutAndCancelledWaitersAreSkipped()
         {
             var monitor = new AsyncMonitor();
-            var held = await monitor.LockAsync();
-            await Assert.ThrowsAsync<TimeoutException>(() => monitor.LockAsync(Ms20, CancellationToken.None));
+            var held = await Within(monitor.LockAsync());
+            await Assert.ThrowsAsync<TimeoutException>(() => Within(monitor.LockAsync(Ms20, CancellationToken.None)));
             using (var cts = new CancellationTokenSource())
             {
                 var cancelled = monitor.LockAsync(cts.Token);
@@ -228,8 +228,8 @@ namespace Platform.Tests
             Assert.True(monitor.LockAsync().IsCompleted);
 
             var semaphore = new AsyncSemaphore(1);
-            var slot = await semaphore.LockAsync();
-            await Assert.ThrowsAsync<TimeoutException>(() => semaphore.LockAsync(Ms20, CancellationToken.None));
+            var slot = await Within(semaphore.LockAsync());
+            await Assert.ThrowsAsync<TimeoutException>(() => Within(semaphore.LockAsync(Ms20, CancellationToken.None)));
             slot.Dispose();
             Assert.False(semaphore.IsBussy);
         }
@@ -238,8 +238,8 @@ namespace Platform.Tests
         public async Task AsyncReaderWriterLock_ReadersShareAndQueueBehindWaitingWriter()
         {
             var rw = new AsyncReaderWriterLock();
-            var r1 = await rw.LockReadAsync();
-            var r2 = await rw.LockReadAsync(CancellationToken.None);
+            var r1 = await Within(rw.LockReadAsync());
+            var r2 = await Within(rw.LockReadAsync(CancellationToken.None));
             var w = rw.LockWriteAsync();
             var r3 = rw.LockReadAsync();
             Assert.False(w.IsCompleted || r3.IsCompleted);
@@ -261,7 +261,7 @@ namespace Platform.Tests
         {
             // A cancelled queued read: the writer's release neither throws nor leaves a reader counted.
             var rw = new AsyncReaderWriterLock();
-            var writer = await rw.LockWriteAsync();
+            var writer = await Within(rw.LockWriteAsync());
             using (var cts = new CancellationTokenSource())
             {
                 var read = rw.LockReadAsync(cts.Token);
@@ -272,7 +272,7 @@ namespace Platform.Tests
             Assert.Equal((AsyncReaderWriterLockType.None, 0), (rw.State, rw.ActiveCount));
 
             // A timed-out read queued before a live one: the live reader holds the lock as the only reader.
-            writer = await rw.LockWriteAsync();
+            writer = await Within(rw.LockWriteAsync());
             var expired = rw.LockReadAsync(Ms20, CancellationToken.None);
             var live = rw.LockReadAsync();
             await Assert.ThrowsAsync<TimeoutException>(() => Within(expired));
@@ -288,10 +288,10 @@ namespace Platform.Tests
         public async Task AsyncReaderWriterLock_ReaderAndPendingLimits()
         {
             var rw = new AsyncReaderWriterLock(maximumReadTasks: 2, maximumPendingTasks: 1);
-            await rw.LockReadAsync();
-            await rw.LockReadAsync();
+            await Within(rw.LockReadAsync());
+            await Within(rw.LockReadAsync());
             Assert.False(rw.LockReadAsync().IsCompleted);
-            await Assert.ThrowsAsync<AsyncLockCountExceededException>(() => rw.LockWriteAsync(CancellationToken.None));
+            await Assert.ThrowsAsync<AsyncLockCountExceededException>(() => Within(rw.LockWriteAsync(CancellationToken.None)));
             Assert.Equal(1, rw.PendingCount);
         }
 
@@ -299,17 +299,17 @@ namespace Platform.Tests
         public async Task AsyncNamedLock_LocksPerKey()
         {
             var named = new AsyncNamedLock();
-            var a = await named.LockWriteAsync("a");
+            var a = await Within(named.LockWriteAsync("a"));
             Assert.True(named.LockWriteAsync("b").IsCompleted);
 
-            var read = await named.LockReadAsync("k");
+            var read = await Within(named.LockReadAsync("k"));
             var write = named.LockWriteAsync("k", CancellationToken.None);
             Assert.False(write.IsCompleted);
             read.Dispose();
             (await Within(write)).Dispose();
             a.Dispose();
 
-            var shared = await named.EnterAsync(null, AsyncReaderWriterLockType.Write);
+            var shared = await Within(named.EnterAsync(null, AsyncReaderWriterLockType.Write));
             Assert.Equal(AsyncReaderWriterLockType.Write, named.State);
             Assert.False(named.LockReadAsync(CancellationToken.None).IsCompleted);
             Assert.Equal(1, named.PendingCount);
@@ -319,10 +319,10 @@ namespace Platform.Tests
         public async Task AsyncNamedLock_AppliesLimitsToEachKey()
         {
             var named = new AsyncNamedLock(maximumReadTasks: 1, maximumPendingTasks: 1);
-            await named.LockReadAsync("k");
+            await Within(named.LockReadAsync("k"));
             Assert.False(named.LockReadAsync("k").IsCompleted);
             Assert.True(named.LockReadAsync("other").IsCompleted);
-            await Assert.ThrowsAsync<AsyncLockCountExceededException>(() => named.LockWriteAsync("k"));
+            await Assert.ThrowsAsync<AsyncLockCountExceededException>(() => Within(named.LockWriteAsync("k")));
         }
 
         [Fact]
