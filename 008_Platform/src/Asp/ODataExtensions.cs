@@ -20,12 +20,11 @@ namespace Platform.Asp
             {
                 builder.AddEntityType(entitytype.ClrType);
 
-                var annotation = entitytype.GetAnnotation("Relational:TableName");
+                var annotation = entitytype.FindAnnotation("Relational:TableName");
                 var name = annotation?.Value?.ToString();
-                // The first entity type with no table name ends the loop, so later types are
-                // neither added nor matched.
+                // An entity type with no table name is skipped.
                 if (name==null)
-                    return builder;
+                    continue;
                 if (name==tableName)
                     AddDbSet(builder, entitytype);
             }
@@ -40,12 +39,12 @@ namespace Platform.Asp
         public static ODataModelBuilder AddDbSet(this ODataModelBuilder builder, IEntityType entitytype)
         {
             var etc = builder.AddEntityType(entitytype.ClrType);
-            var annotation = entitytype.GetAnnotation("Relational:TableName");
+            var annotation = entitytype.FindAnnotation("Relational:TableName");
             var name = annotation?.Value?.ToString();
             if (name==null)
                 return builder;
             var schema = entitytype.FindAnnotation("Relational:Schema");
-            if (schema!=null)
+            if (schema?.Value!=null)
                 return builder;
 
             var pk =entitytype.FindPrimaryKey();

@@ -16,12 +16,11 @@ namespace Platform.OData
             foreach(var type in context.Model.GetEntityTypes())
             {
                 var entityType = builder.AddEntityType(type.ClrType);
-                // GetAnnotation throws when the table-name annotation is absent, so the null
-                // checks only cover an annotation whose value is null or renders as null.
-                var tableName = type.GetAnnotation("Relational:TableName")?.Value?.ToString();
+                // A missing table-name annotation or a null value gives no table name.
+                var tableName = type.FindAnnotation("Relational:TableName")?.Value?.ToString();
                 // Only tables without an explicit schema become sets; every other entity type is
                 // still registered, just not queryable.
-                if (tableName != null && type.FindAnnotation("Relational:Schema") == null)
+                if (tableName != null && type.FindAnnotation("Relational:Schema")?.Value == null)
                 {
                     var primaryKey = type.FindPrimaryKey();
                     if (primaryKey != null)

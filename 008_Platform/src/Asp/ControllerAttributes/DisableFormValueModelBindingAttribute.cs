@@ -16,6 +16,7 @@ namespace Platform.Asp.ControllerAttributes
             var factories = context.ValueProviderFactories;
             factories.RemoveType<FormValueProviderFactory>();
             factories.RemoveType<JQueryFormValueProviderFactory>();
+            factories.RemoveType<FormFileValueProviderFactory>();
         }
 
         public void OnResourceExecuted(ResourceExecutedContext context)

@@ -195,7 +195,7 @@ namespace Platform.Asp.FileTransfer
             await SaveMetaDataAsync(meta);
 
             // Upload-Expires uses the RFC 1123 date format with the invariant culture.
-            Response.Headers["Upload-Expires"] = (DateTime.Now + Expiration).ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss GMT", System.Globalization.CultureInfo.InvariantCulture);
+            Response.Headers["Upload-Expires"] = (DateTime.Now + Expiration).ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
             return new CreatedResult(FileName, null);
         }
 
@@ -292,22 +292,22 @@ namespace Platform.Asp.FileTransfer
             }
             Metadata=ExtractMetaData(meta);
 
-            // Saves a late Upload-Length, but the check below still uses the meta loaded before
-            // it.
+            // Saves a late Upload-Length; the check below uses it too.
             if (long.TryParse(Request.Headers["Upload-Length"].FirstOrDefault(), out var uploadLength))
             {
-                await SaveMetaDataAsync(meta+$";length={uploadLength}");
+                meta += $";length={uploadLength}";
+                await SaveMetaDataAsync(meta);
             }
 
             bool success=await SaveFileAsync(Request.Body);
             length = new System.IO.FileInfo(UploadFileName).Length;                       
 
             Response.Headers["Upload-Offset"]=length.ToString();
-            Response.Headers["Upload-Expires"]=(DateTime.Now + Expiration).ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss GMT", System.Globalization.CultureInfo.InvariantCulture);
+            Response.Headers["Upload-Expires"]=(DateTime.Now + Expiration).ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
 
-            // Completion fires only when the saved bytes equal the known total length. A deferred
-            // length never matches, since null is not equal to any number.
-            if (success && length==GetTotalLengthFromMetaData(meta))
+            // Completion fires only when the saved bytes equal the known total length, and not for
+            // partial uploads. A still deferred length never matches, since null is not equal to any number.
+            if (success && length==GetTotalLengthFromMetaData(meta) && !IsPartialFromMetaData(meta))
                 await OnCompleteAsync();
 
             return new NoContentResult();
@@ -337,7 +337,7 @@ namespace Platform.Asp.FileTransfer
             Response.Headers["Tus-Max-Size"] = MaximumFileSize.ToString();
             // The advertised extension list matches the branches handled in Post, Patch and
             // Delete.
-            Response.Headers["Tus-Extension"] = "creation,creation-defer-length,expiration,termination,concatination";
+            Response.Headers["Tus-Extension"] = "creation,creation-defer-length,expiration,termination,concatenation";
             Response.Headers["Cache-Control"] = "no-store";
             return new NoContentResult();
         }

@@ -247,14 +247,14 @@ namespace Platform.Asp.FileTransfer
 
                     try
                     {
-                        int countRead = source.Read(buffer, 0, buffer.Length);
+                        int countRead = await source.ReadAsync(buffer, 0, buffer.Length, CancellationToken);
                         // A read of zero bytes marks the end of the source.
                         if (countRead == 0)
                         {
                             break;
                         }
 
-                        stream.Write(buffer, 0, countRead);
+                        await stream.WriteAsync(buffer, 0, countRead, CancellationToken);
                     }
                     catch (Exception)
                     {

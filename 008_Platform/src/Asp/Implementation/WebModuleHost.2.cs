@@ -1,7 +1,9 @@
 using System;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Platform.Modules.Abstract;
 using Platform.Modules.Implementation;
+using Platform.Services;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using System.Threading;
@@ -55,7 +57,11 @@ namespace Platform.Asp.Implementation
             // follow Build.
             LoggingProvider.Initialize(Provider);
 
-            ServiceProvider.Initialize(Provider);
+            Platform.Modules.Implementation.ServiceProvider.Initialize(Provider);
+
+            ServiceLocator.Provider = Provider;
+
+            StateSubject.OnNext(ModuleHostState.Initialized);
         }
 
         public override async Task StartAsync()
@@ -63,15 +69,19 @@ namespace Platform.Asp.Implementation
             await base.StartAsync();
 
             _Cancellation = new CancellationTokenSource();
-            _WebTask = WebHost.RunAsync(_Cancellation.Token);
+            _WebTask = WebHost.StartAsync(_Cancellation.Token);
+            await _WebTask;
         }
 
         public override async Task StopAsync()
         {
-            // The web server is cancelled and awaited before the base module stops.
+            // The web server is stopped before the base module stops, and disposed only after it,
+            // because the base module still uses its services.
             _Cancellation.Cancel();
-            _WebTask.Wait();
+            await _WebTask;
+            await WebHost.StopAsync();
             await base.StopAsync();
+            WebHost.Dispose();
         }
 
         private Task _WebTask;

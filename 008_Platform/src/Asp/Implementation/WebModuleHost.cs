@@ -65,16 +65,20 @@ namespace Platform.Asp.Implementation
             _Cancellation=new CancellationTokenSource();
             // The web host runs in the background, so StartAsync returns without waiting for it to
             // stop.
-            _WebTask = WebHost.RunAsync(_Cancellation.Token);
+            _WebTask = WebHost.StartAsync(_Cancellation.Token);
+            await _WebTask;
         }
 
         public override async Task StopAsync()
         {
             // Requires StartAsync to have run first, otherwise both fields are null.
             _Cancellation.Cancel();
-            // Blocks until the web host has shut down, and only then stops the base host.
-            _WebTask.Wait();
+            // The web host shuts down first, then the base host; the web host is disposed last,
+            // because the base host still uses its services.
+            await _WebTask;
+            await WebHost.StopAsync();
             await base.StopAsync();
+            WebHost.Dispose();
         }
     }
 }
