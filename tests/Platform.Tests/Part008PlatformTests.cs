@@ -1,0 +1,357 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNet.OData.Builder;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.OData.Edm;
+using Platform.Asp.ControllerAttributes;
+using Platform.Asp.FileTransfer;
+using Platform.AspNetCore.Authentication.Basic;
+using Xunit;
+
+namespace Platform.Tests
+{
+    public class Part008Sink
+    {
+        public string Dir;
+        public readonly List<(string File, byte[] Bytes, Dictionary<string, string> Meta)> Completed = new List<(string, byte[], Dictionary<string, string>)>();
+
+        public Task Complete(FileUploader u)
+        {
+            lock (Completed)
+                Completed.Add((u.UploadFileName, File.ReadAllBytes(u.UploadFileName), u.Metadata?.ToDictionary(k => k.Key, k => k.Value.ToString())));
+            return Task.CompletedTask;
+        }
+    }
+
+    public class Part008UploadController : ControllerBase
+    {
+        readonly Part008Sink _Sink;
+        public Part008UploadController(Part008Sink sink) { _Sink = sink; }
+
+        // A CancellationToken parameter makes MVC bind, which reads the form unless every form factory is removed.
+        [HttpPost("p8/upload")]
+        [DisableFormValueModelBinding]
+        public Task<IActionResult> Upload(CancellationToken ct) =>
+            new FileMultipartUploader(HttpContext, ct) { FilePath = _Sink.Dir, CompleteAsyncCallback = _Sink.Complete }.ProcessAsync();
+
+        [AcceptVerbs("POST", "HEAD", "PATCH", "DELETE", "OPTIONS")]
+        [Route("p8/files/{*id}")]
+        [DisableFormValueModelBinding]
+        public Task<IActionResult> Tus() =>
+            new FileTusUploader(HttpContext, HttpContext.RequestAborted) { FilePath = _Sink.Dir, CompleteAsyncCallback = _Sink.Complete }.ProcessAsync();
+    }
+
+    public class Part008PlatformTests : IDisposable
+    {
+        readonly string _Dir = Path.Combine(Path.GetTempPath(), "p8-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+
+        public Part008PlatformTests() { Directory.CreateDirectory(_Dir); }
+
+        public void Dispose() { try { Directory.Delete(_Dir, true); } catch (IOException) { } }
+
+        // ---------- shared plumbing ----------
+
+        static async Task<(WebApplication App, HttpClient Client)> StartWebAsync(Action<IServiceCollection> services, Action<WebApplication> pipeline)
+        {
+            var b = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
+            b.WebHost.UseUrls("http://127.0.0.1:0");
+            b.Logging.ClearProviders();
+            services(b.Services);
+            var app = b.Build();
+            pipeline(app);
+            await app.StartAsync();
+            return (app, new HttpClient { BaseAddress = new Uri(app.Urls.First() + "/"), Timeout = TimeSpan.FromSeconds(30) });
+        }
+
+        async Task<(WebApplication App, HttpClient Client, Part008Sink Sink)> StartUploadWebAsync()
+        {
+            var sink = new Part008Sink { Dir = _Dir };
+            var (app, client) = await StartWebAsync(
+                s => s.AddSingleton(sink).AddControllers().AddApplicationPart(typeof(Part008PlatformTests).Assembly),
+                a => a.MapControllers());
+            return (app, client, sink);
+        }
+
+        static byte[] RandomBytes(int n, int seed) { var b = new byte[n]; new Random(seed).NextBytes(b); return b; }
+
+        static HttpRequestMessage Tus(HttpMethod method, string url, long? offset = null, byte[] body = null, params (string, string)[] headers)
+        {
+            var m = new HttpRequestMessage(method, url);
+            m.Headers.Add("Tus-Resumable", "1.0.0");
+            if (offset != null) m.Headers.Add("Upload-Offset", offset.ToString());
+            foreach (var (k, v) in headers) m.Headers.TryAddWithoutValidation(k, v);
+            if (body != null)
+            {
+                m.Content = new ByteArrayContent(body);
+                m.Content.Headers.ContentType = new MediaTypeHeaderValue("application/offset+octet-stream");
+            }
+            return m;
+        }
+
+        static string H(HttpResponseMessage r, string name) =>
+            r.Headers.TryGetValues(name, out var v) ? v.First() : r.Content.Headers.TryGetValues(name, out var c) ? c.First() : null;
+
+        // ---------- J1: multipart upload ----------
+
+        [Fact]
+        public async Task MultipartUpload_StreamsFileWhole_CollectsFields_RejectsNonMultipart()
+        {
+            var (app, client, sink) = await StartUploadWebAsync();
+            await using var _ = app;
+            var data = RandomBytes(1024 * 1024, 8);
+            var form = new MultipartFormDataContent
+            {
+                { new StringContent("T"), "title" },
+                { new StringContent("Undefined"), "note" },
+                { new ByteArrayContent(data), "file", "big.bin" }
+            };
+
+            var r = await client.PostAsync("p8/upload", form);
+
+            Assert.Equal(HttpStatusCode.NoContent, r.StatusCode);
+            var done = Assert.Single(sink.Completed);
+            Assert.Equal(data, done.Bytes);
+            Assert.Equal("T", done.Meta["title"]);
+            Assert.Equal("", done.Meta["note"]);
+
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("p8/upload", new StringContent("x"))).StatusCode);
+            Assert.Single(sink.Completed);
+        }
+
+        // ---------- J2: tus ----------
+
+        [Fact]
+        public async Task TusUpload_FullProtocolFlow_AndConcatenation()
+        {
+            var (app, client, sink) = await StartUploadWebAsync();
+            await using var _ = app;
+
+            var opt = await client.SendAsync(new HttpRequestMessage(HttpMethod.Options, "p8/files/"));
+            Assert.Equal(HttpStatusCode.NoContent, opt.StatusCode);
+            Assert.Equal("1.0.0", H(opt, "Tus-Version"));
+            Assert.Equal("137438953472", H(opt, "Tus-Max-Size"));
+            Assert.Contains("concatenation", H(opt, "Tus-Extension").Split(','));
+
+            var noVersion = await client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "p8/files/") { Headers = { { "Upload-Length", "5" } } });
+            Assert.Equal(HttpStatusCode.PreconditionFailed, noVersion.StatusCode);
+            Assert.Equal("1.0.0", H(noVersion, "Tus-Version"));
+            Assert.Equal(HttpStatusCode.RequestEntityTooLarge,
+                (await client.SendAsync(Tus(HttpMethod.Post, "p8/files/", headers: ("Upload-Length", "999999999999999")))).StatusCode);
+
+            var meta = "filename " + Convert.ToBase64String(Encoding.UTF8.GetBytes("a.bin"));
+            var created = await client.SendAsync(Tus(HttpMethod.Post, "p8/files/", headers: new[] { ("Upload-Length", "1000000"), ("Upload-Metadata", meta) }));
+            Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+            var expires = H(created, "Upload-Expires");
+            Assert.EndsWith(" GMT", expires);
+            Assert.True(DateTime.ParseExact(expires, "r", System.Globalization.CultureInfo.InvariantCulture) > DateTime.UtcNow);
+            var url = "p8/files/" + created.Headers.Location.OriginalString;
+
+            var data = RandomBytes(1000000, 2);
+            var p1 = await client.SendAsync(Tus(HttpMethod.Patch, url, 0, data.Take(300000).ToArray()));
+            Assert.Equal(HttpStatusCode.NoContent, p1.StatusCode);
+            Assert.Equal("300000", H(p1, "Upload-Offset"));
+            Assert.Equal(HttpStatusCode.Conflict, (await client.SendAsync(Tus(HttpMethod.Patch, url, 5, new byte[3]))).StatusCode);
+            Assert.Empty(sink.Completed);
+
+            // The rest goes through POST + X-HTTP-Method-Override.
+            var p2 = await client.SendAsync(Tus(HttpMethod.Post, url, 300000, data.Skip(300000).ToArray(), ("X-HTTP-Method-Override", "PATCH")));
+            Assert.Equal(HttpStatusCode.NoContent, p2.StatusCode);
+            Assert.Equal("1000000", H(p2, "Upload-Offset"));
+            var done = Assert.Single(sink.Completed);
+            Assert.Equal(data, done.Bytes);
+            Assert.Equal("a.bin", done.Meta["filename"]);
+
+            var head = await client.SendAsync(Tus(HttpMethod.Head, url));
+            Assert.Equal(HttpStatusCode.OK, head.StatusCode);
+            Assert.Equal("1000000", H(head, "Upload-Length"));
+            Assert.Equal("1000000", H(head, "Upload-Offset"));
+            Assert.Equal(meta, H(head, "Upload-Metadata"));
+
+            Assert.Equal(HttpStatusCode.NoContent, (await client.SendAsync(Tus(HttpMethod.Delete, url))).StatusCode);
+            Assert.False(File.Exists(done.File));
+
+            // Partials never complete on their own; the final upload joins them in order and removes them.
+            var ids = new List<string>();
+            foreach (var part in new[] { "abc", "defg" })
+            {
+                var c = await client.SendAsync(Tus(HttpMethod.Post, "p8/files/", headers: new[] { ("Upload-Length", part.Length.ToString()), ("Upload-Concat", "partial") }));
+                ids.Add(c.Headers.Location.OriginalString);
+                Assert.Equal(HttpStatusCode.NoContent, (await client.SendAsync(Tus(HttpMethod.Patch, "p8/files/" + ids.Last(), 0, Encoding.ASCII.GetBytes(part)))).StatusCode);
+            }
+            Assert.Single(sink.Completed);
+            var final = await client.SendAsync(Tus(HttpMethod.Post, "p8/files/", headers: ("Upload-Concat", "final;" + string.Join(" ", ids))));
+            Assert.Equal(HttpStatusCode.Created, final.StatusCode);
+            Assert.Equal(2, sink.Completed.Count);
+            Assert.Equal("abcdefg", Encoding.ASCII.GetString(sink.Completed[1].Bytes));
+            Assert.Empty(Directory.GetFiles(_Dir, "*" + ids[0] + "*"));
+        }
+
+        // ---------- J3: Basic authentication ----------
+
+        public class PwVerifier : IBasicCredentialVerifier
+        {
+            public Task<bool> Authenticate(string username, string password) => Task.FromResult(username == "bob" && password == "pw");
+        }
+
+        static Task<(WebApplication App, HttpClient Client)> StartAuthWebAsync(Action<AuthenticationBuilder> add) =>
+            StartWebAsync(s => { add(s.AddAuthentication()); s.AddAuthorization(); },
+                a =>
+                {
+                    a.UseAuthentication(); a.UseAuthorization();
+                    a.MapGet("/secure", (HttpContext c) => "hello " + c.User.Identity.Name).RequireAuthorization();
+                });
+
+        static HttpRequestMessage Get(string auth)
+        {
+            var m = new HttpRequestMessage(HttpMethod.Get, "secure");
+            if (auth != null) m.Headers.TryAddWithoutValidation("Authorization", "Basic " + auth);
+            return m;
+        }
+
+        static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
+
+        [Fact]
+        public async Task BasicAuth_FuncAndVerifierOverloads_ChallengeSucceedFailAndEvents()
+        {
+            var succeeded = new List<string>();
+            var challenges = new List<Exception>();
+            var (app, client) = await StartAuthWebAsync(b => b.AddBasicAuthentication(o =>
+            {
+                o.Realm = "api";
+                o.Events = new BasicAuthenticationEvents
+                {
+                    OnAuthenticationSucceeded = c => { succeeded.Add(c.UserId); return Task.CompletedTask; },
+                    OnChallenge = c => { challenges.Add(c.AuthenticateFailure); return Task.CompletedTask; }
+                };
+            }, c => Task.FromResult(c.username == "alice" && c.password == "s:ecret")));
+            await using (app)
+            {
+                var anon = await client.SendAsync(Get(null));
+                Assert.Equal(HttpStatusCode.Unauthorized, anon.StatusCode);
+                Assert.Equal("Basic realm=\"api\"", H(anon, "WWW-Authenticate"));
+
+                var ok = await client.SendAsync(Get(B64("alice:s:ecret")));
+                Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+                Assert.Equal("hello alice", await ok.Content.ReadAsStringAsync());
+
+                Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Get(B64("alice:wrong")))).StatusCode);
+                Assert.Equal(new[] { "alice" }, succeeded);
+                Assert.Equal(2, challenges.Count);
+                Assert.Null(challenges[0]);
+                Assert.NotNull(challenges[1]);
+            }
+
+            var (app2, client2) = await StartAuthWebAsync(b => b.AddBasicAuthentication<PwVerifier>(o => o.Realm = "v"));
+            await using (app2)
+            {
+                Assert.Equal("Basic realm=\"v\"", H(await client2.SendAsync(Get(null)), "WWW-Authenticate"));
+                Assert.Equal("hello bob", await (await client2.SendAsync(Get(B64("bob:pw")))).Content.ReadAsStringAsync());
+                Assert.Equal(HttpStatusCode.Unauthorized, (await client2.SendAsync(Get(B64("bob:nope")))).StatusCode);
+            }
+        }
+
+        [Fact]
+        public async Task BasicAuth_EventsOverrideResults_BadHeadersFail()
+        {
+            var failures = new List<Exception>();
+            var (app, client) = await StartAuthWebAsync(b => b.AddBasicAuthentication(o =>
+            {
+                o.Events = new BasicAuthenticationEvents
+                {
+                    OnAuthenticationFailed = c => { failures.Add(c.Exception); return Task.CompletedTask; },
+                    OnAuthenticationSucceeded = c => { if (c.UserId == "blocked") c.Fail("blocked"); return Task.CompletedTask; },
+                    OnChallenge = c =>
+                    {
+                        if (c.Request.Headers.ContainsKey("X-Teapot")) { c.HandleResponse(); c.Response.StatusCode = 418; }
+                        return Task.CompletedTask;
+                    }
+                };
+            }, c => Task.FromResult(true)));
+            await using var _ = app;
+
+            var noRealm = await client.SendAsync(Get(B64("blocked:x")));
+            Assert.Equal(HttpStatusCode.Unauthorized, noRealm.StatusCode);
+            Assert.Equal("Basic realm=\"\"", H(noRealm, "WWW-Authenticate"));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Get(B64("nocolon")))).StatusCode);
+            Assert.Empty(failures);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Get("!!!"))).StatusCode);
+            Assert.IsType<FormatException>(Assert.Single(failures));
+
+            var teapot = Get(null);
+            teapot.Headers.Add("X-Teapot", "1");
+            var t = await client.SendAsync(teapot);
+            Assert.Equal((HttpStatusCode)418, t.StatusCode);
+            Assert.Null(H(t, "WWW-Authenticate"));
+        }
+
+        // ---------- J5: OData model from EF Core ----------
+
+        public class Customer { public int Id { get; set; } public string Name { get; set; } public Address Address { get; set; } }
+        public class Address { public int Id { get; set; } public string Street { get; set; } }
+        public class OrderLine { public int OrderId { get; set; } public int LineNo { get; set; } }
+        [Table("Audit", Schema = "log")]
+        public class Audit { public int Id { get; set; } }
+        public class AView { public int Id { get; set; } }
+
+        public class P8Context : DbContext
+        {
+            public DbSet<Customer> Customers { get; set; }
+            public DbSet<OrderLine> OrderLines { get; set; }
+            public DbSet<Audit> Audits { get; set; }
+            public DbSet<AView> Views { get; set; }
+
+            protected override void OnConfiguring(DbContextOptionsBuilder o) =>
+                o.UseSqlServer("Server=127.0.0.1,1;Database=p8;User Id=u;Password=p;Encrypt=false");
+
+            protected override void OnModelCreating(ModelBuilder b)
+            {
+                b.Entity<OrderLine>().HasKey(l => new { l.OrderId, l.LineNo });
+                b.Entity<AView>().ToView("AViewSource");
+            }
+        }
+
+        static string Sets(IEdmModel m) => string.Join(" ", m.EntityContainer.EntitySets()
+            .OrderBy(s => s.Name)
+            .Select(s => s.Name + "(" + string.Join(",", s.EntityType().Key().Select(k => k.Name).OrderBy(k => k)) + ")"));
+
+        [Fact]
+        public void OData_ModelFromDbContext_SetPerTable_CompositeKeys_SchemaSkipped()
+        {
+            using var ctx = new P8Context();
+            foreach (var model in new[]
+            {
+                Platform.OData.ODataExtensions.AddDbContext(new ODataModelBuilder(), ctx).GetEdmModel(),
+                Platform.Asp.ODataExtensions.AddDbContext(new ODataModelBuilder(), ctx).GetEdmModel()
+            })
+            {
+                Assert.Equal("Address(Id) Customers(Id) OrderLines(LineNo,OrderId)", Sets(model));
+                Assert.Contains(model.SchemaElements.OfType<IEdmEntityType>(), t => t.Name == nameof(Audit));
+            }
+        }
+
+        [Fact]
+        public void OData_AddDbSetByTable_GoesPastTypesWithoutTable()
+        {
+            using var ctx = new P8Context();
+            var model = Platform.Asp.ODataExtensions.AddDbSet(new ODataModelBuilder(), ctx, "Customers").GetEdmModel();
+            Assert.Equal("Customers(Id)", Sets(model));
+        }
+    }
+}
