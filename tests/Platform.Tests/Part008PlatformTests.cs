@@ -203,6 +203,85 @@ namespace Platform.Tests
             Assert.Empty(Directory.GetFiles(_Dir, "*" + ids[0] + "*"));
         }
 
+        // ---------- upload rules (uploaders called directly) ----------
+
+        async Task<(int Status, IActionResult Result, HttpResponse Response)> RunAsync(FileUploader u, HttpContext ctx)
+        {
+            var r = await u.ProcessAsync();
+            return (((IStatusCodeActionResult)r).StatusCode ?? 0, r, ctx.Response);
+        }
+
+        async Task<(int Status, IActionResult Result, HttpResponse Response)> MultipartDirect(Part008Sink sink, MultipartFormDataContent form)
+        {
+            var ctx = new DefaultHttpContext();
+            ctx.Request.Method = "POST";
+            ctx.Request.ContentType = form.Headers.ContentType.ToString();
+            ctx.Request.Body = new MemoryStream(await form.ReadAsByteArrayAsync());
+            return await RunAsync(new FileMultipartUploader(ctx) { FilePath = _Dir, CompleteAsyncCallback = sink.Complete }, ctx);
+        }
+
+        Task<(int Status, IActionResult Result, HttpResponse Response)> TusDirect(Part008Sink sink, string method, string id, byte[] body = null, params (string, string)[] headers)
+        {
+            var ctx = new DefaultHttpContext();
+            ctx.Request.Method = method;
+            ctx.Request.Path = "/files/" + id;
+            ctx.Request.Headers["Tus-Resumable"] = "1.0.0";
+            foreach (var (k, v) in headers) ctx.Request.Headers[k] = v;
+            if (body != null) ctx.Request.Body = new MemoryStream(body);
+            return RunAsync(new FileTusUploader(ctx, default) { FilePath = _Dir, CompleteAsyncCallback = sink.Complete }, ctx);
+        }
+
+        [Fact]
+        public async Task Multipart_Rules_FilesConcatenate_FieldsOnly500_TooManyFieldsThrow()
+        {
+            var sink = new Part008Sink();
+            var two = new MultipartFormDataContent
+            {
+                { new ByteArrayContent(Encoding.ASCII.GetBytes("first-")), "a", "a.txt" },
+                { new ByteArrayContent(Encoding.ASCII.GetBytes("second")), "b", "b.txt" }
+            };
+            Assert.Equal(204, (await MultipartDirect(sink, two)).Status);
+            Assert.Equal("first-second", Encoding.ASCII.GetString(Assert.Single(sink.Completed).Bytes));
+
+            Assert.Equal(500, (await MultipartDirect(sink, new MultipartFormDataContent { { new StringContent("v"), "k" } })).Status);
+            Assert.Single(sink.Completed);
+
+            var many = new MultipartFormDataContent();
+            for (int i = 0; i <= 5000; i++) many.Add(new StringContent("v"), "k" + i);
+            await Assert.ThrowsAsync<InvalidDataException>(() => MultipartDirect(sink, many));
+        }
+
+        [Fact]
+        public async Task Tus_Rules_DeferredLength_Gone_BadNames_Multipart_Cleanup()
+        {
+            var sink = new Part008Sink();
+            var old = Path.Combine(_Dir, "WebApi-Uploader-Tus-Upload-OLD.tmp");
+            var fresh = Path.Combine(_Dir, "WebApi-Uploader-Tus-Upload-NEW.tmp");
+            var foreign = Path.Combine(_Dir, "other-OLD.tmp");
+            foreach (var f in new[] { old, fresh, foreign }) File.WriteAllText(f, "x");
+            File.SetLastAccessTime(old, DateTime.Now.AddHours(-5));
+            File.SetLastAccessTime(foreign, DateTime.Now.AddHours(-5));
+
+            Assert.Equal(400, (await TusDirect(sink, "POST", "")).Status);
+            var post = await TusDirect(sink, "POST", "", null, ("Upload-Defer-Length", "1"));
+            Assert.Equal(201, post.Status);
+            Assert.False(File.Exists(old));
+            Assert.True(File.Exists(fresh) && File.Exists(foreign));
+
+            // The length arrives with the last chunk and still completes the upload.
+            var id = ((CreatedResult)post.Result).Location;
+            Assert.Equal(204, (await TusDirect(sink, "PATCH", id, Encoding.ASCII.GetBytes("abc"), ("Upload-Offset", "0"))).Status);
+            Assert.Equal("1", (await TusDirect(sink, "HEAD", id)).Response.Headers["Upload-Defer-Length"].ToString());
+            Assert.Empty(sink.Completed);
+            Assert.Equal(204, (await TusDirect(sink, "PATCH", id, Encoding.ASCII.GetBytes("de"), ("Upload-Offset", "3"), ("Upload-Length", "5"))).Status);
+            Assert.Equal("abcde", Encoding.ASCII.GetString(Assert.Single(sink.Completed).Bytes));
+            Assert.Equal("5", (await TusDirect(sink, "HEAD", id)).Response.Headers["Upload-Length"].ToString());
+
+            Assert.Equal(410, (await TusDirect(sink, "PATCH", "ABSENT", new byte[1], ("Upload-Offset", "10"))).Status);
+            Assert.Equal(400, (await TusDirect(sink, "POST", "", null, ("Upload-Concat", "final;" + id + " ../x"))).Status);
+            Assert.Equal(400, (await TusDirect(sink, "POST", "", null, ("Upload-Length", "1"), ("Content-Type", "multipart/form-data; boundary=b"))).Status);
+        }
+
         // ---------- J3: Basic authentication ----------
 
         public class PwVerifier : IBasicCredentialVerifier
@@ -347,11 +426,20 @@ namespace Platform.Tests
         }
 
         [Fact]
-        public void OData_AddDbSetByTable_GoesPastTypesWithoutTable()
+        public void OData_TypesWithoutTableName_AreSkippedNotFatal()
         {
-            using var ctx = new P8Context();
-            var model = Platform.Asp.ODataExtensions.AddDbSet(new ODataModelBuilder(), ctx, "Customers").GetEdmModel();
-            Assert.Equal("Customers(Id)", Sets(model));
+            using (var ctx = new P8Context())
+                Assert.Equal("Customers(Id)", Sets(Platform.Asp.ODataExtensions.AddDbSet(new ODataModelBuilder(), ctx, "Customers").GetEdmModel()));
+
+            // A model built without conventions leaves AView with no table-name annotation at all.
+            var mb = new ModelBuilder(new Microsoft.EntityFrameworkCore.Metadata.Conventions.ConventionSet());
+            mb.Entity<AView>().HasKey(a => a.Id);
+            mb.Entity<Audit>().ToTable("Audits").HasKey(c => c.Id);
+            using var bare = new DbContext(new DbContextOptionsBuilder()
+                .UseSqlServer("Server=127.0.0.1,1;Database=p8;User Id=u;Password=p;Encrypt=false").UseModel(mb.FinalizeModel()).Options);
+            Assert.Equal("Audits(Id)", Sets(Platform.OData.ODataExtensions.AddDbContext(new ODataModelBuilder(), bare).GetEdmModel()));
+            Assert.Equal("Audits(Id)", Sets(Platform.Asp.ODataExtensions.AddDbContext(new ODataModelBuilder(), bare).GetEdmModel()));
+            Assert.Equal("Audits(Id)", Sets(Platform.Asp.ODataExtensions.AddDbSet(new ODataModelBuilder(), bare, "Audits").GetEdmModel()));
         }
     }
 }
