@@ -3,7 +3,6 @@ using Microsoft.Extensions.Configuration.Memory;
 using Microsoft.Extensions.Configuration.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Platform.IO;
 using Platform.Services;
 using System;
 using System.Collections.Generic;
@@ -13,11 +12,11 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
-using Platform.Linq;
 using Platform.Modules.Abstract;
 using System.Reflection;
 using Platform.Logging;
 using Platform.Extensions;
+using Platform.Sql.ChangeMonitor;
 
 namespace Platform.Modules.Implementation
 {
@@ -127,6 +126,9 @@ namespace Platform.Modules.Implementation
             builder.AddSingleton<IModuleHost>(this);
             builder.AddSingleton<IInteractiveSettingsService>(this);
             builder.AddSingleton<IConfiguration>(Configuration);
+            // The database configuration provider takes the notification factory from
+            // ServiceLocator.Provider to reload.
+            builder.AddQueryChangeNotifications();
 
             // Modules register themselves here, so AddModule after Initialize leaves a module out
             // of the provider.
