@@ -13,6 +13,7 @@ using Microsoft.AspNet.OData.Builder;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
@@ -22,7 +23,10 @@ using Microsoft.Extensions.Logging;
 using Microsoft.OData.Edm;
 using Platform.Asp.ControllerAttributes;
 using Platform.Asp.FileTransfer;
+using Platform.Asp.Implementation;
 using Platform.AspNetCore.Authentication.Basic;
+using Platform.Modules.Abstract;
+using Platform.Modules.Implementation;
 using Xunit;
 
 namespace Platform.Tests
@@ -378,6 +382,70 @@ namespace Platform.Tests
             var t = await client.SendAsync(teapot);
             Assert.Equal((HttpStatusCode)418, t.StatusCode);
             Assert.Null(H(t, "WWW-Authenticate"));
+        }
+
+        // ---------- J4: web module hosts ----------
+
+        public class Part008Module : IModule
+        {
+            public string Name => "p8";
+            public int Starts, Stops;
+            public void Initialize(IModuleHost host, IServiceCollection services) => services.AddSingleton(this);
+            public Task StartAsync() { Starts++; return Task.CompletedTask; }
+            public Task StopAsync() { Stops++; return Task.CompletedTask; }
+        }
+
+        public class Part008Startup
+        {
+            public void Configure(IApplicationBuilder app) =>
+                app.Run(c => c.Response.WriteAsync("startup " + c.RequestServices.GetService<Part008Module>().Starts));
+        }
+
+        async Task RunWebModuleHostAsync(ModuleHost host, Func<IWebHost> web, string expected)
+        {
+            host.Folder = _Dir;
+            host.DefaultSettings["Logging:Console:IsEnabled"] = "false";
+            host.DefaultSettings["Logging:File:IsEnabled"] = "false";
+            var module = new Part008Module();
+            host.AddModule(module);
+            var states = new List<ModuleHostState>();
+            using var sub = host.StateObservable.Subscribe(states.Add);
+            // A stopped web host leaves ServiceLocator.Provider on its disposed services; start from none.
+            Platform.Services.ServiceLocator.Provider = null;
+
+            host.Initialize();
+            await host.StartAsync();
+            Assert.Same(host, web().Services.GetService<IModuleHost>());
+            Assert.Same(host.Provider, Platform.Services.ServiceLocator.Provider);
+            var address = web().ServerFeatures.Get<IServerAddressesFeature>().Addresses.First();
+            using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) })
+                Assert.Equal(expected, await client.GetStringAsync(address + "/"));
+            Assert.Equal(1, module.Starts);
+
+            await host.StopAsync();
+            Platform.Services.ServiceLocator.Provider = null;
+            Assert.Equal(1, module.Stops);
+            Assert.Equal(new[] { ModuleHostState.Initialized, ModuleHostState.Starting, ModuleHostState.Started, ModuleHostState.Stopping, ModuleHostState.Stopped }, states);
+        }
+
+        [Fact]
+        public async Task WebModuleHosts_RunWebServerInsideModuleLifecycle()
+        {
+            var plain = new WebModuleHost("P8Web", "InstanceName=box1", "urls=http://127.0.0.1:0");
+            plain.AddWebHost(cfg =>
+            {
+                var b = new WebHostBuilder();
+                b.UseConfiguration(cfg).UseKestrel().Configure(a => a.Run(c => c.Response.WriteAsync("hi " + cfg["InstanceName"])));
+                return b;
+            });
+            await RunWebModuleHostAsync(plain, () => plain.WebHost, "hi box1");
+            Assert.Equal("box1", plain.Instance);
+
+            var generic = new WebModuleHost<Part008Startup>("P8WebStartup");
+            var gb = new WebHostBuilder();
+            gb.UseKestrel().UseUrls("http://127.0.0.1:0");
+            generic.AddWebHost(gb);
+            await RunWebModuleHostAsync(generic, () => generic.WebHost, "startup 1");
         }
 
         // ---------- J5: OData model from EF Core ----------
