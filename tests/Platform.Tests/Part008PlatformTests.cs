@@ -411,7 +411,9 @@ namespace Platform.Tests
             var states = new List<ModuleHostState>();
             using var sub = host.StateObservable.Subscribe(states.Add);
             // A stopped web host leaves ServiceLocator.Provider on its disposed services; start from none.
+            // LoggingProvider keeps the first provider it gets, so give it one that is never disposed.
             Platform.Services.ServiceLocator.Provider = null;
+            LoggingProvider.Initialize();
 
             host.Initialize();
             await host.StartAsync();
