@@ -9,6 +9,7 @@ using Platform.Services;
 using Platform.Sql.ChangeMonitor;
 using Platform.Sql.ChangeMonitor.Abstract;
 using Platform.Stubs.SqlServer;
+using Platform.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -431,6 +432,14 @@ namespace Platform.Tests
                 if (++StartCalls == 1) throw new InvalidOperationException("first start fails");
                 return Task.CompletedTask;
             }
+
+            public readonly AsyncAutoResetEvent Working = new AsyncAutoResetEvent(false);
+
+            protected override Task OnWorkAsync(CancellationToken cancellationToken)
+            {
+                Working.Set();
+                return base.OnWorkAsync(cancellationToken);
+            }
         }
 
         [Fact]
@@ -452,8 +461,10 @@ namespace Platform.Tests
                 Assert.True(task.Resources[0].IsDisposed);
                 Assert.False(task.Resources[1].IsDisposed);
 
+                Assert.True(await task.Working.WaitAsync(Long, CancellationToken.None));
                 task.Restart();
-                await Until(() => task.StartCalls == 3 && task.IsStarted.IsSet, "the restart");
+                Assert.True(await task.Working.WaitAsync(Long, CancellationToken.None));
+                Assert.Equal(3, task.StartCalls);
                 Assert.True(task.Resources[1].IsDisposed);
 
                 cts.Cancel();
@@ -543,6 +554,7 @@ namespace Platform.Tests
                 Assert.Equal("1", await cache.GetCleanCacheAsync(cts.Token).WaitAsync(Long));
                 cache.Reload();
                 Assert.Equal("2", await cache.GetCleanCacheAsync(cts.Token).WaitAsync(Long));
+                await Until(() => { lock (reloaded) return reloaded.Count == 2; }, "the reload notification");
                 cache.ReplaceCache("99", notify: true);
                 Assert.Equal("99", cache.GetCache());
                 Assert.Equal(new[] { "1", "2", "99" }, reloaded);

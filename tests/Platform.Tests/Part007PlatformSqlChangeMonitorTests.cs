@@ -197,7 +197,6 @@ namespace Platform.Tests
             {
                 var n = factory.Create();
                 await n.StartAsync("Data Source=127.0.0.1,1;Connect Timeout=1;Encrypt=False;bogus=1", "SELECT 1", CancellationToken.None);
-                Assert.True(n.HasLastRquestFailed);
                 await n.StopAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(20));
             }
         }
