@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Platform.Exceptions;
 using Platform.Extensions;
 using Platform.Logging;
 using Platform.MessageBus.Abstract;
@@ -300,7 +299,7 @@ namespace Platform.MessageBus.Implementation
 
             // One observable is built per matching transport, and only responses arriving on those
             // transports are considered; if no transport matches the hostname, nothing is sent and
-            // the waiter is given an empty set.
+            // the waiter is given only the timeout.
             var observables = transports.Select(t =>
             {
                 var observable = t.IncomingMessages.Where(m => m.IsResponse(request.Header.RequestId));
@@ -310,6 +309,8 @@ namespace Platform.MessageBus.Implementation
                 }
                 return observable.Take(1);
             }).ToArray();
+            if (timeout.HasValue && observables.Length == 0)
+                observables = new[] { Observable.Never<IncomingMessage>().Timeout(timeout.Value) };
 
             using (var waiter = new ObservableWaiter<IncomingMessage>(observables))
             {
@@ -361,6 +362,8 @@ namespace Platform.MessageBus.Implementation
                 }
                 return observable;
             }).ToArray();
+            if (timeout.HasValue && observables.Length == 0)
+                observables = new[] { Observable.Never<IncomingMessage>().Timeout(timeout.Value) };
             using (var waiter = new ObservableWaiter<IncomingMessage>(observables))
             {
                 //Wait

@@ -50,6 +50,7 @@ namespace Platform.MessageBus.Implementation
             // A null HostName falls back to the machine's DNS name.
             LocalHostName = OptionsMonitor.CurrentValue.HostName ??
                                 Dns.GetHostName();
+            LocalInstance = OptionsMonitor.CurrentValue.Instance;
 
             Connectors = MessageBusFactory.CreateConnectors().ToArray();
 
@@ -73,7 +74,9 @@ namespace Platform.MessageBus.Implementation
             // Connectors and transports are awaited before the loops, so connections close before
             // the loop task is observed.
             await Task.WhenAll(Connectors.Select(l => l.WaitUntilFinishedAsync()));
-            await Task.WhenAll(Transports.Select(t => t.WaitUntilFinishedAsync()));
+            var transports = Transports;
+            await Task.WhenAll(transports.Select(t => t.DisconnectAsync(CancellationToken.None)));
+            await Task.WhenAll(transports.Select(t => t.WaitUntilFinishedAsync()));
 
             if (Connections != null)
                 await Connections;

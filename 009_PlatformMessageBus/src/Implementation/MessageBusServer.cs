@@ -40,6 +40,7 @@ namespace Platform.MessageBus.Implementation
         {
             LocalHostName = OptionsMonitor.CurrentValue.HostName ??
                                 Dns.GetHostName();
+            LocalInstance = OptionsMonitor.CurrentValue.Instance;
 
             Listeners = MessageBusFactory.CreateListeners().ToArray();
 
@@ -56,7 +57,9 @@ namespace Platform.MessageBus.Implementation
             // Listeners stop before transports are awaited, so no new transports arrive during the
             // wait.
             await Task.WhenAll(Listeners.Select(l => l.WaitUntilFinishedAsync()));
-            await Task.WhenAll(Transports.Select(t => t.WaitUntilFinishedAsync()));
+            var transports = Transports;
+            await Task.WhenAll(transports.Select(t => t.DisconnectAsync(CancellationToken.None)));
+            await Task.WhenAll(transports.Select(t => t.WaitUntilFinishedAsync()));
         }
     }
 }

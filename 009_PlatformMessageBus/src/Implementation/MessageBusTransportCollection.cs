@@ -11,7 +11,8 @@ namespace Platform.MessageBus.Implementation
 
         public async Task WaitUntilFinishedAsync()
         {
-            await WorkerTask;
+            if (WorkerTask != null)
+                await WorkerTask;
         }
     }
 }

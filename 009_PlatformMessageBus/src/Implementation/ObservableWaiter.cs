@@ -12,7 +12,7 @@ namespace Platform.MessageBus.Implementation
     public class ObservableWaiter<T> : IObserver<T>, IDisposable
     {
         IDisposable[] Subscriptions;
-        public TaskCompletionSource<T> TaskCompletionSource = new TaskCompletionSource<T>();
+        public TaskCompletionSource<T> TaskCompletionSource = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public ObservableWaiter(params IObservable<T>[] observable)
         {

@@ -259,7 +259,7 @@ namespace Platform.MessageBus.Rpc
 			foreach (var parameter in info.GetParameters())
 			{
 				if (parameter == info.GetHostNameParameter(subject)) yield return "LocalHostName";
-				else if (parameter == info.GetTimeoutParameter(subject)) yield return "Timeout.Infinite";
+				else if (parameter == info.GetTimeoutParameter(subject)) yield return parameter.ParameterType == typeof(TimeSpan?) ? "null" : "Timeout.InfiniteTimeSpan";
 				else if (parameter == info.GetCancellationParameter()) yield return "cancellationToken";
 				else if (parameters.Count() == 1) yield return "request";
 				else if (parameters.Count() > 1) yield return $"request.{parameter.Name}";

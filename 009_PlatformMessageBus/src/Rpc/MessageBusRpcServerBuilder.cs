@@ -109,7 +109,7 @@ namespace Platform.MessageBus.Rpc
             var subjectName = info.GetSubjectName();
             var memberType = info.PropertyType.GenericTypeArguments[0].GetTypeName();
 
-            StartWriter.WriteLine($"\t\t\tAddDisposable( Service_{topicName}.{subjectName}.Parallel( m => ProcessOutgoingEventAsync(\"{topicName}\",\"{subjectName}\", m, cancellationToken)).Subscribe());");
+            StartWriter.WriteLine($"\t\t\tAddDisposable( Service_{topicName}.{info.Name}.Parallel( m => ProcessOutgoingEventAsync(\"{topicName}\",\"{subjectName}\", m, cancellationToken)).Subscribe());");
             StartWriter.WriteLine();
         }
 
@@ -163,10 +163,6 @@ namespace Platform.MessageBus.Rpc
             }
             var commandParams = string.Join( ", ", info.GetCommandCallParameters( subject ) );
             StartWriter.WriteLine($"\t\t\t\t{info.ReturnType.CreateMethodResultCall()}Service_{topicName}.{info.Name}( {commandParams} );");
-            if ( !isAsync )
-            {
-                StartWriter.WriteLine( "\t\t\t\treturn Task.CompletedTask;" );
-            }
             StartWriter.WriteLine($"\t\t\t\t}})).Subscribe());" );
             StartWriter.WriteLine();
         }
@@ -232,7 +228,7 @@ namespace Platform.MessageBus.Rpc
 
             if ( contentParameters.Length == 1 )
             {
-                StartWriter.WriteLine( $"\t\t\t\tvar content = Parameter_0;" );
+                StartWriter.WriteLine( $"\t\t\t\tvar content = {contentParameters[0].Name};" );
             }
             else if ( contentParameters.Length > 1 )
             {
@@ -259,6 +255,10 @@ namespace Platform.MessageBus.Rpc
                 {
                     StartWriter.Write( $"SendCommandToAsync( {info.GetHostNameParameter( subject ).Name}, \"{topicName}\", \"{subjectName}\", " );
                 }
+                if ( contentParameters.Length > 0 )
+                {
+                    StartWriter.Write( $"content, " );
+                }
             }
             else
             {
@@ -270,10 +270,14 @@ namespace Platform.MessageBus.Rpc
                 {
                     StartWriter.Write( $"GetResponseFromAsync( {info.GetHostNameParameter( subject ).Name}, \"{topicName}\", \"{subjectName}\", " );
                 }
+                if ( contentParameters.Length > 0 )
+                {
+                    StartWriter.Write( $"content, " );
+                }
 
                 if ( info.GetTimeoutParameter( subject ) == null )
                 {
-                    StartWriter.Write( $"Timeout.Infinite, " );
+                    StartWriter.Write( $"null, " );
                 }
                 else
                 {

@@ -28,12 +28,14 @@ namespace Platform.MessageBus.Implementation.Http
             try
             {
                 Logger.Debug($"Connecting outgoing HTTP to {address}");
-                await connection.ConnectAsync(new Uri(address), cancellationToken);
+                // The WebSocket client wants ws:// (wss:// for https://).
+                await connection.ConnectAsync(new Uri("ws" + address.Substring("http".Length)), cancellationToken);
             }
             catch (Exception e)
             {
                 Logger.Warning(e, $"Failed Connecting outgoing HTTP to {address}");
                 connection.Dispose();
+                return null;
             }
 
             Logger.Information($"Connected outgoing HTTP to {address}");

@@ -1,0 +1,6 @@
+namespace Platform.MessageBus.Abstract
+{
+    public interface IMessageBusServer : IMessageBus
+    {
+    }
+}
