@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Platform.MessageBus.Abstract;
 using Platform.MessageBus.Discovery;
 using Platform.MessageBus.Extensions;
@@ -61,10 +62,24 @@ namespace Platform.Tests
             await task;
         }
 
-        private static ServiceProvider Services(Action<IServiceCollection> more)
+        /// <summary>Keeps the text of every warning or worse.</summary>
+        private sealed class Problems : ILoggerProvider, ILogger
+        {
+            public readonly List<string> Lines = new List<string>();
+            public ILogger CreateLogger(string categoryName) => this;
+            public IDisposable BeginScope<TState>(TState state) => null;
+            public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Warning;
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+            {
+                if (IsEnabled(logLevel)) lock (Lines) Lines.Add(formatter(state, exception));
+            }
+            public void Dispose() { }
+        }
+
+        private static ServiceProvider Services(Action<IServiceCollection> more, Problems problems = null)
         {
             var s = new ServiceCollection();
-            s.AddLogging();
+            s.AddLogging(b => { if (problems != null) b.AddProvider(problems); });
             s.AddSingleton<IMessageBusConverter, MessageBusConverter>();
             s.AddSingleton<IMessageBusFactory, MessageBusFactory>();
             s.AddTransient<MessageBusTcpTransport>();
@@ -81,6 +96,7 @@ namespace Platform.Tests
             public readonly CancellationTokenSource ServerStop = new CancellationTokenSource(), ClientStop = new CancellationTokenSource();
             public Task ServerTask, ClientTask;
             public int Port;
+            public readonly Problems Problems = new Problems();
 
             public static async Task<Pair> StartAsync(string scheme, string clientUser = null)
             {
@@ -92,7 +108,7 @@ namespace Platform.Tests
                     s.AddTransient<IMessageBusListener, MessageBusHttpListener>();
                     s.AddSingleton<IMessageBusServerFilter, ServerAuthenticationFilter>();
                     s.Configure<MessageBusServerSettings>(o => { o.Addresses = new[] { address }; o.HostName = "srv"; o.Instance = "i1"; });
-                });
+                }, pair.Problems);
                 pair.Server = ActivatorUtilities.CreateInstance<MessageBusServer<MessageBusServerSettings>>(sp);
                 pair.Server.LocalTopics = new Dictionary<string, string> { ["Calc"] = "1.0" };
                 pair.ServerConverter = sp.GetRequiredService<IMessageBusConverter>();
@@ -106,7 +122,7 @@ namespace Platform.Tests
                     s.AddTransient<IMessageBusConnector, MessageBusHttpConnector>();
                     s.AddSingleton<IMessageBusClientFilter, ClientAuthenticationFilter>();
                     s.Configure<MessageBusClientSettings>(o => { o.Addresses = new[] { new[] { address } }; o.HostName = "cli"; });
-                });
+                }, pair.Problems);
                 pair.Client = ActivatorUtilities.CreateInstance<MessageBusClient<MessageBusClientSettings>>(cp);
                 pair.Client.Username = clientUser;
                 pair.Client.LocalTopics = new Dictionary<string, string> { ["Chat"] = "2.0" };
@@ -245,6 +261,7 @@ namespace Platform.Tests
             pair.ClientStop.Cancel();
             await Within(pair.ClientTask, TimeSpan.FromSeconds(3));
             Assert.Empty(pair.Client.Transports);
+            lock (pair.Problems.Lines) Assert.DoesNotContain(pair.Problems.Lines, l => l.Contains("Cleanup"));
         }
 
         // The client's own stop closes its link, so the server drops the connection.
