@@ -139,11 +139,9 @@ namespace Platform.Tests
             using (var cancel = new CancellationTokenSource(200))
                 await Assert.ThrowsAnyAsync<OperationCanceledException>(() => calc.WhoAsync("nobody", TimeSpan.FromMinutes(1), cancel.Token));
 
-            var noted = host.Server.IncomingMessages.Where(m => m.Is("Calc", "Log")).FirstAsync().ToTask();
             await calc.NoteAsync("n1");
             calc.Log("l1", TimeSpan.FromSeconds(1));
-            await Within(noted);
-            await Task.Delay(100);
+            for (var i = 0; i < 100 && host.Service.Seen.Count < 2; i++) await Task.Delay(50);
             lock (host.Service.Seen) Assert.Equal(new[] { "note:n1", "log:l1:True" }, host.Service.Seen.OrderByDescending(x => x));
 
             var tick = Observable.FromEventPattern<string>(h => calc.Ticked += h, h => calc.Ticked -= h).Select(e => e.EventArgs).FirstAsync().ToTask();
