@@ -159,7 +159,7 @@ namespace Platform.Modules.Implementation
             }
             catch (Exception ex)
             {
-                // Logger is only set in interactive mode, so it is still null in the other modes.
+                // Logger is only set in interactive and service modes, so it is null in the others.
                 // Pending log output is flushed before the error so the two are not interleaved on
                 // the console.
                 if (!IsSilent)
@@ -177,7 +177,7 @@ namespace Platform.Modules.Implementation
         }
 
         /// <summary>
-        /// Relaunches this program through the shell with the "runas" verb and the same arguments
+        /// Relaunches this program (on Windows through the shell with the "runas" verb) with the same arguments
         /// minus -elevate. The current process does not wait for the new one.
         /// </summary>
         private void RunElevated(string[] args)
@@ -230,10 +230,13 @@ namespace Platform.Modules.Implementation
             Host.Folder = AppDomain.CurrentDomain.BaseDirectory;
             Host.IsRunningInteractive = false;
             Host.Initialize();
+            Logger = Host.Provider?.GetService<ILogger<ModuleRunner>>();
 
             var service = new Win32ServiceHost(this);
-            // Blocks until the service is stopped.
+            // Blocks until the service is stopped; then pending log output is flushed, as in
+            // interactive mode, so the last lines are not lost at exit.
             service.Run();
+            Logger?.FlushAsync().GetAwaiter().GetResult();
         }
 
         private async Task RunInteractive(string[] args)
