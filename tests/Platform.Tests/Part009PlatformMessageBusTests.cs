@@ -201,6 +201,20 @@ namespace Platform.Tests
             Assert.Equal("to-client", await Within(atClient));
         }
 
+        // Messages larger than the read buffers grow them on both transports.
+        [Theory]
+        [InlineData("tcp")]
+        [InlineData("http")]
+        public async Task Commands_LargeMessagesCrossBothTransports(string scheme)
+        {
+            await using var pair = await Pair.StartAsync(scheme);
+            pair.ServerConverter.AddMapping<string>("Chat", "Say", MessageType.Command);
+            var atServer = pair.Server.IncomingMessages.Where(m => m.Is("Chat", "Say")).Select(m => ((Message<string>)m.Message).Content).FirstAsync().ToTask();
+            var text = new string('x', 100_000);
+            await pair.Client.SendCommandAsync("Chat", "Say", text, CancellationToken.None);
+            Assert.Equal(text, await Within(atServer));
+        }
+
         // Job 3: RPC with answer, remote error, timeout and a named host.
         [Fact]
         public async Task Rpc_AnswersErrorsAndTimeouts()
