@@ -23,11 +23,11 @@ public sealed class SqlServerStub : IDisposable
 {
     public const string QueryNotificationType = "http://schemas.microsoft.com/SQL/Notifications/QueryNotification";
     static readonly byte[] Collation = [0x09, 0x04, 0xD0, 0x00, 0x34]; // SQL_Latin1_General_CP1_CI_AS
-    static readonly Regex WaitFor = new(@"^\s*WAITFOR\s*\(\s*RECEIVE\b.*?\bFROM\s+(?:\[((?:[^\]]|\]\])+)\]|([\w.]+)).*?\)\s*(?:,\s*TIMEOUT\s+(\d+))?", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    static readonly Regex WaitFor = new(@"^\s*WAITFOR\s*\(\s*RECEIVE\b.*?\bFROM\s+\[((?:[^\]]|\]\])+)\].*?\)\s*,\s*TIMEOUT\s+(\d+)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
     static readonly string[] BrokerColumns = ["message_type_name", "message_body", "message_enqueue_time"];
     static readonly object[] BrokerTypes = ["", Array.Empty<byte>(), DateTime.MinValue];
 
-    sealed record Reply(Regex Pattern, string[] Columns, object[][] Rows, long Count, (int Number, string Message)? Error);
+    sealed record Reply(Regex Pattern, string[] Columns, object[][] Rows, (int Number, string Message)? Error);
 
     readonly TcpListener listener = new(IPAddress.Loopback, 0);
     readonly List<TcpClient> clients = new();
@@ -50,11 +50,9 @@ public sealed class SqlServerStub : IDisposable
     public IReadOnlyList<SqlSubscription> Subscriptions { get { lock (subscriptions) return subscriptions.ToArray(); } }
 
     /// <summary>Statements matching the regex (any statement kind, case-insensitive; the latest registration wins) return these rows.</summary>
-    public void Answer(string pattern, string[] columns, params object[][] rows) => Add(new(Rx(pattern), columns, rows, rows.Length, null));
-    /// <summary>Statements matching the regex return no result set, only DONE with this row count.</summary>
-    public void Answer(string pattern, long rowCount) => Add(new(Rx(pattern), null, [], rowCount, null));
+    public void Answer(string pattern, string[] columns, params object[][] rows) => Add(new(Rx(pattern), columns, rows, null));
     /// <summary>Statements matching the regex fail with a SQL error (class 16).</summary>
-    public void Fail(string pattern, int number, string message) => Add(new(Rx(pattern), null, [], 0, (number, message)));
+    public void Fail(string pattern, int number, string message) => Add(new(Rx(pattern), null, [], (number, message)));
     /// <summary>Like CREATE SERVICE [service] ON QUEUE [queue]: notifications for the service go to that queue (else to a queue of the service's name).</summary>
     public void BindService(string service, string queue) { lock (queues) services[service] = queue; }
 
@@ -134,16 +132,13 @@ public sealed class SqlServerStub : IDisposable
                     case 0x01: // SQL batch
                         var notify = Headers(r); int from = (int)r.BaseStream.Position;
                         if (!await ExecuteAsync(w, db, Encoding.Unicode.GetString(m.Data, from, m.Data.Length - from), new(), notify, false, next)) continue; break;
-                    case 0x03: // RPC: sp_executesql (proc id 10) with @stmt, @params, values; or a procedure by name
-                        notify = Headers(r); int nameLength = r.ReadUInt16();
-                        string proc = nameLength == 0xFFFF ? (r.ReadUInt16() == 10 ? "sp_executesql" : "proc id") : Str(r, nameLength);
-                        r.ReadUInt16();
+                    case 0x03: // RPC: sp_executesql (proc id 10) with @stmt, @params, values
+                        notify = Headers(r); r.ReadBytes(6); // 0xFFFF, proc id, option flags
                         var values = new List<(string Name, object Value)>();
                         while (r.BaseStream.Position < m.Data.Length && m.Data[r.BaseStream.Position] is not (0xFF or 0x80))
                         { string name = Str(r, r.ReadByte()); r.ReadByte(); values.Add((name, Value(r))); } // name, status flags, value
-                        bool exec = proc == "sp_executesql";
-                        var ps = values.Skip(exec ? 2 : 0).Select((v, i) => (Key: v.Name == "" ? "#" + i : v.Name, v.Value)).ToDictionary(v => v.Key, v => v.Value);
-                        if (!await ExecuteAsync(w, db, exec ? (string)values[0].Value : proc, ps, notify, true, next)) continue; break;
+                        var ps = values.Skip(2).ToDictionary(v => v.Name, v => v.Value);
+                        if (!await ExecuteAsync(w, db, (string)values[0].Value, ps, notify, true, next)) continue; break;
                     case 0x06: Done(w, 0xFD, 0x20, 0); break; // attention: acknowledge
                     default: return;
                 }
@@ -164,8 +159,7 @@ public sealed class SqlServerStub : IDisposable
         Reply reply; lock (replies) reply = wait.Success ? null : replies.LastOrDefault(a => a.Pattern.IsMatch(sql));
         if (wait.Success)
         {
-            string queue = wait.Groups[1].Success ? wait.Groups[1].Value.Replace("]]", "]") : wait.Groups[2].Value;
-            var rows = await ReceiveAsync(queue, wait.Groups[3].Success ? int.Parse(wait.Groups[3].Value, CultureInfo.InvariantCulture) : -1, next);
+            var rows = await ReceiveAsync(wait.Groups[1].Value.Replace("]]", "]"), int.Parse(wait.Groups[2].Value, CultureInfo.InvariantCulture), next);
             if (rows is null) return false;
             count = Result(w, BrokerColumns, rows, BrokerTypes);
         }
@@ -176,7 +170,6 @@ public sealed class SqlServerStub : IDisposable
             (count, status) = (0, 2);
         }
         else if (reply?.Columns is { } columns) count = Result(w, columns, reply.Rows);
-        else if (reply is not null) count = reply.Count;
         else if (Regex.IsMatch(sql, @"^\s*SELECT\b", RegexOptions.IgnoreCase)) count = Result(w, [""], []);
         if (rpc) { Done(w, 0xFF, status, count); w.Write((byte)0x79); w.Write(0); Done(w, 0xFE, (ushort)(status & 2), 0); }
         else Done(w, 0xFD, status, count);
@@ -185,13 +178,13 @@ public sealed class SqlServerStub : IDisposable
 
     async Task<object[][]> ReceiveAsync(string queue, int timeout, Task next)
     {
-        var until = DateTime.UtcNow.AddMilliseconds(Math.Max(timeout, 0));
+        var until = DateTime.UtcNow.AddMilliseconds(timeout);
         while (true)
         {
             Task signal;
             lock (queues) if (queues.Remove(queue, out var list)) return list.ToArray(); else signal = queued.Task;
-            int left = timeout < 0 ? -1 : (int)Math.Ceiling((until - DateTime.UtcNow).TotalMilliseconds);
-            if (timeout >= 0 && left <= 0) return [];
+            int left = (int)Math.Ceiling((until - DateTime.UtcNow).TotalMilliseconds);
+            if (left <= 0) return [];
             if (await Task.WhenAny(signal, next, Task.Delay(left)) == next) return null;
         }
     }
@@ -201,15 +194,13 @@ public sealed class SqlServerStub : IDisposable
     static long Result(BinaryWriter w, string[] columns, object[][] rows, object[] types = null)
     {
         var samples = columns.Select((_, c) => rows.Select(x => x[c]).FirstOrDefault(v => v is not null) ?? types?[c]).ToArray();
-        var scales = columns.Select((_, c) => rows.Select(x => x[c]).OfType<decimal>().Select(d => (int)d.Scale).DefaultIfEmpty().Max()).ToArray();
         w.Write((byte)0x81); w.Write((ushort)columns.Length);
         for (int c = 0; c < columns.Length; c++)
         {
             w.Write(0); w.Write((ushort)1); // user type, flags: nullable
             w.Write(samples[c] switch
             {
-                int => [0x26, 4], long => [0x26, 8], bool => [0x68, 1], double => [0x6D, 8], Guid => [0x24, 16],
-                decimal => [0x6A, 17, 38, (byte)scales[c]], DateTime => [0x2A, 7], DateTimeOffset => [0x2B, 7],
+                int => [0x26, 4], long => [0x26, 8], DateTime => [0x2A, 7],
                 byte[] => [0xA5, 0xFF, 0xFF], _ => (byte[])[0xE7, 0xFF, 0xFF, .. Collation], // (n)varchar(max) go as PLP
             }); w.Write(B(columns[c]));
         }
@@ -229,12 +220,9 @@ public sealed class SqlServerStub : IDisposable
                 else
                 {
                     byte[] d = t switch
-                {
-                    int => BitConverter.GetBytes(Convert.ToInt32(v)), long => BitConverter.GetBytes(Convert.ToInt64(v)),
-                    bool => [(byte)(Convert.ToBoolean(v) ? 1 : 0)], double => BitConverter.GetBytes(Convert.ToDouble(v)),
-                    Guid => ((Guid)v).ToByteArray(), decimal => Decimal(Convert.ToDecimal(v), scales[c]),
-                    DateTime => DateTime2(Convert.ToDateTime(v).Ticks),
-                    _ => [.. DateTime2(((DateTimeOffset)v).UtcTicks), .. BitConverter.GetBytes((short)((DateTimeOffset)v).Offset.TotalMinutes)],
+                    {
+                        int => BitConverter.GetBytes(Convert.ToInt32(v)), long => BitConverter.GetBytes(Convert.ToInt64(v)),
+                        _ => DateTime2(Convert.ToDateTime(v).Ticks),
                     };
                     w.Write((byte)d.Length); w.Write(d);
                 }
@@ -243,44 +231,29 @@ public sealed class SqlServerStub : IDisposable
         return rows.Length;
     }
 
-    static byte[] Decimal(decimal m, int scale)
-    {
-        while (m.Scale < scale) m *= 1.0m;
-        return [(byte)(m < 0 ? 0 : 1), .. decimal.GetBits(m)[..3].SelectMany(BitConverter.GetBytes), 0, 0, 0, 0];
-    }
-
     static byte[] DateTime2(long ticks) => [.. BitConverter.GetBytes(ticks % TimeSpan.TicksPerDay)[..5], .. BitConverter.GetBytes(ticks / TimeSpan.TicksPerDay)[..3]];
 
-    /// <summary>An RPC parameter value (TYPE_INFO then data) as the clients send them.</summary>
+    /// <summary>An RPC parameter value (TYPE_INFO then data): nvarchar, varbinary, int/bigint, bit, datetime, datetimeoffset.</summary>
     static object Value(BinaryReader r)
     {
-        byte t = r.ReadByte(); int scale = 0;
-        if (t is 0xE7 or 0xEF or 0xA7 or 0xAF or 0xA5 or 0xAD) // n/var/char, var/binary
+        byte t = r.ReadByte();
+        if (t is 0xE7 or 0xA5) // nvarchar, varbinary
         {
-            int max = r.ReadUInt16(); bool text = t is not (0xA5 or 0xAD);
-            if (text) r.ReadBytes(5); // collation
+            int max = r.ReadUInt16();
+            if (t == 0xE7) r.ReadBytes(5); // collation
             byte[] b = max == 0xFFFF ? Plp(r) : r.ReadUInt16() is var length && length == 0xFFFF ? null : r.ReadBytes(length);
-            return b is null || !text ? b : t is 0xE7 or 0xEF ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b);
+            return b is null || t == 0xA5 ? b : Encoding.Unicode.GetString(b);
         }
-        if (t is 0x29 or 0x2A or 0x2B) scale = r.ReadByte();
-        else if (t != 0x28) { r.ReadByte(); if (t is 0x6A or 0x6C) { r.ReadByte(); scale = r.ReadByte(); } }
+        int scale = r.ReadByte(); // the maximum length, or the scale of a datetimeoffset
         int n = r.ReadByte(); var d = r.ReadBytes(n);
         if (n == 0) return null;
         long Le(int at, int count) { long v = 0; for (int i = count - 1; i >= 0; i--) v = v << 8 | d[at + i]; return v; }
-        long Time(int count) => Le(0, count) * (long)Math.Pow(10, 7 - scale);
-        DateTime Date(int at, long ticks) => new(Le(at, 3) * TimeSpan.TicksPerDay + ticks);
         return t switch
         {
-            0x26 => n switch { 1 => d[0], 2 => (short)Le(0, 2), 4 => (int)Le(0, 4), _ => (object)Le(0, 8) },
+            0x26 => n == 4 ? (int)Le(0, 4) : (object)Le(0, 8),
             0x68 => d[0] != 0,
-            0x6D => n == 4 ? BitConverter.ToSingle(d) : (object)BitConverter.ToDouble(d),
-            0x24 => new Guid(d),
-            0x6A or 0x6C => new decimal((int)Le(1, 4), n > 5 ? (int)Le(5, 4) : 0, n > 9 ? (int)Le(9, 4) : 0, d[0] == 0, (byte)scale),
-            0x6F => n == 8 ? new DateTime(1900, 1, 1).AddDays((int)Le(0, 4)).AddTicks(Le(4, 4) * 100000 / 3) : new DateTime(1900, 1, 1).AddDays(Le(0, 2)).AddMinutes(Le(2, 2)),
-            0x28 => Date(0, 0),
-            0x29 => new TimeSpan(Time(n)),
-            0x2A => Date(n - 3, Time(n - 3)),
-            0x2B => new DateTimeOffset(Date(n - 5, Time(n - 5)).AddMinutes((short)Le(n - 2, 2)), TimeSpan.FromMinutes((short)Le(n - 2, 2))),
+            0x6F => new DateTime(1900, 1, 1).AddDays((int)Le(0, 4)).AddTicks(Le(4, 4) * 100000 / 3),
+            0x2B => new DateTimeOffset(new DateTime(Le(n - 5, 3) * TimeSpan.TicksPerDay + Le(0, n - 5) * (long)Math.Pow(10, 7 - scale)).AddMinutes((short)Le(n - 2, 2)), TimeSpan.FromMinutes((short)Le(n - 2, 2))),
             _ => throw new NotSupportedException($"TDS type 0x{t:X2}"),
         };
     }
