@@ -199,14 +199,7 @@ namespace Platform.Logging
             while (true)
             {
                 // The worker sleeps until the flush period ends, a flush is requested or Dispose is called.
-                try
-                {
-                    await _Wake.WaitAsync(FlushPeriod);
-                }
-                catch (ObjectDisposedException)
-                {
-                    return;
-                }
+                await _Wake.WaitAsync(FlushPeriod);
 
                 // Everything queued when the worker wakes is written, one batch at a time.
                 while (_Queue.TryTake(out PlatformBatchLoggerMessage message))

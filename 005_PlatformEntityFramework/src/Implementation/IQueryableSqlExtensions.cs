@@ -29,18 +29,11 @@ namespace Platform.EntityFramework.Implementation
     /// </summary>
     public static class IQueryableSqlExtensions
     {
-        private static readonly TypeInfo QueryCompilerTypeInfo = typeof(QueryCompiler).GetTypeInfo();
         private static readonly FieldInfo QueryCompilerField = typeof(EntityQueryProvider).GetField("_queryCompiler", BindingFlags.Instance | BindingFlags.NonPublic);
         /// <summary>
         /// The query context factory's non-public Dependencies property, which holds the current context.
         /// </summary>
         private static readonly PropertyInfo DependenciesProperty = typeof(RelationalQueryContextFactory).GetProperty("Dependencies", BindingFlags.Instance | BindingFlags.NonPublic);
-        /// <summary>
-        /// Single throws during type initialization if the field is absent, which makes every
-        /// member of this class unusable.
-        /// </summary>
-        private static readonly FieldInfo DataBaseField = QueryCompilerTypeInfo.DeclaredFields.Single(x => x.Name == "_database");
-        private static readonly PropertyInfo DatabaseDependenciesField = typeof(Database).GetTypeInfo().DeclaredProperties.Single(x => x.Name == "Dependencies");
         private static readonly PropertyInfo QueryContextFactoryDependenciesProperty = DependenciesProperty;
 
         public static string GetConnectionString(this DbContext context)

@@ -11,16 +11,13 @@ using Platform.EntityFramework.Abstract;
 namespace Platform.EntityFramework.Implementation
 {
     /// <summary>
-    /// SQL extractor that takes the SQL from EF's ToQueryString(). If _queryCompiler or
-    /// _database is missing, the static initializers throw on first use.
+    /// SQL extractor that takes the SQL from EF's ToQueryString(). If _queryCompiler is
+    /// missing, the static initializer throws on first use.
     /// </summary>
     public class QuerySqlExtractorEFCore2 : IQuerySqlExtractor
     {
-        private static readonly TypeInfo QueryCompilerTypeInfo = typeof(QueryCompiler).GetTypeInfo();
         private static readonly FieldInfo QueryCompilerField = typeof(EntityQueryProvider)
             .GetTypeInfo().DeclaredFields.First(x => x.Name == "_queryCompiler");
-        private static readonly FieldInfo DataBaseField = QueryCompilerTypeInfo.DeclaredFields.Single(x => x.Name == "_database");
-        private static readonly PropertyInfo DatabaseDependenciesField = typeof(Database).GetTypeInfo().DeclaredProperties.Single(x => x.Name == "Dependencies");
 
         //This method is not perfect because IQueryable simply doesn't provide access to QueryContext, but it _is_ useful for testing. 
         public string ToSql<TEntity>(IQueryable<TEntity> query) where TEntity : class
