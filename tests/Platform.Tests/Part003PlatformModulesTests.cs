@@ -430,8 +430,11 @@ namespace Platform.Tests
                 lock (Resources) Resources.Add(resource);
                 AddDisposable(resource);
                 if (++StartCalls == 1) throw new InvalidOperationException("first start fails");
+                DuringStart?.Invoke();
                 return Task.CompletedTask;
             }
+
+            public Action DuringStart;
 
             public readonly AsyncAutoResetEvent Working = new AsyncAutoResetEvent(false);
 
@@ -478,20 +481,50 @@ namespace Platform.Tests
         [Fact]
         public async Task ModuleTask_Disabled_WaitsForRestart()
         {
-            var task = new RetryingTask(null, new SlotRecorder()) { Enabled = false, CanStartCalls = 2, StartCalls = 1 };
+            var capture = new Capture();
+            var task = new RetryingTask(LoggerFactory.Create(b => b.AddProvider(capture)), new SlotRecorder()) { Enabled = false, CanStartCalls = 2, StartCalls = 1 };
             using (var cts = new CancellationTokenSource())
             {
                 var run = task.RunAsync(cts.Token);
-                await Task.Delay(200);
-                Assert.Equal(2, task.CanStartCalls);
+                await Until(() => { lock (capture.Entries) return capture.Entries.Any(e => e.Text.Contains("Task Disabled")); }, "the task to be disabled");
 
+                // Enabling alone does not start it; Restart does.
                 task.Enabled = true;
+                Assert.False(await task.IsStarted.WaitAsync(TimeSpan.FromMilliseconds(300), CancellationToken.None));
+                Assert.Equal(2, task.CanStartCalls);
                 task.Restart();
                 Assert.True(await task.IsStarted.WaitAsync(Long, CancellationToken.None));
 
                 cts.Cancel();
                 await run.WaitAsync(Long);
             }
+        }
+
+        [Fact]
+        public async Task ModuleTask_RestartOrStopDuringStart_StillStopsThatStart()
+        {
+            var task = new RetryingTask(null, new SlotRecorder()) { CanStartCalls = 2, StartCalls = 1 };
+            var started = new List<bool>();
+            task.IsStartedObservable.Subscribe(s => { lock (started) started.Add(s); });
+            var firstDisposedBeforeRestart = false;
+            using (var cts = new CancellationTokenSource())
+            {
+                // The first start asks for a restart and the second for the end, both before the start returns.
+                task.DuringStart = () =>
+                {
+                    if (task.StartCalls == 2) { task.Restart(); return; }
+                    firstDisposedBeforeRestart = task.Resources[0].IsDisposed;
+                    cts.Cancel();
+                };
+
+                await task.RunAsync(cts.Token).WaitAsync(Long);
+            }
+
+            Assert.Equal(3, task.StartCalls);
+            Assert.True(firstDisposedBeforeRestart);
+            Assert.True(task.Resources[1].IsDisposed);
+            Assert.False(task.IsStarted.IsSet);
+            Assert.Equal(new[] { true, false, true, false }, started);
         }
 
         class TimerTask : ModuleTaskWithTimerAction

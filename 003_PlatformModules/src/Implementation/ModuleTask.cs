@@ -154,17 +154,26 @@ namespace Platform.Modules.Implementation
                     using (var stopSource = CancellationTokenSource
                         .CreateLinkedTokenSource(cancellationToken, RestartTokenSource.Token))
                     {
-                        await StartRunnerAsync(stopSource.Token);
+                        var started = await StartRunnerAsync(stopSource.Token);
 
                         //  Check if terminating
                         if (cancellationToken.IsCancellationRequested)
                         {
+                            // A start that completed is still stopped, so its resources are released.
+                            if (started)
+                            {
+                                await StopRunnerAsync();
+                            }
                             break;
                         }
 
                         //  Check if restarted during OnStartAsync
                         if (RestartTokenSource.IsCancellationRequested)
                         {
+                            if (started)
+                            {
+                                await StopRunnerAsync();
+                            }
                             // The source is swapped under the lock, so that Restart never cancels
                             // a source that has already been disposed.
                             lock (Mutex)
