@@ -713,7 +713,7 @@ namespace Platform.Tests
         // ---------- job 8: static access and interactive settings ----------
 
         [Fact]
-        public void StaticProviders_AndInteractiveSettings()
+        public void StaticLoggers_AndInteractiveSettings()
         {
             var host = new ModuleHost("P3Settings", "P3:K=cmd") { Folder = TempFolder() };
             host.DefaultSettings["Logging:Console:IsEnabled"] = "false";
@@ -726,8 +726,6 @@ namespace Platform.Tests
 
             Assert.NotNull(LoggingProvider.Create<Part003PlatformModulesTests>());
             Assert.NotNull(LoggingProvider.Create("P3"));
-            Platform.Modules.Implementation.ServiceProvider.Initialize(host.Provider);
-            Assert.Same(host.Provider, Platform.Modules.Implementation.ServiceProvider.GetProvider());
         }
     }
 }

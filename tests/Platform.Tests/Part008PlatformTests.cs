@@ -314,6 +314,7 @@ namespace Platform.Tests
         public async Task BasicAuth_FuncAndVerifierOverloads_ChallengeSucceedFailAndEvents()
         {
             var succeeded = new List<string>();
+            var failures = new List<Exception>();
             var challenges = new List<Exception>();
             var (app, client) = await StartAuthWebAsync(b => b.AddBasicAuthentication(o =>
             {
@@ -321,6 +322,7 @@ namespace Platform.Tests
                 o.Events = new BasicAuthenticationEvents
                 {
                     OnAuthenticationSucceeded = c => { succeeded.Add(c.UserId); return Task.CompletedTask; },
+                    OnAuthenticationFailed = c => { failures.Add(c.Exception); return Task.CompletedTask; },
                     OnChallenge = c => { challenges.Add(c.AuthenticateFailure); return Task.CompletedTask; }
                 };
             }, c => Task.FromResult(c.username == "alice" && c.password == "s:ecret")));
@@ -338,7 +340,7 @@ namespace Platform.Tests
                 Assert.Equal(new[] { "alice" }, succeeded);
                 Assert.Equal(2, challenges.Count);
                 Assert.Null(challenges[0]);
-                Assert.NotNull(challenges[1]);
+                Assert.Same(Assert.Single(failures), challenges[1]);
             }
 
             var (app2, client2) = await StartAuthWebAsync(b => b.AddBasicAuthentication<PwVerifier>(o => o.Realm = "v"));
@@ -373,9 +375,9 @@ namespace Platform.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, noRealm.StatusCode);
             Assert.Equal("Basic realm=\"\"", H(noRealm, "WWW-Authenticate"));
             Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Get(B64("nocolon")))).StatusCode);
-            Assert.Empty(failures);
             Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Get("!!!"))).StatusCode);
-            Assert.IsType<FormatException>(Assert.Single(failures));
+            Assert.Equal(2, failures.Count);
+            Assert.All(failures, f => Assert.IsType<FormatException>(f));
 
             var teapot = Get(null);
             teapot.Headers.Add("X-Teapot", "1");
@@ -448,6 +450,8 @@ namespace Platform.Tests
             gb.UseKestrel().UseUrls("http://127.0.0.1:0");
             generic.AddWebHost(gb);
             await RunWebModuleHostAsync(generic, () => generic.WebHost, "startup 1");
+            // The generic host also publishes its provider through the static ServiceProvider.
+            Assert.Same(generic.Provider, Platform.Modules.Implementation.ServiceProvider.GetProvider());
         }
 
         // ---------- J5: OData model from EF Core ----------

@@ -68,24 +68,18 @@ namespace Platform.Asp.Implementation
         {
             await base.StartAsync();
 
-            _Cancellation = new CancellationTokenSource();
-            _WebTask = WebHost.StartAsync(_Cancellation.Token);
-            await _WebTask;
+            await WebHost.StartAsync();
         }
 
         public override async Task StopAsync()
         {
             // The web server is stopped before the base module stops, and disposed only after it,
             // because the base module still uses its services.
-            _Cancellation.Cancel();
-            await _WebTask;
             await WebHost.StopAsync();
             await base.StopAsync();
             WebHost.Dispose();
         }
 
-        private Task _WebTask;
-        private CancellationTokenSource _Cancellation;
         private Func<IConfiguration, WebHostBuilder> _WebHostBuilder;
     }
 }

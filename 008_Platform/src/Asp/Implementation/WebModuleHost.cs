@@ -15,9 +15,6 @@ namespace Platform.Asp.Implementation
     /// </summary>
     public class WebModuleHost : ModuleHost
     {
-        Task _WebTask;
-        CancellationTokenSource _Cancellation;
-
         public IWebHost WebHost { get; private set; }
 
         public WebModuleHost(string name, params string[] args) : base(name, args) { }
@@ -62,20 +59,16 @@ namespace Platform.Asp.Implementation
         public override async Task StartAsync()
         {
             await base.StartAsync();
-            _Cancellation=new CancellationTokenSource();
             // The web host runs in the background, so StartAsync returns without waiting for it to
             // stop.
-            _WebTask = WebHost.StartAsync(_Cancellation.Token);
-            await _WebTask;
+            await WebHost.StartAsync();
         }
 
         public override async Task StopAsync()
         {
-            // Requires StartAsync to have run first, otherwise both fields are null.
-            _Cancellation.Cancel();
+            // Requires StartAsync to have run first.
             // The web host shuts down first, then the base host; the web host is disposed last,
             // because the base host still uses its services.
-            await _WebTask;
             await WebHost.StopAsync();
             await base.StopAsync();
             WebHost.Dispose();

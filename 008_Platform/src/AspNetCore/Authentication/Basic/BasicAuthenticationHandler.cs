@@ -41,6 +41,8 @@ namespace Platform.AspNetCore.Authentication.Basic
                 return AuthenticateResult.NoResult();
             }
 
+            // Every failure, a bad header or wrong credentials, goes through the catch below and so
+            // raises the AuthenticationFailed event.
             try
             {
                 var encoded = authorization.Substring(BasicAuthenticationDefaults.AuthenticationScheme.Length).Trim();
@@ -48,14 +50,14 @@ namespace Platform.AspNetCore.Authentication.Basic
                 var separator = credentials.IndexOf(':');
                 if (separator < 0)
                 {
-                    return AuthenticateResult.Fail("Invalid basic authentication header");
+                    throw new FormatException("Invalid basic authentication header");
                 }
 
                 var username = credentials.Substring(0, separator);
                 var password = credentials.Substring(separator + 1);
                 if (!await _verifier.Authenticate(username, password))
                 {
-                    return AuthenticateResult.Fail("Invalid username or password");
+                    throw new UnauthorizedAccessException("Invalid username or password");
                 }
 
                 var claims = new[]
