@@ -536,10 +536,10 @@ namespace Platform.Tests
 
             protected override Task<TimeSpan?> GetIdleDurationAsync(CancellationToken cancellationToken) => Task.FromResult(Idle);
 
-            protected override Task OnTimerAsync(CancellationToken cancellationToken)
+            // The third run lasts until the stop.
+            protected override async Task OnTimerAsync(CancellationToken cancellationToken)
             {
-                Runs++;
-                return Task.CompletedTask;
+                if (++Runs == 3) await Task.Delay(-1, cancellationToken);
             }
         }
 
@@ -548,16 +548,27 @@ namespace Platform.Tests
         {
             var capture = new Capture();
             var task = new TimerTask(LoggerFactory.Create(b => b.AddProvider(capture).SetMinimumLevel(LogLevel.Trace)));
+            int Waits() { lock (capture.Entries) return capture.Entries.Count(e => e.Text.Contains("No timer run")); }
+
+            // No idle time: no run; stopped while waiting (the event starts set, so the second wait is the real one).
             using (var cts = new CancellationTokenSource())
             {
                 var run = task.RunAsync(cts.Token);
-                Assert.True(await task.IsStarted.WaitAsync(Long, CancellationToken.None));
-                await Task.Delay(200);
-                Assert.Equal(0, task.Runs); // no idle time: no run
+                await Until(() => Waits() == 2, "the timer to wait with no run");
+                cts.Cancel();
+                await run.WaitAsync(Long);
+            }
+            Assert.Equal(0, task.Runs);
+            var waits = Waits();
 
+            // Run again, then stopped while running the action.
+            using (var cts = new CancellationTokenSource())
+            {
+                var run = task.RunAsync(cts.Token);
+                await Until(() => Waits() > waits, "the timer to wait again");
                 task.Idle = TimeSpan.FromMilliseconds(20);
                 task.RecalculateTimer();
-                await Until(() => task.Runs >= 3, "three timer runs");
+                await Until(() => task.Runs == 3, "three timer runs");
 
                 cts.Cancel();
                 await run.WaitAsync(Long);
