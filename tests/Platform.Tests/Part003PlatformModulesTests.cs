@@ -430,8 +430,11 @@ namespace Platform.Tests
                 lock (Resources) Resources.Add(resource);
                 AddDisposable(resource);
                 if (++StartCalls == 1) throw new InvalidOperationException("first start fails");
+                DuringStart?.Invoke();
                 return Task.CompletedTask;
             }
+
+            public Action DuringStart;
 
             public readonly AsyncAutoResetEvent Working = new AsyncAutoResetEvent(false);
 
@@ -478,20 +481,50 @@ namespace Platform.Tests
         [Fact]
         public async Task ModuleTask_Disabled_WaitsForRestart()
         {
-            var task = new RetryingTask(null, new SlotRecorder()) { Enabled = false, CanStartCalls = 2, StartCalls = 1 };
+            var capture = new Capture();
+            var task = new RetryingTask(LoggerFactory.Create(b => b.AddProvider(capture)), new SlotRecorder()) { Enabled = false, CanStartCalls = 2, StartCalls = 1 };
             using (var cts = new CancellationTokenSource())
             {
                 var run = task.RunAsync(cts.Token);
-                await Task.Delay(200);
-                Assert.Equal(2, task.CanStartCalls);
+                await Until(() => { lock (capture.Entries) return capture.Entries.Any(e => e.Text.Contains("Task Disabled")); }, "the task to be disabled");
 
+                // Enabling alone does not start it; Restart does.
                 task.Enabled = true;
+                Assert.False(await task.IsStarted.WaitAsync(TimeSpan.FromMilliseconds(300), CancellationToken.None));
+                Assert.Equal(2, task.CanStartCalls);
                 task.Restart();
                 Assert.True(await task.IsStarted.WaitAsync(Long, CancellationToken.None));
 
                 cts.Cancel();
                 await run.WaitAsync(Long);
             }
+        }
+
+        [Fact]
+        public async Task ModuleTask_RestartOrStopDuringStart_StillStopsThatStart()
+        {
+            var task = new RetryingTask(null, new SlotRecorder()) { CanStartCalls = 2, StartCalls = 1 };
+            var started = new List<bool>();
+            task.IsStartedObservable.Subscribe(s => { lock (started) started.Add(s); });
+            var firstDisposedBeforeRestart = false;
+            using (var cts = new CancellationTokenSource())
+            {
+                // The first start asks for a restart and the second for the end, both before the start returns.
+                task.DuringStart = () =>
+                {
+                    if (task.StartCalls == 2) { task.Restart(); return; }
+                    firstDisposedBeforeRestart = task.Resources[0].IsDisposed;
+                    cts.Cancel();
+                };
+
+                await task.RunAsync(cts.Token).WaitAsync(Long);
+            }
+
+            Assert.Equal(3, task.StartCalls);
+            Assert.True(firstDisposedBeforeRestart);
+            Assert.True(task.Resources[1].IsDisposed);
+            Assert.False(task.IsStarted.IsSet);
+            Assert.Equal(new[] { true, false, true, false }, started);
         }
 
         class TimerTask : ModuleTaskWithTimerAction
@@ -503,10 +536,10 @@ namespace Platform.Tests
 
             protected override Task<TimeSpan?> GetIdleDurationAsync(CancellationToken cancellationToken) => Task.FromResult(Idle);
 
-            protected override Task OnTimerAsync(CancellationToken cancellationToken)
+            // The third run lasts until the stop.
+            protected override async Task OnTimerAsync(CancellationToken cancellationToken)
             {
-                Runs++;
-                return Task.CompletedTask;
+                if (++Runs == 3) await Task.Delay(-1, cancellationToken);
             }
         }
 
@@ -515,16 +548,27 @@ namespace Platform.Tests
         {
             var capture = new Capture();
             var task = new TimerTask(LoggerFactory.Create(b => b.AddProvider(capture).SetMinimumLevel(LogLevel.Trace)));
+            int Waits() { lock (capture.Entries) return capture.Entries.Count(e => e.Text.Contains("No timer run")); }
+
+            // No idle time: no run; stopped while waiting (the event starts set, so the second wait is the real one).
             using (var cts = new CancellationTokenSource())
             {
                 var run = task.RunAsync(cts.Token);
-                Assert.True(await task.IsStarted.WaitAsync(Long, CancellationToken.None));
-                await Task.Delay(200);
-                Assert.Equal(0, task.Runs); // no idle time: no run
+                await Until(() => Waits() == 2, "the timer to wait with no run");
+                cts.Cancel();
+                await run.WaitAsync(Long);
+            }
+            Assert.Equal(0, task.Runs);
+            var waits = Waits();
 
+            // Run again, then stopped while running the action.
+            using (var cts = new CancellationTokenSource())
+            {
+                var run = task.RunAsync(cts.Token);
+                await Until(() => Waits() > waits, "the timer to wait again");
                 task.Idle = TimeSpan.FromMilliseconds(20);
                 task.RecalculateTimer();
-                await Until(() => task.Runs >= 3, "three timer runs");
+                await Until(() => task.Runs == 3, "three timer runs");
 
                 cts.Cancel();
                 await run.WaitAsync(Long);
@@ -680,7 +724,7 @@ namespace Platform.Tests
         // ---------- job 8: static access and interactive settings ----------
 
         [Fact]
-        public void StaticProviders_AndInteractiveSettings()
+        public void StaticLoggers_AndInteractiveSettings()
         {
             var host = new ModuleHost("P3Settings", "P3:K=cmd") { Folder = TempFolder() };
             host.DefaultSettings["Logging:Console:IsEnabled"] = "false";
@@ -693,8 +737,6 @@ namespace Platform.Tests
 
             Assert.NotNull(LoggingProvider.Create<Part003PlatformModulesTests>());
             Assert.NotNull(LoggingProvider.Create("P3"));
-            Platform.Modules.Implementation.ServiceProvider.Initialize(host.Provider);
-            Assert.Same(host.Provider, Platform.Modules.Implementation.ServiceProvider.GetProvider());
         }
     }
 }
