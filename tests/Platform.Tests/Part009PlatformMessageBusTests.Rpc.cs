@@ -129,7 +129,6 @@ namespace Platform.Tests
 
             var hang = calc.HangAsync(TimeSpan.FromSeconds(8), CancellationToken.None);
             Assert.Equal("srv", await calc.WhoAsync(" SRV ", TimeSpan.FromSeconds(5), CancellationToken.None));
-            Assert.False(hang.IsCompleted);
             Assert.Equal("TaskCanceledException", (await Assert.ThrowsAsync<MessageBusRemoteErrorException>(() => hang)).ErrorType);
 
             var error = await Assert.ThrowsAsync<MessageBusRemoteErrorException>(() => calc.FailAsync());

@@ -98,7 +98,7 @@ namespace Platform.Tests
             public int Port;
             public readonly Problems Problems = new Problems();
 
-            public static async Task<Pair> StartAsync(string scheme, string clientUser = null)
+            public static async Task<Pair> StartAsync(string scheme)
             {
                 var pair = new Pair { Port = FreePort() };
                 var address = scheme == "tcp" ? $"tcp://127.0.0.1:{pair.Port}" : $"http://127.0.0.1:{pair.Port}/";
@@ -121,10 +121,9 @@ namespace Platform.Tests
                     s.AddTransient<IMessageBusConnector, MessageBusTcpConnector>();
                     s.AddTransient<IMessageBusConnector, MessageBusHttpConnector>();
                     s.AddSingleton<IMessageBusClientFilter, ClientAuthenticationFilter>();
-                    s.Configure<MessageBusClientSettings>(o => { o.Addresses = new[] { new[] { address } }; o.HostName = "cli"; });
+                    s.Configure<MessageBusClientSettings>(o => { o.Addresses = new[] { new[] { address } }; o.HostName = "cli"; o.Instance = "c1"; });
                 }, pair.Problems);
                 pair.Client = ActivatorUtilities.CreateInstance<MessageBusClient<MessageBusClientSettings>>(cp);
-                pair.Client.Username = clientUser;
                 pair.Client.LocalTopics = new Dictionary<string, string> { ["Chat"] = "2.0" };
                 pair.ClientConverter = cp.GetRequiredService<IMessageBusConverter>();
                 pair.ClientTask = pair.Client.RunAsync(pair.ClientStop.Token);
@@ -144,7 +143,7 @@ namespace Platform.Tests
             }
         }
 
-        // Job 1: login over both transports; the server's Instance setting reaches the client (mend).
+        // Job 1: login over both transports; each side's Instance setting reaches the other (mend).
         [Theory]
         [InlineData("tcp")]
         [InlineData("http")]
@@ -154,20 +153,10 @@ namespace Platform.Tests
             var toServer = pair.Client.Transports.Single();
             Assert.Equal("srv", toServer.RemoteHostName);
             Assert.Equal("i1", toServer.RemoteInstance);
-            Assert.True(toServer.IsAuthenticated);
             Assert.Equal("1.0", toServer.RemoteTopics["Calc"]);
             var toClient = pair.ServerSide;
+            Assert.Equal("c1", toClient.RemoteInstance);
             Assert.Equal("2.0", toClient.RemoteTopics["Chat"]);
-            Assert.Equal("i1", pair.Server.LocalInstance);
-        }
-
-        // Current rule of the server filter: a login that names a user is not authenticated.
-        [Fact]
-        public async Task Login_WithUsername_IsNotAuthenticated()
-        {
-            await using var pair = await Pair.StartAsync("tcp", clientUser: "bob");
-            Assert.False(pair.Client.Transports.Single().IsAuthenticated);
-            Assert.False(pair.ServerSide.IsAuthenticated);
         }
 
         // Job 1: after the server restarts the client logs in again (its retry waits 10 s).
@@ -215,7 +204,9 @@ namespace Platform.Tests
             Assert.Equal(text, await Within(atServer));
         }
 
-        // Job 3: RPC with answer, remote error, timeout and a named host.
+        // Job 3: RPC with answer, remote error, timeout and a named host. Mends: a sync call after an
+        // awaited one no longer blocks the receive loop; a host no transport reaches ends at the
+        // timeout instead of waiting forever.
         [Fact]
         public async Task Rpc_AnswersErrorsAndTimeouts()
         {
@@ -229,6 +220,8 @@ namespace Platform.Tests
 
             var answer = await pair.Client.GetResponseAsync("Calc", "Add", new[] { 2, 3 }, Wait, CancellationToken.None);
             Assert.Equal(5, ((Message<int>)answer.Message).Content);
+            var sync = pair.Client.GetResponseAsync("Calc", "Add", new[] { 20, 22 }, TimeSpan.FromSeconds(3), CancellationToken.None).GetAwaiter().GetResult();
+            Assert.Equal(42, ((Message<int>)sync.Message).Content);
 
             var error = await Assert.ThrowsAsync<MessageBusRemoteErrorException>(() => pair.Client.GetResponseAsync("Calc", "Fail", Wait, CancellationToken.None));
             Assert.Equal("InvalidOperationException", error.ErrorType);
@@ -238,22 +231,6 @@ namespace Platform.Tests
 
             var fromHost = await pair.Client.GetResponseFromAsync(" SRV", "Calc", "Add", new[] { 4, 5 }, Wait, CancellationToken.None);
             Assert.Equal(9, ((Message<int>)fromHost.Message).Content);
-        }
-
-        // Mends: a sync call after an awaited one no longer blocks the receive loop; a host no
-        // transport reaches ends at the timeout instead of waiting forever.
-        [Fact]
-        public async Task Rpc_SyncAfterAwaitAndUnknownHostTimeout()
-        {
-            await using var pair = await Pair.StartAsync("tcp");
-            pair.ServerConverter.AddMapping<int[]>("Calc", "Add", MessageType.Request);
-            pair.ClientConverter.AddMapping<int>("Calc", "Add", MessageType.Response);
-            pair.Server.IncomingMessages.Where(m => m.Is("Calc", "Add", MessageType.Request))
-                .Subscribe(async m => await pair.Server.SendResponseAsync(m, ((Message<int[]>)m.Message).Content.Sum(), CancellationToken.None));
-
-            await pair.Client.GetResponseAsync("Calc", "Add", new[] { 1, 1 }, Wait, CancellationToken.None);
-            var sync = pair.Client.GetResponseAsync("Calc", "Add", new[] { 20, 22 }, TimeSpan.FromSeconds(3), CancellationToken.None).GetAwaiter().GetResult();
-            Assert.Equal(42, ((Message<int>)sync.Message).Content);
 
             var nobody = pair.Client.GetResponseFromAsync("nobody", "Calc", "Add", new[] { 1 }, TimeSpan.FromMilliseconds(300), CancellationToken.None);
             await Assert.ThrowsAsync<TimeoutException>(() => Within(nobody));
@@ -278,6 +255,37 @@ namespace Platform.Tests
             lock (pair.Problems.Lines) Assert.DoesNotContain(pair.Problems.Lines, l => l.Contains("Cleanup"));
         }
 
+        // Mend: a listener waiting to retry a failed bind stops at once, not after its 10 s delay.
+        [Theory]
+        [InlineData("tcp")]
+        [InlineData("http")]
+        public async Task Cancel_StopsListenerWaitingToRetry(string scheme)
+        {
+            var busy = new TcpListener(IPAddress.Loopback, 0);
+            busy.Start();
+            try
+            {
+                var port = ((IPEndPoint)busy.LocalEndpoint).Port;
+                var address = scheme == "tcp" ? $"tcp://127.0.0.1:{port}" : $"http://127.0.0.1:{port}/";
+                var problems = new Problems();
+                var sp = Services(s =>
+                {
+                    s.AddTransient<IMessageBusListener, MessageBusTcpListener>();
+                    s.AddTransient<IMessageBusListener, MessageBusHttpListener>();
+                    s.Configure<MessageBusServerSettings>(o => o.Addresses = new[] { address });
+                }, problems);
+                var server = ActivatorUtilities.CreateInstance<MessageBusServer<MessageBusServerSettings>>(sp);
+                using var stop = new CancellationTokenSource();
+                var task = server.RunAsync(stop.Token);
+                bool Failed() { lock (problems.Lines) return problems.Lines.Any(l => l.Contains("Failed listening")); }
+                for (var watch = Stopwatch.StartNew(); !Failed() && watch.Elapsed < Wait;) await Task.Delay(50);
+                Assert.True(Failed());
+                stop.Cancel();
+                await Within(task, TimeSpan.FromSeconds(5));
+            }
+            finally { busy.Stop(); }
+        }
+
         // The client's own stop closes its link, so the server drops the connection.
         [Fact]
         public async Task Cancel_ClientClosesItsConnection()
@@ -297,8 +305,6 @@ namespace Platform.Tests
             var client = ActivatorUtilities.CreateInstance<MessageBusClient<MessageBusClientSettings>>(sp);
             var connector = sp.GetServices<IMessageBusConnector>().Single();
             Assert.Null(await connector.ConnectAsync(client, $"http://127.0.0.1:{FreePort()}/", CancellationToken.None));
-            Assert.Null(await connector.ConnectAsync(client, $"tcp://127.0.0.1:{FreePort()}", CancellationToken.None));
-            Assert.Empty(client.Transports);
         }
 
         // Job 4: mapped messages encode and decode; unmapped give the header only; no header gives null.

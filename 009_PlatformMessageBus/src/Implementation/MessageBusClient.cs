@@ -74,9 +74,7 @@ namespace Platform.MessageBus.Implementation
             // Connectors and transports are awaited before the loops, so connections close before
             // the loop task is observed.
             await Task.WhenAll(Connectors.Select(l => l.WaitUntilFinishedAsync()));
-            var transports = Transports;
-            await Task.WhenAll(transports.Select(t => t.DisconnectAsync(CancellationToken.None)));
-            await Task.WhenAll(transports.Select(t => t.WaitUntilFinishedAsync()));
+            await Task.WhenAll(Transports.Select(t => t.WaitUntilFinishedAsync()));
 
             if (Connections != null)
                 await Connections;

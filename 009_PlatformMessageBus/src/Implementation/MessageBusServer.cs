@@ -57,9 +57,7 @@ namespace Platform.MessageBus.Implementation
             // Listeners stop before transports are awaited, so no new transports arrive during the
             // wait.
             await Task.WhenAll(Listeners.Select(l => l.WaitUntilFinishedAsync()));
-            var transports = Transports;
-            await Task.WhenAll(transports.Select(t => t.DisconnectAsync(CancellationToken.None)));
-            await Task.WhenAll(transports.Select(t => t.WaitUntilFinishedAsync()));
+            await Task.WhenAll(Transports.Select(t => t.WaitUntilFinishedAsync()));
         }
     }
 }

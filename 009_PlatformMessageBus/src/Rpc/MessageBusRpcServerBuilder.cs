@@ -146,7 +146,6 @@ namespace Platform.MessageBus.Rpc
         {
             var topicName = info.DeclaringType.GetTopicName();
             var subjectName = info.GetSubjectName();
-            var isAsync = info.ReturnType.Name.StartsWith( "Task" );
 
             var contentParameters = info.GetContentParameters( subject );
 

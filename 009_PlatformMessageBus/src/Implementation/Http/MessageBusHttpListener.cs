@@ -73,7 +73,7 @@ namespace Platform.MessageBus.Implementation.Http
                                 {
                                     if (cancellationToken.IsCancellationRequested) return;
                                     Logger.Error(e, "Failed listening on HTTP");
-                                    await Task.Delay(TimeSpan.FromSeconds(10.0));
+                                    await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(10.0), cancellationToken));
                                 }
                             }
                         }
@@ -83,7 +83,8 @@ namespace Platform.MessageBus.Implementation.Http
                 {
                     if (cancellationToken.IsCancellationRequested) return;
                     Logger.Error(e, "Failed listening on HTTTP");
-                    await Task.Delay(TimeSpan.FromSeconds(10.0));
+                    // Cancelling ends the retry wait at once; WhenAny does not rethrow it.
+                    await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(10.0), cancellationToken));
                 }
             }
         }

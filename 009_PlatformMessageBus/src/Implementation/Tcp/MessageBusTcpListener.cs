@@ -65,7 +65,7 @@ namespace Platform.MessageBus.Implementation.Tcp
                                 {
                                     if (cancellationToken.IsCancellationRequested) return;
                                     Logger.Error(loggerContext, e, "Failed listening on TCP");
-                                    await Task.Delay(TimeSpan.FromSeconds(10.0));
+                                    await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(10.0), cancellationToken));
                                 }
                             }
                         }
@@ -75,7 +75,8 @@ namespace Platform.MessageBus.Implementation.Tcp
                 {
                     if (cancellationToken.IsCancellationRequested) return;
                     Logger.Error(loggerContext, e, "Failed listening on TCP");
-                    await Task.Delay(TimeSpan.FromSeconds(10.0));
+                    // Cancelling ends the retry wait at once; WhenAny does not rethrow it.
+                    await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(10.0), cancellationToken));
                 }
             }
         }
