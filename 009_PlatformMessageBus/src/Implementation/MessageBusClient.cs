@@ -74,6 +74,7 @@ namespace Platform.MessageBus.Implementation
             // Connectors and transports are awaited before the loops, so connections close before
             // the loop task is observed.
             await Task.WhenAll(Connectors.Select(l => l.WaitUntilFinishedAsync()));
+            await Task.WhenAll(Transports.Select(t => t.DisconnectAsync(CancellationToken.None)));
             await Task.WhenAll(Transports.Select(t => t.WaitUntilFinishedAsync()));
 
             if (Connections != null)

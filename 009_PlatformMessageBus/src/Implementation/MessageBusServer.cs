@@ -57,6 +57,7 @@ namespace Platform.MessageBus.Implementation
             // Listeners stop before transports are awaited, so no new transports arrive during the
             // wait.
             await Task.WhenAll(Listeners.Select(l => l.WaitUntilFinishedAsync()));
+            await Task.WhenAll(Transports.Select(t => t.DisconnectAsync(CancellationToken.None)));
             await Task.WhenAll(Transports.Select(t => t.WaitUntilFinishedAsync()));
         }
     }
