@@ -86,9 +86,9 @@ namespace Platform.Tests
             Assert.Equal(0, calls);
 
             // Cancelled during the back-off: returns normally.
-            using (var cts = new CancellationTokenSource(50))
+            using (var cts = new CancellationTokenSource())
             {
-                await Within(RetryTask.RetryAsync(failing, new RetryTaskSettings { MinimumDelay = TimeSpan.FromSeconds(10) }, cts.Token));
+                await Within(RetryTask.RetryAsync(() => { cts.Cancel(); return failing(); }, new RetryTaskSettings { MinimumDelay = TimeSpan.FromSeconds(10) }, cts.Token));
             }
             Assert.Equal(1, calls);
 
@@ -168,11 +168,11 @@ namespace Platform.Tests
         public async Task RepeatingTask_SwallowsCleanupErrorsAndStopsWhenCancelledDuringDelay()
         {
             var log = new List<string>();
-            using var cts = new CancellationTokenSource(50);
+            using var cts = new CancellationTokenSource();
             var settings = new RepeatingTaskSettings
             {
                 RetryDelay = TimeSpan.FromSeconds(10),
-                StartedLogger = () => log.Add("start"), StoppedLogger = () => log.Add("stop"), ErrorLogger = e => log.Add(e.Message),
+                StartedLogger = () => log.Add("start"), StoppedLogger = () => log.Add("stop"), ErrorLogger = e => { log.Add(e.Message); cts.Cancel(); },
                 CleanupTask = () => throw new InvalidOperationException("cleanup"),
                 WorkerTask = () => throw new InvalidOperationException("work")
             };

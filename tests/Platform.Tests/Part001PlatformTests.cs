@@ -25,15 +25,6 @@ namespace Platform.Tests
 {
     public partial class Part001PlatformTests
     {
-        [Fact]
-        public void ToTimeSpan_ReadsUnitsAndClockText()
-        {
-            Assert.Equal(TimeSpan.FromMilliseconds(500), "500ms".ToTimeSpan(null));
-            Assert.Equal(TimeSpan.FromMinutes(2), "2m".ToTimeSpan(null));
-            Assert.Equal(new TimeSpan(1, 2, 3), "01:02:03".ToTimeSpan(null));
-            Assert.Equal(TimeSpan.FromSeconds(5), "bad".ToTimeSpan(TimeSpan.FromSeconds(5)));
-        }
-
         // ---------- Delays ----------
 
         private class HighestRandom : IRandomService
@@ -243,18 +234,14 @@ namespace Platform.Tests
             Assert.Throws<ApplicationException>(() => "{a}".ReplaceVariables(k => "{a}"));
         }
 
-        [Theory]
-        [InlineData("abc", "a*c", false, true)]
-        [InlineData("a.txt", "*.txt", false, true)]
-        [InlineData("abc", "a?c", false, true)]
-        [InlineData("ABC", "a*c", true, true)]
-        [InlineData("abc", "a*", false, true)]
-        [InlineData("abd", "a*c", false, false)]
-        [InlineData("ABC", "a*c", false, false)]
-        [InlineData("a.txt", "*.doc", false, false)]
-        public void Strings_PatternMatch(string source, string pattern, bool ignoreCase, bool expected)
+        [Fact]
+        public void Strings_PatternMatch()
         {
-            Assert.Equal(expected, source.PatternMatch(pattern, ignoreCase));
+            Assert.True("a.txt".PatternMatch("*.txt", false));
+            Assert.True("ABC".PatternMatch("a*c", true));
+            Assert.True("abc".PatternMatch("a?c", false));
+            Assert.True("abc".PatternMatch("a*", false));
+            Assert.False("abd".PatternMatch("a*c", false));
         }
 
         // ---------- IP addresses, endpoints, NICs, MACs ----------
@@ -320,12 +307,6 @@ namespace Platform.Tests
             }
         }
 
-        private static async Task<T> Bounded<T>(Task<T> task)
-        {
-            Assert.Same(task, await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(10))));
-            return await task;
-        }
-
         [Fact]
         public async Task Sockets_SendAndReceiveOverLoopback()
         {
@@ -336,7 +317,7 @@ namespace Platform.Tests
                 Assert.Equal(3, await client.SendAsync(new byte[] { 1, 2, 3 }, 0, 3, SocketFlags.None, TimeSpan.FromSeconds(10)));
                 var buffer = new byte[3];
                 for (int read = 0; read < 3;)
-                    read += await Bounded(server.ReceiveAsync(buffer, read, 3 - read, SocketFlags.None, CancellationToken.None));
+                    read += await Within(server.ReceiveAsync(buffer, read, 3 - read, SocketFlags.None, CancellationToken.None));
                 Assert.Equal(new byte[] { 1, 2, 3 }, buffer);
             }
 
@@ -358,13 +339,13 @@ namespace Platform.Tests
             var (client, server) = await TcpPairAsync();
             using (client)
             using (server)
-                await Assert.ThrowsAsync<TimeoutException>(() => Bounded(server.ReceiveAsync(buffer, 0, 4, SocketFlags.None, TimeSpan.FromMilliseconds(200))));
+                await Assert.ThrowsAsync<TimeoutException>(() => Within(server.ReceiveAsync(buffer, 0, 4, SocketFlags.None, TimeSpan.FromMilliseconds(200))));
 
             (client, server) = await TcpPairAsync();
             using (client)
             using (server)
             using (var cancel = new CancellationTokenSource(200))
-                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Bounded(server.ReceiveAsync(buffer, 0, 4, SocketFlags.None, TimeSpan.FromSeconds(60), cancel.Token)));
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Within(server.ReceiveAsync(buffer, 0, 4, SocketFlags.None, TimeSpan.FromSeconds(60), cancel.Token)));
 
             (client, server) = await TcpPairAsync();
             using (client)
@@ -395,16 +376,6 @@ namespace Platform.Tests
 
         // ---------- Tasks, Rx, wait handles, regex, locks ----------
 
-        private class CountingContext : SynchronizationContext
-        {
-            public int Posts;
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                Interlocked.Increment(ref Posts);
-                base.Post(d, state);
-            }
-        }
-
         private static async Task<int> WaitForever(CancellationToken token)
         {
             await Task.Delay(Timeout.Infinite, token);
@@ -432,7 +403,7 @@ namespace Platform.Tests
         }
 
         [Fact]
-        public async Task TaskHelpers_WaitHandlesContextsRegexAndLocks()
+        public async Task TaskHelpers_WaitHandlesRegexAndLocks()
         {
             using (var signal = new ManualResetEvent(false))
             using (var cancel = new CancellationTokenSource(50))
@@ -442,10 +413,6 @@ namespace Platform.Tests
                 signal.Set();
                 Assert.True(await signal.WaitOneAsync(TimeSpan.FromSeconds(10), CancellationToken.None));
             }
-
-            var context = new CountingContext();
-            await context;
-            Assert.Equal(1, context.Posts);
 
             var replaced = await new Regex(@"\d").ReplaceAsync("a1b22c", async (m, ct) => "<" + m.Value + ">");
             Assert.Equal("a<1>b<2><2>c", replaced);

@@ -14,32 +14,17 @@ namespace Platform.Tests
             new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["Logging:Path"] = path }).Build().GetSection("Logging");
 
         [Fact]
-        public void SimpleFileLogger_AppendsStampedLinesToTheSectionPath()
+        public void SimpleFileLogger_AppendsStampedLinesSkipsBadFormatsAndOverwritesNamedFiles()
         {
             var folder = Path.Combine(Path.GetTempPath(), "part002-" + Guid.NewGuid().ToString("N"));
             try
             {
                 var section = Section(folder);
                 SimpleFileLogger.WriteLine(section, "hello {0}", 1);
+                SimpleFileLogger.WriteLine(section, "broken {", 1);
                 SimpleFileLogger.WriteLine(section, "bye");
                 var text = File.ReadAllText(Path.Combine(folder, "LoggingErrors.log"));
                 Assert.Matches(new Regex(@"^\d\d-\d\d-\d{4} \d\d:\d\d:\d\d\.\d{5} hello 1\r\n\d\d-\d\d-\d{4} \d\d:\d\d:\d\d\.\d{5} bye\r\n$"), text);
-            }
-            finally
-            {
-                if (Directory.Exists(folder)) Directory.Delete(folder, true);
-            }
-        }
-
-        [Fact]
-        public void SimpleFileLogger_SwallowsBadFormatsAndOverwritesNamedFiles()
-        {
-            var folder = Path.Combine(Path.GetTempPath(), "part002-" + Guid.NewGuid().ToString("N"));
-            try
-            {
-                var section = Section(folder);
-                SimpleFileLogger.WriteLine(section, "broken {", 1);
-                Assert.False(File.Exists(Path.Combine(folder, "LoggingErrors.log")));
                 SimpleFileLogger.WriteFile(section, "state.txt", "first");
                 SimpleFileLogger.WriteFile(section, "state.txt", "second");
                 Assert.Equal("second", File.ReadAllText(Path.Combine(folder, "state.txt")));

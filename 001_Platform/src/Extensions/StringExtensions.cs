@@ -390,7 +390,7 @@ namespace Platform.Extensions
 						if ( ti+1 < pattern.Length && source[si] == pattern[ti+1] ) { ti++; continue; }
 						// On the last source char '*' is also ended, so a trailing '*' still
 						// reaches the end of the pattern.
-						if ( (ti+1 < pattern.Length && source[si] == pattern[ti+1] ) || si == source.Length-1 ) ti++;
+						if ( si == source.Length-1 ) ti++;
 						break;
 					case '?': ti++; break;
 					default: 

@@ -21,7 +21,7 @@ namespace Platform.Tasks
         public bool IsBussy => this._IsEntered;
 
         /// <summary>Leaves the monitor, handing it to the next waiter.</summary>
-        public void Exit() => this.Release();
+        internal void Exit() => this.Release();
 
         /// <summary>
         /// Asynchronously lock to wait for exclusive access to the resource.
