@@ -47,7 +47,7 @@ namespace Platform.Extensions
 
 		private static long? ToInt64( this string source, int radix )
 		{
-			if ( string.IsNullOrEmpty( source ) || source.Length > 16 ) return null;
+			if ( string.IsNullOrEmpty( source ) || source.Length > 15 ) return null;
 			long value = 0;
 			foreach ( char c in source )
 			{
