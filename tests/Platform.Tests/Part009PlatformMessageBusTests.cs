@@ -143,7 +143,7 @@ namespace Platform.Tests
             }
         }
 
-        // Job 1: login over both transports; each side's Instance setting reaches the other (mend).
+        // Job 1: login over both transports; each side's Instance setting reaches the other and both sides are connected (mends).
         [Theory]
         [InlineData("tcp")]
         [InlineData("http")]
@@ -157,6 +157,7 @@ namespace Platform.Tests
             var toClient = pair.ServerSide;
             Assert.Equal("c1", toClient.RemoteInstance);
             Assert.Equal("2.0", toClient.RemoteTopics["Chat"]);
+            Assert.True(await pair.Server.IsConnected.WaitAsync(Wait, CancellationToken.None));
         }
 
         // Job 1: after the server restarts the client logs in again (its retry waits 10 s).

@@ -48,6 +48,8 @@ namespace Platform.MessageBus.MiddleWare
                 incoming.Transport.RemoteHostName = request.Content.HostName;
                 incoming.Transport.RemoteInstance = request.Content.Instance;
                 incoming.Transport.RemoteTopics = request.Content.Topics;
+                incoming.Transport.IsConnected = true;
+                ( (Implementation.MessageBusBase)bus ).UpdateTransport( incoming.Transport );
 
                 var login = new LoginResponseContent { IsSuccess = IsSuccess, HostName = bus.LocalHostName, Instance = bus.LocalInstance, Topics = bus.LocalTopics };
                 Logger.Debug( $"Received Login Request {IsSuccess}" );
