@@ -192,7 +192,7 @@ namespace Platform.Tests
         {
             var writer = new NetStringWriter();
             var date = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
-            Assert.Equal("Thu, 2 Jan 2020 03:04:05 GMT", writer.WriteDateTimeHttp(date));
+            Assert.Equal("Thu, 02 Jan 2020 03:04:05 GMT", writer.WriteDateTimeHttp(date));
             Assert.Equal("Thursday, 02-Jan-20 03:04:05 UTC", writer.WriteDateTimeRfc850(date));
             writer.WriteFormat("{0}={1}", "a", 1);
             writer.WriteTokenOrQuotedString(null);
@@ -232,6 +232,8 @@ namespace Platform.Tests
             Assert.ThrowsAny<Exception>(() => "%4".UriDecode(false));
             Assert.ThrowsAny<Exception>(() => "%zz".UriDecode(false));
             Assert.Throws<ApplicationException>(() => "{a}".ReplaceVariables(k => "{a}"));
+            Assert.Null("3w5e11264sgsn".ToInt32(36));
+            Assert.Null("3w5e11264sgsn".ToUInt16(36));
         }
 
         [Fact]

@@ -671,6 +671,36 @@ namespace Platform.Tests
             }
         }
 
+        class EmptySqlMonitor : ModuleTaskStoreMonitorSql
+        {
+            public readonly Resource Resource = new Resource();
+            public EmptySqlMonitor(IQueryChangeNotification notification, ILoggerFactory loggerFactory) : base(notification, loggerFactory) { }
+            protected override string SqlConnectionString => null;
+            protected override IEnumerable<string> GetSqlMonitorQueries() => new string[0];
+            protected override Task OnStartAsync(CancellationToken cancellationToken)
+            {
+                AddDisposable(Resource);
+                return base.OnStartAsync(cancellationToken);
+            }
+        }
+
+        [Fact]
+        public async Task SqlMonitor_WithNoQueries_StopsWithoutWarningAndDisposes()
+        {
+            var capture = new Capture();
+            using var provider = new ServiceCollection().AddLogging().AddOptions().AddQueryChangeNotifications().BuildServiceProvider();
+            var monitor = new EmptySqlMonitor(provider.GetService<IQueryChangeNotification>(), LoggerFactory.Create(b => b.AddProvider(capture)));
+            using (var cts = new CancellationTokenSource())
+            {
+                var run = monitor.RunAsync(cts.Token);
+                Assert.True(await monitor.IsStarted.WaitAsync(Long, CancellationToken.None));
+                cts.Cancel();
+                await run.WaitAsync(Long);
+            }
+            Assert.True(monitor.Resource.IsDisposed);
+            Assert.DoesNotContain(capture.Entries, e => e.Level >= LogLevel.Warning);
+        }
+
         // ---------- job 6: registration ----------
 
         interface IP3Marker { }

@@ -216,6 +216,24 @@ namespace Platform.Tests
             Assert.Throws<ArgumentException>(() => new List<ShopOrder>().AsQueryable().GetSql());
         }
 
+        class SchemaShop : DbContext
+        {
+            public SchemaShop() : base(new DbContextOptionsBuilder<SchemaShop>().UseSqlServer(ShopSqlServerConfigure.Cs).Options) { }
+            public DbSet<ShopOrder> Orders { get; set; }
+            protected override void OnModelCreating(ModelBuilder builder) => builder.Entity<ShopLine>().ToTable("Lines", "sales");
+        }
+
+        [Fact]
+        public void GetSql_KeepsASchemaTheModelGives()
+        {
+            using var ctx = new SchemaShop();
+            var query = ctx.Orders.Include(o => o.Lines).Where(o => o.Id > 0);
+            var sql = query.GetSql();
+            Assert.Contains("FROM [dbo].[Orders] AS [o]", sql);
+            Assert.Contains("JOIN [sales].[Lines] AS [l]", sql);
+            Assert.Equal(sql, new QuerySqlExtractorEFCore2().ToSql(query));
+        }
+
         [Fact]
         public async Task ToHashSetAsync_CollapsesEqualRows()
         {

@@ -46,7 +46,7 @@ namespace Platform.Tests
         private string[] Sent(int skip = 0) => Stub.Statements.Skip(skip).Select(s => s.Sql).Where(s => !s.StartsWith("WAITFOR")).ToArray();
 
         [Fact]
-        public void SqlTools_ExecutesGoBatchesWithAndWithoutTransaction()
+        public async Task SqlTools_ExecutesGoBatchesWithAndWithoutTransaction()
         {
             var tools = new SqlTools(Stub.ConnectionString);
             tools.Execute("UPDATE a SET x = 1\r\nGO\r\n  go  -- next\nUPDATE cargo SET gone = 'GO'\n GO ");
@@ -58,6 +58,9 @@ namespace Platform.Tests
             Stub.Fail("INSERT f", 547, "constraint");
             Assert.Throws<SqlException>(() => tools.ExecuteWithinTransaction("INSERT e\nGO\nINSERT f\nGO\nINSERT g"));
             Assert.Equal(new[] { "BEGIN TRANSACTION", "INSERT e", "INSERT f", "ROLLBACK TRANSACTION" }, Sent(6));
+
+            await tools.ExecuteWithinTransactionAsync("INSERT h\nGO\nINSERT i");
+            Assert.Equal(new[] { "BEGIN TRANSACTION", "INSERT h", "INSERT i", "COMMIT TRANSACTION" }, Sent(10));
         }
 
         [Fact]

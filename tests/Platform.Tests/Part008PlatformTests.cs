@@ -418,18 +418,28 @@ namespace Platform.Tests
             LoggingProvider.Initialize();
 
             host.Initialize();
+            ((IInteractiveSettingsService)host).GetProvider().Set("P8:K", "typed");
+            Assert.Equal("typed", host.Configuration["P8:K"]);
             await host.StartAsync();
             Assert.Same(host, web().Services.GetService<IModuleHost>());
             Assert.Same(host.Provider, Platform.Services.ServiceLocator.Provider);
             var address = web().ServerFeatures.Get<IServerAddressesFeature>().Addresses.First();
             using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) })
+            {
                 Assert.Equal(expected, await client.GetStringAsync(address + "/"));
-            Assert.Equal(1, module.Starts);
+                Assert.Equal(1, module.Starts);
+
+                // A restart restarts the modules while the web host keeps answering.
+                await host.RestartAsync();
+                Assert.Equal((2, 1), (module.Starts, module.Stops));
+                Assert.NotEmpty(await client.GetStringAsync(address + "/"));
+            }
 
             await host.StopAsync();
             Platform.Services.ServiceLocator.Provider = null;
-            Assert.Equal(1, module.Stops);
-            Assert.Equal(new[] { ModuleHostState.Initialized, ModuleHostState.Starting, ModuleHostState.Started, ModuleHostState.Stopping, ModuleHostState.Stopped }, states);
+            Assert.Equal(2, module.Stops);
+            var cycle = new[] { ModuleHostState.Starting, ModuleHostState.Started, ModuleHostState.Stopping, ModuleHostState.Stopped };
+            Assert.Equal(new[] { ModuleHostState.Initialized }.Concat(cycle).Concat(cycle), states);
         }
 
         [Fact]

@@ -46,6 +46,25 @@ namespace Platform.Tests
         Task<string> HelloAsync(string name);
     }
 
+    public interface IBusPartlyService
+    {
+        Task<string> PingAsync(string text);
+        [MessageBusSubject(ignore: true)]
+        Task<string> LocalAsync(string text);
+        [MessageBusSubject(ignore: true)]
+        string Label { get; set; }
+        [MessageBusSubject(ignore: true)]
+        event EventHandler<int> Changed;
+    }
+
+    public class BusPartlyService : IBusPartlyService
+    {
+        public Task<string> PingAsync(string text) => Task.FromResult("pong:" + text);
+        public Task<string> LocalAsync(string text) => Task.FromResult("local:" + text);
+        public string Label { get; set; }
+        public event EventHandler<int> Changed;
+    }
+
     public class BusCalcService : IBusCalcService, IBusGreeterService
     {
         public readonly List<string> Seen = new List<string>();
@@ -180,6 +199,25 @@ namespace Platform.Tests
             var values = host.Client.IncomingMessages.Where(m => m.Is("Calc", "Values")).Select(m => m.Message.GetContent()).FirstAsync().ToTask();
             host.Service.Values.OnNext(9);
             Assert.Equal(9, await Within(values));
+        }
+
+        // Issue 13: an ignored member stays off the bus, yet the generated client still implements it.
+        [Fact]
+        public async Task Rpc_IgnoredMembersBuildInTheClientAndAreNotSupported()
+        {
+            var builder = new MessageBusBuilder();
+            builder.AddServerService<IBusPartlyService>();
+            builder.AddClientService<IBusPartlyService>();
+            await using var host = await RpcHost.StartAsync((s, section) =>
+            {
+                builder.AddMessageBus(s, section);
+                s.AddSingleton<IBusPartlyService>(new BusPartlyService());
+            });
+            var partly = (IBusPartlyService)host.Client;
+
+            Assert.Equal("pong:x", await partly.PingAsync("x"));
+            await Assert.ThrowsAsync<NotSupportedException>(() => partly.LocalAsync("x"));
+            Assert.Throws<NotSupportedException>(() => partly.Label);
         }
     }
 }

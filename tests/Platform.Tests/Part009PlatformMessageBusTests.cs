@@ -342,6 +342,8 @@ namespace Platform.Tests
             Assert.Null(client.GetTimeout(" None "));
             Assert.Null(new MessageBusServerSettings { Timeout = "none" }.GetTimeout(""));
             Assert.Equal(TimeSpan.FromSeconds(5), client.GetTimeout("abc"));
+            Assert.Equal(TimeSpan.FromSeconds(5), client.GetTimeout("99999999d"));
+            Assert.Equal(TimeSpan.FromSeconds(5), client.GetTimeout("nans"));
         }
 
         // Job 4: no discovery resolves both sides and lists nothing.

@@ -47,12 +47,12 @@ namespace Platform.Extensions
 
 		private static long? ToInt64( this string source, int radix )
 		{
-			if ( string.IsNullOrEmpty( source ) || source.Length > 15 ) return null;
+			if ( string.IsNullOrEmpty( source ) ) return null;
 			long value = 0;
 			foreach ( char c in source )
 			{
 				int digit = Char.IsDigit( c ) ? c - '0' : Char.IsLetter( c ) ? Char.ToLowerInvariant( c ) - 'a' + 10 : radix;
-				if ( digit < 0 || digit >= radix ) return null;
+				if ( digit < 0 || digit >= radix || value > ( long.MaxValue - digit ) / radix ) return null;
 				value = value * radix + digit;
 			}
 			return value;
@@ -70,7 +70,7 @@ namespace Platform.Extensions
 			for ( int i = 0; i < units.Length; i++ )
 			{
 				if ( source.EndsWith( units[i] ) && double.TryParse( source.Substring( 0, source.Length - units[i].Length ), NumberStyles.Float, CultureInfo.InvariantCulture, out double value ) )
-					return TimeSpan.FromMilliseconds( value * milliseconds[i] );
+					return Math.Abs( value * milliseconds[i] ) < TimeSpan.MaxValue.TotalMilliseconds ? TimeSpan.FromMilliseconds( value * milliseconds[i] ) : @default;
 			}
 			return TimeSpan.TryParse( source, CultureInfo.InvariantCulture, out TimeSpan result ) ? result : @default;
 		}

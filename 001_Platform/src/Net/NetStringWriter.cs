@@ -59,7 +59,7 @@ namespace Platform.Net
         /// </summary>
         public string WriteDateTimeHttp(DateTime value)
         {
-            return value.ToUniversalTime().ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'", DateTimeFormatInfo.InvariantInfo);
+            return value.ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", DateTimeFormatInfo.InvariantInfo);
         }
 
         public string WriteDateTimeRfc822(DateTime value)

@@ -26,7 +26,7 @@ namespace Platform.Modules.Implementation
     /// </summary>
     public class ModuleHost : IModuleHost, IInteractiveSettingsService
     {
-        private IConfigurationProvider _InteractiveConfiguration;
+        protected IConfigurationProvider _InteractiveConfiguration;
         private CancellationTokenSource CancellationTokenSource;
         private Task Task;
 
@@ -194,7 +194,7 @@ namespace Platform.Modules.Implementation
             return _Modules.FirstOrDefault(m => m.Name == name);
         }
 
-        public async Task RestartAsync()
+        public virtual async Task RestartAsync()
         {
             await StopAsync();
             await StartAsync();

@@ -17,6 +17,7 @@ namespace Platform.Modules.Implementation
 	public abstract class ModuleTaskStoreMonitorSql : ModuleTaskStoreMonitor<List<QueryChangeMessage>>
 	{
 		private readonly ILogger Logger;
+		private bool IsNotificationStarted;
 
 		protected readonly IQueryChangeNotification Notification;
 		protected readonly IOptionsMonitor<ModuleTaskCacheRepositorySqlSettings> Options;
@@ -76,6 +77,7 @@ namespace Platform.Modules.Implementation
 			}
 
 			await Notification.StartAsync(SqlConnectionString, queries, cancellationToken);
+			IsNotificationStarted = true;
 
 			await base.OnStartAsync(cancellationToken);
 		}
@@ -83,8 +85,12 @@ namespace Platform.Modules.Implementation
 		protected override async Task OnCleanupAsync()
 		{
 			// Uses CancellationToken.None so the stop is not cut short by the cancelled task
-			// token.
-			await Notification.StopAsync(CancellationToken.None);
+			// token; a start with no queries started no notification, so there is none to stop.
+			if (IsNotificationStarted)
+			{
+				IsNotificationStarted = false;
+				await Notification.StopAsync(CancellationToken.None);
+			}
 
 			await base.OnCleanupAsync();
 		}

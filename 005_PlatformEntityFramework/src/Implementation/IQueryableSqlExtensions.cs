@@ -88,14 +88,15 @@ namespace Platform.EntityFramework.Implementation
 
         /// <summary>
         /// Takes the SQL from EF's ToQueryString() and adds the schema to names right after FROM or
-        /// JOIN, e.g. "FROM [Orders] AS [o]" becomes "FROM [dbo].[Orders] AS [o]". Matching is case-sensitive.
+        /// JOIN that have none, e.g. "FROM [Orders] AS [o]" becomes "FROM [dbo].[Orders] AS [o]" and
+        /// "FROM [sales].[Items]" stays. Matching is case-sensitive.
         /// </summary>
         private static string GetSql2<TEntity>(IQueryable<TEntity> query) where TEntity : class
         {
             var sql = query.ToQueryString();
                        
-            sql = Regex.Replace(sql, @"(FROM\s+)\[", @"$1[dbo].[");
-            sql = Regex.Replace(sql, @"(JOIN\s+)\[", @"$1[dbo].[");
+            sql = Regex.Replace(sql, @"(FROM\s+)\[(?=[^\]]*\](?!\.))", @"$1[dbo].[");
+            sql = Regex.Replace(sql, @"(JOIN\s+)\[(?=[^\]]*\](?!\.))", @"$1[dbo].[");
 
 
             return sql;

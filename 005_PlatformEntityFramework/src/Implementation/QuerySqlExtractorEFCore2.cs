@@ -29,9 +29,9 @@ namespace Platform.EntityFramework.Implementation
             var sql = query.ToQueryString();
 
             // "FROM [Orders]" and "JOIN [Lines]" become "FROM [dbo].[Orders]" and "JOIN
-            // [dbo].[Lines]".
-            sql = Regex.Replace(sql, @"(FROM\s+)\[", @"$1[dbo].[");
-            sql = Regex.Replace(sql, @"(JOIN\s+)\[", @"$1[dbo].[");
+            // [dbo].[Lines]"; a name that already has a schema keeps it.
+            sql = Regex.Replace(sql, @"(FROM\s+)\[(?=[^\]]*\](?!\.))", @"$1[dbo].[");
+            sql = Regex.Replace(sql, @"(JOIN\s+)\[(?=[^\]]*\](?!\.))", @"$1[dbo].[");
 
             return sql;
         }

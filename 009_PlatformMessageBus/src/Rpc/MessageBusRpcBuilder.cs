@@ -58,9 +58,11 @@ namespace Platform.MessageBus.Rpc
 				var subject = eventInfo.GetCustomAttribute<MessageBusSubjectAttribute> ();
 				
 				// A null subject means no attribute, which still generates; only an explicit
-				// Ignore suppresses the member.
+				// Ignore keeps the member off the bus.
 				if(subject?.Ignore != true)
 					PrepareSubjectEvent ( topic, subject, eventInfo );
+				else
+					PrepareSubjectIgnored( eventInfo );
 			}
 			
 			foreach( var propertyInfo in type.GetProperties())
@@ -68,6 +70,8 @@ namespace Platform.MessageBus.Rpc
 				var subject = propertyInfo.GetCustomAttribute<MessageBusSubjectAttribute> ();
 				if( subject?.Ignore != true )
 					PrepareSubjectProperty( topic, subject, propertyInfo );
+				else
+					PrepareSubjectIgnored( propertyInfo );
 			}
 			
 			// Special-name methods are property accessors and event add/remove, already covered by
@@ -77,6 +81,8 @@ namespace Platform.MessageBus.Rpc
 				var subject = methodInfo.GetCustomAttribute<MessageBusSubjectAttribute> ();
 				if( subject?.Ignore != true )
 					PrepareSubjectMethod( topic, subject, methodInfo );
+				else
+					PrepareSubjectIgnored( methodInfo );
 			}
 		}
 
@@ -111,6 +117,14 @@ namespace Platform.MessageBus.Rpc
 			PrepareSubjectRequestResponse( topic, subject, info );
 		}
 		
+		/// <summary>
+		/// Called for a member marked Ignore; writes nothing unless a generator must still
+		/// implement the member.
+		/// </summary>
+		protected virtual void PrepareSubjectIgnored ( MemberInfo info )
+		{
+		}
+
 		protected abstract void PrepareSubjectEvent( MessageBusTopicAttribute topic, MessageBusSubjectAttribute subject, EventInfo info );
 		
 		protected abstract void PrepareSubjectObservable ( MessageBusTopicAttribute topic, MessageBusSubjectAttribute subject, PropertyInfo info );

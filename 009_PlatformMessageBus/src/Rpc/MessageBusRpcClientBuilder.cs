@@ -95,6 +95,22 @@ namespace Platform.MessageBus.Rpc
 			}
 		}
 
+		protected override void PrepareSubjectIgnored ( MemberInfo info )
+		{
+			// The client implements the interface, so an ignored member is still written, as a
+			// member that is not supported.
+			var member = $"{info.DeclaringType.GetTypeName ()}.{info.Name}";
+			var notSupported = "throw new NotSupportedException();";
+
+			if( info is MethodInfo method )
+				BodyWriter.WriteLine ( $"\t\t{method.ReturnType.GetTypeName ()} {member}( {method.CreateParameterDeclaration ( null )} ) => {notSupported}" );
+			if( info is PropertyInfo property )
+				BodyWriter.WriteLine ( $"\t\t{property.PropertyType.GetTypeName ()} {member} {{ {( property.CanRead ? $"get => {notSupported} " : "" )}{( property.CanWrite ? $"set => {notSupported} " : "" )}}}" );
+			if( info is EventInfo eventInfo )
+				BodyWriter.WriteLine ( $"\t\tevent {eventInfo.EventHandlerType.GetTypeName ()} {member} {{ add => {notSupported} remove => {notSupported} }}" );
+			BodyWriter.WriteLine ();
+		}
+
 		protected override void PrepareSubjectEvent ( MessageBusTopicAttribute topic, MessageBusSubjectAttribute subject, EventInfo info )
 		{
 			var topicName = info.DeclaringType.GetTopicName ();

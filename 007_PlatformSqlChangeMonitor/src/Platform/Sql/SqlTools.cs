@@ -235,7 +235,7 @@ END
             }
         }
 
-        public Task ExecuteWithinTransactionAsync(string sql, CancellationToken cancellationToken = default(CancellationToken))
+        public Task ExecuteWithinTransactionAsync(string sql, CancellationToken cancellationToken)
         {
             return ExecuteWithinTransactionAsync(sql, false, cancellationToken);
         }

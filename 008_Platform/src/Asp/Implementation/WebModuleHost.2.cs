@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Configuration.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Platform.Modules.Abstract;
 using Platform.Modules.Implementation;
@@ -37,6 +39,8 @@ namespace Platform.Asp.Implementation
 
             Configuration = c.Build();
 
+            _InteractiveConfiguration = Configuration.Providers.OfType<MemoryConfigurationProvider>().Last();
+
             // Without an InstanceName setting, the machine name is used.
             Instance = Configuration["InstanceName"] ?? Environment.MachineName;
 
@@ -69,6 +73,12 @@ namespace Platform.Asp.Implementation
             await base.StartAsync();
 
             await WebHost.StartAsync();
+        }
+
+        public override async Task RestartAsync()
+        {
+            await base.StopAsync();
+            await base.StartAsync();
         }
 
         public override async Task StopAsync()

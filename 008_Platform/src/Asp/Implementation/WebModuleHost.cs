@@ -1,10 +1,12 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Configuration.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Platform.Modules.Abstract;
 using Platform.Modules.Implementation;
 using Platform.Services;
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -40,6 +42,7 @@ namespace Platform.Asp.Implementation
             var configurationBuilder=new ConfigurationBuilder();
             BuildConfiguration(configurationBuilder);
             Configuration=configurationBuilder.Build();
+            _InteractiveConfiguration=Configuration.Providers.OfType<MemoryConfigurationProvider>().Last();
             Instance=Configuration["InstanceName"]??System.Environment.MachineName;
             var p = _WebHostBuilder?.Invoke(Configuration);
             p?.ConfigureServices(s=> {
@@ -62,6 +65,16 @@ namespace Platform.Asp.Implementation
             // The web host runs in the background, so StartAsync returns without waiting for it to
             // stop.
             await WebHost.StartAsync();
+        }
+
+        /// <summary>
+        /// A disposed web host cannot start again, so a restart restarts the modules and tasks
+        /// while the web host and its container keep running.
+        /// </summary>
+        public override async Task RestartAsync()
+        {
+            await base.StopAsync();
+            await base.StartAsync();
         }
 
         public override async Task StopAsync()
