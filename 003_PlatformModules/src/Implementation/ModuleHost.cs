@@ -26,7 +26,6 @@ namespace Platform.Modules.Implementation
     /// </summary>
     public class ModuleHost : IModuleHost, IInteractiveSettingsService
     {
-        protected IConfigurationProvider _InteractiveConfiguration;
         private CancellationTokenSource CancellationTokenSource;
         private Task Task;
 
@@ -87,7 +86,10 @@ namespace Platform.Modules.Implementation
 
         IConfigurationProvider IInteractiveSettingsService.GetProvider()
 		{
-			return _InteractiveConfiguration;
+			// Takes the final in-memory provider, the empty one added last in BuildConfiguration;
+			// a custom callback that adds another in-memory source would take its place. Read from
+			// Configuration, so the web hosts, which build their own, get theirs too.
+			return Configuration?.Providers?.OfType<MemoryConfigurationProvider>().Last();
 		}
 
         public Action<IConfigurationBuilder> BuildConfigurationCallback { get; set; }
@@ -163,10 +165,6 @@ namespace Platform.Modules.Implementation
             var builder = new ConfigurationBuilder();
             BuildConfiguration(builder);
             Configuration = builder.Build();
-
-            // Takes the final in-memory provider, the empty one added last in BuildConfiguration;
-            // a custom callback that adds another in-memory source would take its place.
-            _InteractiveConfiguration = Configuration.Providers?.OfType<MemoryConfigurationProvider>().Last();
 
             // Falls back to the machine name when InstanceName is not configured.
             Instance = Configuration["InstanceName"] ?? Environment.MachineName;

@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Configuration.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Platform.Modules.Abstract;
 using Platform.Modules.Implementation;
@@ -38,8 +36,6 @@ namespace Platform.Asp.Implementation
             BuildConfiguration(c);
 
             Configuration = c.Build();
-
-            _InteractiveConfiguration = Configuration.Providers.OfType<MemoryConfigurationProvider>().Last();
 
             // Without an InstanceName setting, the machine name is used.
             Instance = Configuration["InstanceName"] ?? Environment.MachineName;

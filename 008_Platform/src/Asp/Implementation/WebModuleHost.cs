@@ -1,12 +1,10 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Configuration.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Platform.Modules.Abstract;
 using Platform.Modules.Implementation;
 using Platform.Services;
 using System;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -42,7 +40,6 @@ namespace Platform.Asp.Implementation
             var configurationBuilder=new ConfigurationBuilder();
             BuildConfiguration(configurationBuilder);
             Configuration=configurationBuilder.Build();
-            _InteractiveConfiguration=Configuration.Providers.OfType<MemoryConfigurationProvider>().Last();
             Instance=Configuration["InstanceName"]??System.Environment.MachineName;
             var p = _WebHostBuilder?.Invoke(Configuration);
             p?.ConfigureServices(s=> {
