@@ -361,6 +361,37 @@ namespace Platform.Tests
         }
 
         [Fact]
+        public async Task Sockets_AsyncTimeoutAndCancellationEndPendingAcceptAndSend()
+        {
+            using (var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                listener.Listen(1);
+                await Assert.ThrowsAsync<TimeoutException>(() => Within(listener.AcceptAsync(TimeSpan.FromMilliseconds(200))));
+            }
+            using (var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            using (var cancel = new CancellationTokenSource(200))
+            {
+                listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                listener.Listen(1);
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Within(listener.AcceptAsync(TimeSpan.FromSeconds(60), cancel.Token)));
+            }
+
+            // The peer reads nothing, so a send far larger than the socket buffers stays pending.
+            var buffer = new byte[64 << 20];
+            var (client, server) = await TcpPairAsync();
+            using (client)
+            using (server)
+                await Assert.ThrowsAsync<TimeoutException>(() => Within(client.SendAsync(buffer, 0, buffer.Length, SocketFlags.None, TimeSpan.FromMilliseconds(200))));
+
+            (client, server) = await TcpPairAsync();
+            using (client)
+            using (server)
+            using (var cancel = new CancellationTokenSource(200))
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Within(client.SendAsync(buffer, 0, buffer.Length, SocketFlags.None, TimeSpan.FromSeconds(60), cancel.Token)));
+        }
+
+        [Fact]
         public async Task Sockets_SetKeepAlive()
         {
             var (client, server) = await TcpPairAsync();

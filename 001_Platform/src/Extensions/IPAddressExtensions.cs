@@ -58,7 +58,8 @@ namespace Platform.Extensions
                 else
                 {
                     ushort? hexa = items[i].ToUInt16(16);
-                    if (hexa == null)
+                    // More groups than the bytes left for them is not an address.
+                    if (hexa == null || index > max - 2)
                         return null;
 
                     // Each group is written big-endian, with its high byte first.

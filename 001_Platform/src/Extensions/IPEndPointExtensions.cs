@@ -74,14 +74,14 @@ namespace Platform.Extensions
                     // only the host's own addresses.
                     if (host == "+")
                     {
-                        foreach (var a in (await Dns.GetHostEntryAsync(Dns.GetHostName())).AddressList)
+                        foreach (var a in (await Dns.GetHostEntryAsync(Dns.GetHostName(), cancellationToken)).AddressList)
                             endpoints.Add(new IPEndPoint(a, port));
 
                         endpoints.Add(new IPEndPoint(IPAddress.Loopback, port));
                     }
                     else if (host == "*")
                     {
-                        foreach (var a in (await Dns.GetHostEntryAsync(Dns.GetHostName())).AddressList)
+                        foreach (var a in (await Dns.GetHostEntryAsync(Dns.GetHostName(), cancellationToken)).AddressList)
                             endpoints.Add(new IPEndPoint(a, port));
                     }
                     else if (host.StartsWith("[") && host.EndsWith("]") && IPAddress.TryParse(host.Substring(1, host.Length - 2), out IPAddress a))
@@ -96,7 +96,7 @@ namespace Platform.Extensions
                     {
                         // Any other host name is resolved through DNS, and each address it returns
                         // gets its own endpoint.
-                        foreach (var e in (await Dns.GetHostEntryAsync(host)).AddressList)
+                        foreach (var e in (await Dns.GetHostEntryAsync(host, cancellationToken)).AddressList)
                             endpoints.Add(new IPEndPoint(e, port));
                     }
                 }
