@@ -10,6 +10,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -65,8 +66,8 @@ namespace Platform.Tests
 
     public class ShopMigration : DatabaseMigration<Shop, ShopSettings>
     {
-        public ShopMigration(IDatabaseContextFactory<Shop> factory, IOptionsMonitor<ShopSettings> settings)
-            : base(factory, settings, NullLogger<DatabaseMigration<Shop, ShopSettings>>.Instance, new DatabaseMigrationConsoleInput()) { }
+        public ShopMigration(IDatabaseContextFactory<Shop> factory, IOptionsMonitor<ShopSettings> settings, ILogger<DatabaseMigration<Shop, ShopSettings>> logger = null)
+            : base(factory, settings, logger ?? NullLogger<DatabaseMigration<Shop, ShopSettings>>.Instance, new DatabaseMigrationConsoleInput()) { }
         protected override string MigrationName => "nm";
         protected override string MigrationTableName => "__EFMigrationsHistory";
     }
@@ -101,13 +102,21 @@ namespace Platform.Tests
             public IDisposable OnChange(Action<T, string> listener) => null;
         }
 
-        private (ShopMigration, DatabseContextFactory<Shop>) Migration(DatabaseMigrationMode migrate, DatabaseBackupMode backup, DatabaseAccountCreationMode account, string cs)
+        private sealed class Lines : ILogger<DatabaseMigration<Shop, ShopSettings>>
+        {
+            public readonly List<string> Logged = new List<string>();
+            public IDisposable BeginScope<TState>(TState state) => null;
+            public bool IsEnabled(LogLevel logLevel) => true;
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) => Logged.Add(formatter(state, exception));
+        }
+
+        private (ShopMigration, DatabseContextFactory<Shop>) Migration(DatabaseMigrationMode migrate, DatabaseBackupMode backup, DatabaseAccountCreationMode account, string cs, Lines log = null)
         {
             if (Environment.GetEnvironmentVariable("TERM") == null) Environment.SetEnvironmentVariable("TERM", "xterm");
             var factory = new DatabseContextFactory<Shop>(new DbContextOptionsBuilder<Shop>().UseSqlite("Data Source=" + File)
                 .ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning)));
             var settings = new ShopSettings { ConnectionString = cs, DatabaseMigrationMode = migrate, DatabaseBackupMode = backup, DatabaseAccountCreationMode = account };
-            return (new ShopMigration(factory, new Fixed<ShopSettings> { CurrentValue = settings }), factory);
+            return (new ShopMigration(factory, new Fixed<ShopSettings> { CurrentValue = settings }, log), factory);
         }
 
         private static async Task<string> WithConsole(string input, Func<Task> run)
@@ -167,6 +176,13 @@ namespace Platform.Tests
             Assert.Equal("5", await server.GetDatabaseIdAsync(CancellationToken.None));
             Assert.Equal("5", await server.GetDatabaseIdAsync(CancellationToken.None));
             Assert.Equal("SELECT DB_ID()", Stub.Statements.Last().Sql);
+            // Inside the context's transaction the query runs in it, and the transaction commits after
+            using (var transaction = await server.Database.BeginTransactionAsync())
+            {
+                Assert.Equal("5", await server.GetDatabaseIdAsync(CancellationToken.None));
+                await transaction.CommitAsync();
+            }
+            Assert.Equal(new[] { "BEGIN TRANSACTION", "SELECT DB_ID()", "COMMIT TRANSACTION" }, Sent().TakeLast(3));
         }
 
         [Fact]
@@ -302,6 +318,18 @@ namespace Platform.Tests
             {
                 DatabaseContextSettings.DefaultConnectionString = null;
             }
+        }
+
+        [Fact]
+        public async Task MigrateAsync_LogsTheConnectionStringWithoutItsPassword()
+        {
+            var log = new Lines();
+            var (migration, _) = Migration(DatabaseMigrationMode.MigrateNever, DatabaseBackupMode.NoBackup, DatabaseAccountCreationMode.CreateNever, Stub.ConnectionString, log);
+            await Assert.ThrowsAsync<ApplicationException>(() => migration.MigrateAsync());
+            var line = Assert.Single(log.Logged, l => l.StartsWith("Using database"));
+            Assert.Contains("Initial Catalog=Shop", line);
+            Assert.Contains("User ID=sa", line);
+            Assert.DoesNotContain("Password", line);
         }
 
         [Fact]

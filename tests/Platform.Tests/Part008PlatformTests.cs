@@ -386,6 +386,38 @@ namespace Platform.Tests
             Assert.Null(H(t, "WWW-Authenticate"));
         }
 
+        [Fact]
+        public async Task BasicAuth_EachSchemeChecksWithItsOwnVerifier()
+        {
+            var (app, client) = await StartWebAsync(s =>
+            {
+                s.AddAuthentication()
+                    .AddBasicAuthentication("A", _ => { }, c => Task.FromResult(c.username == "ann" && c.password == "a"))
+                    .AddBasicAuthentication("B", _ => { }, c => Task.FromResult(c.username == "ben" && c.password == "b"))
+                    .AddBasicAuthentication<PwVerifier>("C", _ => { });
+                s.AddAuthorization();
+            }, a =>
+            {
+                a.UseAuthentication(); a.UseAuthorization();
+                foreach (var scheme in new[] { "A", "B", "C" })
+                    a.MapGet("/" + scheme, () => scheme).RequireAuthorization(new Microsoft.AspNetCore.Authorization.AuthorizeAttribute { AuthenticationSchemes = scheme });
+            });
+            await using var _ = app;
+            async Task<HttpStatusCode> Send(string scheme, string credentials)
+            {
+                var m = new HttpRequestMessage(HttpMethod.Get, scheme);
+                m.Headers.TryAddWithoutValidation("Authorization", "Basic " + B64(credentials));
+                return (await client.SendAsync(m)).StatusCode;
+            }
+
+            Assert.Equal(HttpStatusCode.OK, await Send("A", "ann:a"));
+            Assert.Equal(HttpStatusCode.OK, await Send("B", "ben:b"));
+            Assert.Equal(HttpStatusCode.OK, await Send("C", "bob:pw"));
+            Assert.Equal(HttpStatusCode.Unauthorized, await Send("A", "ben:b"));
+            Assert.Equal(HttpStatusCode.Unauthorized, await Send("B", "ann:a"));
+            Assert.Equal(HttpStatusCode.Unauthorized, await Send("C", "ben:b"));
+        }
+
         // ---------- J4: web module hosts ----------
 
         public class Part008Module : IModule

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace Platform.EntityFramework.Implementation
 {
@@ -37,6 +38,8 @@ namespace Platform.EntityFramework.Implementation
                 {
                     command.CommandType = CommandType.Text;
                     command.CommandText = sql;
+                    // Runs inside the context's current transaction, if any.
+                    command.Transaction = context.Database.CurrentTransaction?.GetDbTransaction();
                     // Uses the context's command timeout when set, otherwise 60 seconds.
                     command.CommandTimeout = context.Database.GetCommandTimeout() ?? 60;
                     using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken);

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
+using System.Data.SqlClient;
 
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -78,7 +79,7 @@ namespace Platform.EntityFramework.Implementation
             Settings = settings.CurrentValue;
             // Unset modes fall back to backup on start, migrate on start and create the account on
             // request. An unconfigured instance therefore backs up, migrates without asking and
-            // prompts for the login.
+            // prompts for the login in a console.
             Settings.DatabaseBackupMode            = Settings.DatabaseBackupMode           ?? DatabaseBackupMode.BackupOnStart;
             Settings.DatabaseMigrationMode         = Settings.DatabaseMigrationMode        ?? DatabaseMigrationMode.MigrateOnStart;
             Settings.DatabaseAccountCreationMode   = Settings.DatabaseAccountCreationMode  ?? DatabaseAccountCreationMode.CreateOnRequest;
@@ -179,12 +180,12 @@ namespace Platform.EntityFramework.Implementation
 
         /// <summary>
         /// Consent only promotes the mode to CreateOnStart. MigrateAsync then performs the actual
-        /// creation.
+        /// creation. A service cannot answer the prompt, so it is not asked and creates nothing.
         /// </summary>
         protected virtual async Task CheckIfAccountCreationCanRunAsync(CancellationToken cancellationToken = default)
         {
             await Logger.FlushAsync(cancellationToken);
-            if (UserInput.RequestConsent("Create System account (Y/[N])  : ") == true)
+            if (IsRunningInteractive() && UserInput.RequestConsent("Create System account (Y/[N])  : ") == true)
             {
                 Settings.DatabaseAccountCreationMode = DatabaseAccountCreationMode.CreateOnStart;
             }
@@ -207,12 +208,15 @@ namespace Platform.EntityFramework.Implementation
         public async Task MigrateAsync(CancellationToken cancellationToken = default)
         {
             Logger.LogInformation(new EventId(1, nameof(MigrateAsync)), $"{MigrationTableName} Starting Migration Checks");
-            // Reloads options on every run, so a reloaded configuration takes effect and replaces
-            // the defaults set in the constructor.
+            // Reloads options on every run, so a reloaded configuration takes effect; unset modes
+            // get the same defaults as in the constructor.
             Settings = ContextSettingsMonitor.CurrentValue;
+            Settings.DatabaseBackupMode            = Settings.DatabaseBackupMode           ?? DatabaseBackupMode.BackupOnStart;
+            Settings.DatabaseMigrationMode         = Settings.DatabaseMigrationMode        ?? DatabaseMigrationMode.MigrateOnStart;
+            Settings.DatabaseAccountCreationMode   = Settings.DatabaseAccountCreationMode  ?? DatabaseAccountCreationMode.CreateOnRequest;
             SqlTools = new SqlTools(Settings.GetConnectionString());
             Logger.LogInformation(new EventId(2, nameof(MigrateAsync)), "Environment       : {0}", Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT"));
-            Logger.LogInformation(new EventId(2, nameof(MigrateAsync)), "Using database    : {0}", Settings.GetConnectionString());
+            Logger.LogInformation(new EventId(2, nameof(MigrateAsync)), "Using database    : {0}", new SqlConnectionStringBuilder(Settings.GetConnectionString()) { ["Password"] = null }.ConnectionString);
             Logger.LogInformation(new EventId(2, nameof(MigrateAsync)), "Logged in as      : {0}\\{1}", Environment.UserDomainName, Environment.UserName);
             Logger.LogInformation(new EventId(2, nameof(MigrateAsync)), "Execution Mode    : {0}", IsRunningInteractive() ? "Console" : "Service");
             DatabaseExists = await SqlTools.CheckIfCatalogExistsAsync();
@@ -253,7 +257,7 @@ namespace Platform.EntityFramework.Implementation
                     Settings.DatabaseAccountCreationMode = DatabaseAccountCreationMode.CreateOnStart;
                 }
             }
-            // Prompts on every start for this mode, whether or not migrations ran.
+            // Prompts on every console start for this mode, whether or not migrations ran.
             if (Settings.DatabaseAccountCreationMode == DatabaseAccountCreationMode.CreateOnRequest)
             {
                 await CheckIfAccountCreationCanRunAsync(cancellationToken);

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage;
 using System;
 using System.Data;
 using System.Data.Common;
@@ -19,11 +20,13 @@ namespace Platform.EntityFramework.Implementation
         /// </summary>
         public static async Task<object> GetSqlSingleResponseAsync(this DbContext context, string sql, CancellationToken cancellationToken)
         {
-            // Disposing this connection disposes the context's own connection, not a separate
-            // copy.
-            using (var connection = context.Database.GetDbConnection())
+            // This is the context's own connection, so it is left as it was found: closed again
+            // only when opened here, never disposed.
+            var connection = context.Database.GetDbConnection();
+            var opened = connection.State == ConnectionState.Closed;
+            try
             {
-                if (connection.State == ConnectionState.Closed)
+                if (opened)
                 {
                     connection.Open();
                 }
@@ -31,9 +34,11 @@ namespace Platform.EntityFramework.Implementation
                 {
                     command.CommandType = CommandType.Text;
                     command.CommandText = sql;
+                    // Runs inside the context's current transaction, if any.
+                    command.Transaction = context.Database.CurrentTransaction?.GetDbTransaction();
                     // Falls back to sixty seconds when the context has no command timeout set.
                     command.CommandTimeout = context.Database.GetCommandTimeout() ?? 60;
-                    var reader = await command.ExecuteReaderAsync(cancellationToken);
+                    using var reader = await command.ExecuteReaderAsync(cancellationToken);
                     if (await reader.ReadAsync(cancellationToken))
                     {
                         var value = reader[0];
@@ -41,6 +46,10 @@ namespace Platform.EntityFramework.Implementation
                     }
                     return null;
                 }
+            }
+            finally
+            {
+                if (opened) connection.Close();
             }
         }
 

@@ -61,9 +61,10 @@ namespace Platform.EntityFramework.Implementation
             // First throws when nothing was generated. Only the first statement is returned.
             var sql = modelVisitor.Queries.First().ToString();
 
-            // Only names after FROM get the [dbo] prefix here, e.g. "FROM [Orders]" becomes "FROM
-            // [dbo].[Orders]". Names after JOIN stay as generated.
-            sql = Regex.Replace(sql, @"(FROM\s+)\[", @"$1[dbo].[");
+            // Names after FROM and JOIN without a schema get the [dbo] prefix, e.g. "FROM [Orders]"
+            // becomes "FROM [dbo].[Orders]"; a name that already has a schema keeps it.
+            sql = Regex.Replace(sql, @"(FROM\s+)\[(?=[^\]]*\](?!\.))", @"$1[dbo].[");
+            sql = Regex.Replace(sql, @"(JOIN\s+)\[(?=[^\]]*\](?!\.))", @"$1[dbo].[");
 
             return sql;
         }

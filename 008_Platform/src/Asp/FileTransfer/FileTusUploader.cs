@@ -220,6 +220,8 @@ namespace Platform.Asp.FileTransfer
             {
                 length = new System.IO.FileInfo(UploadFileName).Length;
             }
+            else
+                return new NotFoundResult();
 
             string meta = "";
             if (System.IO.File.Exists(MetaDataFileName))
@@ -243,7 +245,7 @@ namespace Platform.Asp.FileTransfer
             if (!String.IsNullOrEmpty(resultMeta))
                 Response.Headers["Upload-Metadata"]=resultMeta;
 
-            // The offset is the number of bytes already on disk, or 0 if there is no file.
+            // The offset is the number of bytes already on disk.
             Response.Headers["Upload-Offset"]=length.ToString();            
             return new OkResult();
         }

@@ -11,8 +11,8 @@ using Microsoft.Net.Http.Headers;
 namespace Platform.AspNetCore.Authentication.Basic
 {
     /// <summary>
-    /// Reads "Authorization: Basic base64(user:password)" and checks it with the registered
-    /// IBasicCredentialVerifier.
+    /// Reads "Authorization: Basic base64(user:password)" and checks it with the scheme's own
+    /// verifier, or else the registered IBasicCredentialVerifier.
     /// </summary>
     public class BasicAuthenticationHandler : AuthenticationHandler<BasicAuthenticationOptions>
     {
@@ -55,7 +55,7 @@ namespace Platform.AspNetCore.Authentication.Basic
 
                 var username = credentials.Substring(0, separator);
                 var password = credentials.Substring(separator + 1);
-                if (!await _verifier.Authenticate(username, password))
+                if (!await (Options.Verifier?.Invoke(Context.RequestServices) ?? _verifier).Authenticate(username, password))
                 {
                     throw new UnauthorizedAccessException("Invalid username or password");
                 }

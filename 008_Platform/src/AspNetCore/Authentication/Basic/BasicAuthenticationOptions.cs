@@ -1,3 +1,4 @@
+using System;
 using Microsoft.AspNetCore.Authentication;
 
 namespace Platform.AspNetCore.Authentication.Basic
@@ -5,6 +6,12 @@ namespace Platform.AspNetCore.Authentication.Basic
     public class BasicAuthenticationOptions : AuthenticationSchemeOptions
     {
         public string Realm { get; set; }
+
+        /// <summary>
+        /// This scheme's own verifier, set by AddBasicAuthentication; null uses the
+        /// IBasicCredentialVerifier from the container.
+        /// </summary>
+        internal Func<IServiceProvider, IBasicCredentialVerifier> Verifier { get; set; }
 
         public string Challenge
         {

@@ -33,9 +33,9 @@ namespace Microsoft.Extensions.DependencyInjection
         {
             // Adds the verifier with AddSingleton rather than TryAdd, so each call appends another
             // registration. A single resolve of IBasicCredentialVerifier then returns the last one
-            // added.
+            // added, so the scheme's options carry its own delegate.
             builder.Services.AddSingleton<IBasicCredentialVerifier>(p => new FuncBasicCredentialVerifier(verify));
-            return builder.AddBasicAuthentication(authenticationScheme, displayName, configureOptions);
+            return builder.AddBasicAuthentication(authenticationScheme, displayName, o => { configureOptions?.Invoke(o); o.Verifier = p => new FuncBasicCredentialVerifier(verify); });
         }
 
         public static AuthenticationBuilder AddBasicAuthentication<TVerifier>(this AuthenticationBuilder builder) where TVerifier:IBasicCredentialVerifier => builder.AddBasicAuthentication<TVerifier>("Basic",_ => { });
@@ -51,15 +51,16 @@ namespace Microsoft.Extensions.DependencyInjection
 
         public static AuthenticationBuilder AddBasicAuthentication<TVerifier>(this AuthenticationBuilder builder, string authenticationScheme, string displayName, Action<BasicAuthenticationOptions> configureOptions, ServiceLifetime verifierLifetime) where TVerifier : IBasicCredentialVerifier
         {
-            // TryAdd keeps any verifier already registered, so the first registration wins and
-            // TVerifier is silently ignored after it.
+            // TryAdd keeps any verifier already registered, so the first registration wins; the
+            // scheme's options resolve TVerifier itself, so each scheme uses its own.
             builder.Services.TryAdd(new ServiceDescriptor(typeof(IBasicCredentialVerifier), typeof(TVerifier), verifierLifetime));
-            return builder.AddBasicAuthentication(authenticationScheme, displayName, configureOptions);
+            builder.Services.TryAdd(new ServiceDescriptor(typeof(TVerifier), typeof(TVerifier), verifierLifetime));
+            return builder.AddBasicAuthentication(authenticationScheme, displayName, o => { configureOptions?.Invoke(o); o.Verifier = p => p.GetRequiredService<TVerifier>(); });
         }
 
         /// <summary>
-        /// All public overloads end here. The handler resolves the verifier from the container, so
-        /// the verifier must be registered before this call.
+        /// All public overloads end here. The handler uses the verifier set in the scheme's options,
+        /// and needs an IBasicCredentialVerifier in the container to be built.
         /// </summary>
         private static AuthenticationBuilder AddBasicAuthentication(this AuthenticationBuilder builder, string authenticationScheme, string displayName, Action<BasicAuthenticationOptions> configureOptions)
         {
