@@ -61,10 +61,9 @@ namespace Platform.EntityFramework.Implementation
             // First throws when nothing was generated. Only the first statement is returned.
             var sql = modelVisitor.Queries.First().ToString();
 
-            // Names after FROM and JOIN without a schema get the [dbo] prefix, e.g. "FROM [Orders]"
-            // becomes "FROM [dbo].[Orders]"; a name that already has a schema keeps it.
+            // Only names after FROM without a schema get the [dbo] prefix, e.g. "FROM [Orders]" becomes
+            // "FROM [dbo].[Orders]"; a name that already has a schema keeps it. Names after JOIN stay as generated.
             sql = Regex.Replace(sql, @"(FROM\s+)\[(?=[^\]]*\](?!\.))", @"$1[dbo].[");
-            sql = Regex.Replace(sql, @"(JOIN\s+)\[(?=[^\]]*\](?!\.))", @"$1[dbo].[");
 
             return sql;
         }
