@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
@@ -165,6 +167,25 @@ namespace Platform.Tests
         }
 
         [Fact]
+        public async Task RepeatingAndLoopTask_RetryAfterTheWorkersOwnCancellation()
+        {
+            // A cancellation of the worker's own, as from a timeout, is an error: logged, then the pass is retried.
+            foreach (var threading in new[] { false, true })
+            {
+                var log = new List<string>();
+                using var cts = new CancellationTokenSource();
+                var pass = 0;
+                Func<Task> worker = () => { if (++pass == 1) throw new OperationCanceledException(); cts.Cancel(); return Task.CompletedTask; };
+                Action<Exception> error = e => log.Add("err");
+                Action recovery = () => log.Add("rec"), stopped = () => log.Add("stop");
+                await Within(threading
+                    ? Th.LoopTask.LoopAsync(new Th.LoopTaskSettings { RetryDelay = Ms20, ErrorLogger = error, RecoveryLogger = recovery, StoppedLogger = stopped, WorkerTask = worker }, cts.Token)
+                    : RepeatingTask.LoopAsync(new RepeatingTaskSettings { RetryDelay = Ms20, ErrorLogger = error, RecoveryLogger = recovery, StoppedLogger = stopped, WorkerTask = worker }, cts.Token));
+                Assert.Equal("err,rec,stop", string.Join(",", log));
+            }
+        }
+
+        [Fact]
         public async Task RepeatingTask_SwallowsCleanupErrorsAndStopsWhenCancelledDuringDelay()
         {
             var log = new List<string>();
@@ -285,6 +306,36 @@ namespace Platform.Tests
         }
 
         [Fact]
+        public void AsyncReaderWriterLockSubject_UpgradeGoesAheadOfQueuedWaiters()
+        {
+            var type = typeof(AsyncReaderWriterLock).Assembly.GetType("Platform.Tasks.AsyncReaderWriterLockSubject");
+            var subject = type.GetConstructors(BindingFlags.Instance | BindingFlags.NonPublic)[0].Invoke(new object[] { new AsyncReaderWriterLock(), "key", 0 });
+            Func<AsyncReaderWriterLockType, Task> enter = t => (Task)subject.InvokeMethod("GetWaiter", t)?.GetPropertyValue("TaskCompletionSource.Task") ?? Task.CompletedTask;
+            Action<AsyncReaderWriterLockType> leave = t => ((IDisposable)subject.InvokeMethod("GetReleaser", t)).Dispose();
+            var (read, upgradable, write, upgraded) = (AsyncReaderWriterLockType.Read, AsyncReaderWriterLockType.UpgradableRead, AsyncReaderWriterLockType.Write, AsyncReaderWriterLockType.DowngradableWrite);
+
+            // The writer waits for the upgradable reader to leave, so the upgrade must not wait behind it.
+            Assert.True(enter(upgradable).IsCompleted && enter(read).IsCompleted);
+            var writer = enter(write);
+            var upgrade = enter(upgraded);
+            leave(read);
+            Assert.True(upgrade.IsCompleted);
+            Assert.False(writer.IsCompleted);
+            leave(upgraded);
+            leave(upgradable);
+            Assert.True(writer.IsCompleted);
+            leave(write);
+
+            // With the upgradable reader alone, the upgrade is granted at once.
+            Assert.True(enter(upgradable).IsCompleted);
+            writer = enter(write);
+            Assert.True(enter(upgraded).IsCompleted);
+            leave(upgraded);
+            leave(upgradable);
+            Assert.True(writer.IsCompleted);
+        }
+
+        [Fact]
         public async Task AsyncReaderWriterLock_ReaderAndPendingLimits()
         {
             var rw = new AsyncReaderWriterLock(maximumReadTasks: 2, maximumPendingTasks: 1);
@@ -313,6 +364,26 @@ namespace Platform.Tests
             Assert.Equal(AsyncReaderWriterLockType.Write, named.State);
             Assert.False(named.LockReadAsync(CancellationToken.None).IsCompleted);
             Assert.Equal(1, named.PendingCount);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static WeakReference LockAndReleaseNewKey(AsyncNamedLock named)
+        {
+            var key = new object();
+            named.LockWriteAsync(key).GetAwaiter().GetResult().Dispose();
+            return new WeakReference(key);
+        }
+
+        [Fact]
+        public void AsyncNamedLock_KeepsNoReleasedKey()
+        {
+            var named = new AsyncNamedLock();
+            var key = LockAndReleaseNewKey(named);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.False(key.IsAlive);
+            GC.KeepAlive(named);
         }
 
         [Fact]

@@ -185,6 +185,7 @@ namespace Platform.Tests
             Assert.False(new OtherValue("x-y.z").IsMatch(value));
             Assert.True(NetValue.IsToken("!#$%&'*+-.^_`|~09az"));
             Assert.False(NetValue.IsToken("a,b"));
+            Assert.Equal("\"say \\\"hi\\\" \\\\o/\"", new TokenList { Items = new[] { "say \"hi\" \\o/" } }.ToString());
         }
 
         [Fact]
@@ -232,6 +233,7 @@ namespace Platform.Tests
             Assert.ThrowsAny<Exception>(() => "%4".UriDecode(false));
             Assert.ThrowsAny<Exception>(() => "%zz".UriDecode(false));
             Assert.Throws<ApplicationException>(() => "{a}".ReplaceVariables(k => "{a}"));
+            Assert.Equal(new string('x', 150), string.Concat(Enumerable.Repeat("{a}", 150)).ReplaceVariables(k => "x"));
             Assert.Null("3w5e11264sgsn".ToInt32(36));
             Assert.Null("3w5e11264sgsn".ToUInt16(36));
         }
@@ -289,6 +291,7 @@ namespace Platform.Tests
 
             var mac = "00-1a-2b-3c-4d-5e".ToPhysicalAddress();
             Assert.Equal("00:1A:2B:3C:4D:5E", mac.ToString("X:", null));
+            Assert.Equal("00:1A:2B:3C:4D:5E", mac.ToString("X:", CultureInfo.InvariantCulture));
             Assert.Equal("001a2b3c4d5e", "00:1A:2B:3C:4D:5E".ToPhysicalAddress().ToString("x", null));
             Assert.Same(PhysicalAddressExtensions.None, "00-1a-2b".ToPhysicalAddress(PhysicalAddressExtensions.None));
             Assert.Throws<ArgumentException>(() => mac.ToString("Y", null));
@@ -402,6 +405,17 @@ namespace Platform.Tests
                 Assert.True(tasks[0].IsCanceled && tasks[2].IsCanceled);
             }
             Assert.False(await new[] { Task.FromResult(1) }.WhenAnyResult(r => r == 5, new CancellationTokenSource()));
+
+            // Tasks that end cancelled or faulted have no result; the others are still waited for, then cancelled.
+            using (var rest = new CancellationTokenSource())
+            {
+                var later = new TaskCompletionSource<int>();
+                var tasks = new[] { Task.FromCanceled<int>(new CancellationToken(true)), Task.FromException<int>(new IOException()), later.Task, WaitForever(rest.Token) };
+                var any = tasks.WhenAnyResult(r => r == 5, rest);
+                later.SetResult(5);
+                Assert.True(await Within(any));
+                Assert.True(tasks[3].IsCanceled);
+            }
         }
 
         [Fact]
@@ -558,6 +572,11 @@ namespace Platform.Tests
                 Assert.Equal(TimeSpan.FromMinutes(1), models[0].T);
                 Assert.Equal(new DateTimeOffset(2020, 1, 2, 3, 4, 5, TimeSpan.FromHours(1)), models[0].D);
                 Assert.Equal((3, (int?)null), (models[1].A, models[1].N));
+            }
+            using (var reader = XmlReader.Create(new StringReader(xml)))
+            {
+                reader.ReadToDescendant("m");
+                Assert.Equal(new[] { 1, 3 }, reader.ReadCollectionAsync<XmlModel>("m").Select(m => m.A));
             }
             Assert.Null(Platform.Extensions.XmlConvert.Convert("", typeof(int?)));
             Assert.Equal(DateTimeKind.Utc, ((DateTime)Platform.Extensions.XmlConvert.Convert("2020-01-02T03:04:05Z", typeof(DateTime?))).Kind);

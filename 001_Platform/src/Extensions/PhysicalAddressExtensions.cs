@@ -21,8 +21,8 @@ namespace Platform.Extensions
 
         /// <summary>
         /// "X" or "x" gives upper- or lowercase hex, and a second character is the separator. For
-        /// example, "X:" gives 00:1A:2B:3C:4D:5E and "x" gives 001a2b3c4d5e. A non-null provider
-        /// takes over all formatting.
+        /// example, "X:" gives 00:1A:2B:3C:4D:5E and "x" gives 001a2b3c4d5e. A provider that supplies
+        /// a custom formatter takes over all formatting.
         /// </summary>
         public static string ToString(this PhysicalAddress address, string format, IFormatProvider provider)
         {
@@ -31,8 +31,8 @@ namespace Platform.Extensions
             if (string.IsNullOrEmpty(format))
                 return address.ToString();
 
-            if (provider != null)
-                return (provider.GetFormat(typeof(ICustomFormatter)) as ICustomFormatter).Format(format, address, null);
+            if (provider?.GetFormat(typeof(ICustomFormatter)) is ICustomFormatter formatter)
+                return formatter.Format(format, address, null);
 
             // Any format not starting with X/x throws ArgumentException.
             if (format.ToUpper().StartsWith("X"))

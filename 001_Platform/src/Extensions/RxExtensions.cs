@@ -32,8 +32,8 @@ namespace Platform.Extensions
                     // remove from the list
                     remainingTasks.Remove(firstFinished);
 
-                    // check if found good result
-                    if (condition(firstFinished.Result))
+                    // check if found good result; a cancelled or faulted task has none
+                    if (firstFinished.IsCompletedSuccessfully && condition(firstFinished.Result))
                         success = true;
                 }
 

@@ -633,15 +633,19 @@ namespace Platform.Extensions
 		{
 			StringBuilder b = new StringBuilder();
 
-			int c = 0;
+			// tail is the length of the template text that follows the substituted values.
+			int c = 0, tail = source.Length;
 			while (true)
 			{
 				// Replacement values are inserted back into source and scanned again, so values
-				// containing braces can expand; 100 iterations is the limit.
+				// containing braces can expand; 100 steps in a row inside substituted values is the
+				// limit.
 				if ( c == 100 ) throw new ApplicationException("ReplaceVariables possible infinite recursion detected");
 
 				int start = source.IndexOf('{');
 				if ( start < 0 ) break;
+				// A brace in the template text itself starts a new count.
+				if ( start >= source.Length - tail ) c = 0;
 				// A "\{" is kept as literal text and skipped; the backslash is removed at the end.
 				if ( start > 0 && source[start - 1] == '\\' )
 				{
@@ -658,6 +662,7 @@ namespace Platform.Extensions
 					{
 						// The substituted value is placed into source rather than the output, so
 						// it is scanned again for further variables.
+						tail = Math.Min( tail, source.Length - end - 1 );
 						source = source.Substring(0, start) + v + ((end == source.Length - 1) ? "" : source.Substring(end + 1));
 					}
 					else

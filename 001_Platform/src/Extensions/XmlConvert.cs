@@ -76,6 +76,8 @@ namespace Platform.Extensions
 		/// <returns></returns>
 		public static TModel ReadObject<TModel>( this XmlReader reader, CancellationToken cancellationToken = default(CancellationToken) ) where TModel:class,new()
 		{
+			// Whitespace the reader keeps between elements is skipped.
+			if ( reader.NodeType == XmlNodeType.Whitespace ) reader.MoveToContent();
 			if ( reader.NodeType != XmlNodeType.Element ) return null;
 			// ReadFrom consumes the whole element and leaves the reader on the next node, which
 			// lets ReadCollectionAsync loop.
@@ -129,8 +131,8 @@ namespace Platform.Extensions
 			while ( !cancellationToken.IsCancellationRequested )
 			{
 				var t = reader.ReadObject<TModel>( cancellationToken );
-				// Stops at the first node that is not an element or at cancellation; the name
-				// argument is not used.
+				// Stops at the first node, past whitespace, that is not an element, or at
+				// cancellation; the name argument is not used.
 				if ( t == null ) yield break;
 				yield return t;
 			}

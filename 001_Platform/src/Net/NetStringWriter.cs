@@ -47,9 +47,8 @@ namespace Platform.Net
             }
             else
             {
-                // Embedded quotes or backslashes are not escaped, so a value containing a quote
-                // yields an unbalanced quoted string.
-                _Target.AppendFormat("\"{0}\"", value);
+                // Embedded backslashes and quotes are escaped with a backslash (quoted-pair).
+                _Target.AppendFormat("\"{0}\"", value.Replace("\\", "\\\\").Replace("\"", "\\\""));
             }
         }
 

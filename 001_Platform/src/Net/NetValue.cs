@@ -12,15 +12,15 @@ namespace Platform.Net
         private string _Source;
 
         /// <summary>
-        /// Letters and digits use Unicode rules, so non-ASCII letters pass as token characters. A
-        /// null source throws.
+        /// Only ASCII letters and digits pass as token characters, besides the punctuation in
+        /// NetStringReader.TOKEN. A null source throws.
         /// </summary>
         public static bool IsToken(string source)
         {
             for (int index = 0; index < source.Length; ++index)
             {
                 char c = source[index];
-                if ((Char.IsLetterOrDigit(c) == false) && (Array.IndexOf(NetStringReader.TOKEN, c) < 0))
+                if ((Char.IsAsciiLetterOrDigit(c) == false) && (Array.IndexOf(NetStringReader.TOKEN, c) < 0))
                 {
                     return false;
                 }

@@ -8,10 +8,9 @@ namespace Platform.Services
 	public class RandomService : IRandomService
 	{
 		/// <summary>
-		/// One static instance is shared by all services; Random is not thread safe, so concurrent
-		/// calls can corrupt its state.
+		/// All services share Random.Shared, which is safe to call from many threads at once.
 		/// </summary>
-		private static Random _Random = new Random();
+		private static Random _Random = Random.Shared;
 
 		/// <inheritdoc />
 		public int Next() => _Random.Next();

@@ -17,6 +17,11 @@ namespace Platform.Tasks
         /// arrives.
         /// </summary>
         private ConcurrentStack<TaskCompletionSource> _Waiters;
+        /// <summary>
+        /// Makes the push, the count and the swap one step, so each participant lands in the stack
+        /// of the phase it is counted in.
+        /// </summary>
+        private readonly object _Lock = new object();
 
         public AsyncBarrier(int participantCount)
         {
@@ -28,20 +33,26 @@ namespace Platform.Tasks
         public Task SignalAndWait()
         {
             var tcs = new TaskCompletionSource();
-            _Waiters.Push(tcs);
-            // The participant bringing the count to zero resets it and releases everyone,
-            // including itself, for the next phase.
-            if (Interlocked.Decrement(ref _RemainingParticipants) == 0)
+            ConcurrentStack<TaskCompletionSource> waiters = null;
+            lock (_Lock)
             {
-                _RemainingParticipants = _ParticipantCount;
+                _Waiters.Push(tcs);
+                // The participant bringing the count to zero resets it and releases everyone,
+                // including itself, for the next phase.
+                if (Interlocked.Decrement(ref _RemainingParticipants) == 0)
+                {
+                    _RemainingParticipants = _ParticipantCount;
 
-                // Participants of the next phase that arrive before this swap land in the old
-                // stack and are released with this phase.
-                var waiters = _Waiters;
-                _Waiters = new ConcurrentStack<TaskCompletionSource>();
-
-                Parallel.ForEach(waiters, (TaskCompletionSource w) => { w.SetComplete(); });
+                    // Participants of the next phase wait for the lock, so they land in the new
+                    // stack.
+                    waiters = _Waiters;
+                    _Waiters = new ConcurrentStack<TaskCompletionSource>();
+                }
             }
+            // Released outside the lock, so a continuation that joins the next phase does not
+            // wait for it.
+            if (waiters != null)
+                Parallel.ForEach(waiters, (TaskCompletionSource w) => { w.SetComplete(); });
             return tcs.Task;
         }
     }

@@ -47,8 +47,9 @@ namespace Platform.Tasks
         private readonly Int32 _MaximumPendingTasks;
 
         /// <summary>
-        /// Entries are added per key and never removed, so the map grows with every distinct key
-        /// used.
+        /// Entries are added per key and removed when the key's lock is left idle. Entering takes
+        /// the entry and its place in the lock under this map's lock, so an entry being entered is
+        /// never removed.
         /// </summary>
         private readonly Dictionary<Object, AsyncReaderWriterLock> _Subjects;
 
@@ -168,7 +169,9 @@ namespace Platform.Tasks
         {
             // The releaser is created only after entry succeeds. A cancelled or failed wait
             // returns no releaser, so nothing gets released twice.
-            await this.GetOrCreateSubject(source).EnterAsync(type);
+            Task entered;
+            lock (this._Subjects) entered = this.GetOrCreateSubject(source).EnterAsync(type);
+            await entered;
 
             return new AsyncNamedLockReleaser(this, source);
         }
@@ -182,7 +185,9 @@ namespace Platform.Tasks
         /// <returns>A task that will complete when exclusive access has been entered.</returns>
         public async Task<IDisposable> EnterAsync(Object source, AsyncReaderWriterLockType type, CancellationToken cancellationToken)
         {
-            await this.GetOrCreateSubject(source).EnterAsync(type, cancellationToken);
+            Task entered;
+            lock (this._Subjects) entered = this.GetOrCreateSubject(source).EnterAsync(type, cancellationToken);
+            await entered;
 
             return new AsyncNamedLockReleaser(this, source);
         }
@@ -197,7 +202,9 @@ namespace Platform.Tasks
         /// <returns>A task that will complete when exclusive access has been entered.</returns>
         public async Task<IDisposable> EnterAsync(Object source, AsyncReaderWriterLockType type, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            await this.GetOrCreateSubject(source).EnterAsync(type, timeout, cancellationToken);
+            Task entered;
+            lock (this._Subjects) entered = this.GetOrCreateSubject(source).EnterAsync(type, timeout, cancellationToken);
+            await entered;
 
             return new AsyncNamedLockReleaser(this, source);
         }
@@ -209,7 +216,16 @@ namespace Platform.Tasks
         {
             // Looking the key up again recreates the entry if absent. Exit on a never-locked key
             // throws the mismatch exception.
-            this.GetOrCreateSubject(source).Release();
+            var subject = this.GetOrCreateSubject(source);
+            subject.Release();
+            lock (this._Subjects)
+            {
+                // Only this key's own idle lock is dropped, not one made for the key since.
+                if (subject.State == AsyncReaderWriterLockType.None && subject.PendingCount == 0 && this._Subjects.TryGetValue(source ?? DefaultKey, out var current) && current == subject)
+                {
+                    this._Subjects.Remove(source ?? DefaultKey);
+                }
+            }
         }
     }
 }

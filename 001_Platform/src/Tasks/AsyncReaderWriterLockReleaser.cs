@@ -12,17 +12,36 @@ namespace Platform.Tasks
     public class AsyncReaderWriterLockReleaser : IDisposable
     {
         private AsyncReaderWriterLock _ReaderWriterLock;
+        private AsyncReaderWriterLockSubject _Subject;
+        private AsyncReaderWriterLockType _Type;
 
         internal AsyncReaderWriterLockReleaser(AsyncReaderWriterLock readWriteLock)
         {
             this._ReaderWriterLock = readWriteLock;
         }
 
+        /// <summary>
+        /// Releases one hold of the given type on a subject.
+        /// </summary>
+        internal AsyncReaderWriterLockReleaser(AsyncReaderWriterLockSubject subject, AsyncReaderWriterLockType type)
+        {
+            this._ReaderWriterLock = subject.Locker;
+            this._Subject = subject;
+            this._Type = type;
+        }
+
         internal AsyncReaderWriterLock ReaderWriterLock => this._ReaderWriterLock;
 
         public void Dispose()
         {
-            this._ReaderWriterLock.Release();
+            if (this._Subject != null)
+            {
+                this._Subject.Release(this._Type);
+            }
+            else
+            {
+                this._ReaderWriterLock.Release();
+            }
         }
     }
 }

@@ -127,11 +127,13 @@ namespace Platform.Tasks
         /// <summary>
         /// Returns null when the lock is granted at once; otherwise returns a queued waiter to
         /// await. A non-empty queue blocks immediate grants even when the mode would allow one, so
-        /// waiters are never overtaken.
+        /// waiters are never overtaken. The one exception is the upgrade of the upgradable reader:
+        /// queued waiters wait for that reader to leave, so it goes first.
         /// </summary>
         internal AsyncReaderWriterLockWaiter GetWaiter(AsyncReaderWriterLockType type)
         {
-            if (PendingCount == 0 && CanLock(type))
+            var upgrade = type == AsyncReaderWriterLockType.DowngradableWrite;
+            if ((PendingCount == 0 || upgrade) && CanLock(type))
             {
                 SetLock(type);
                 return null;
@@ -143,7 +145,7 @@ namespace Platform.Tasks
             if (_MaximumPendingCount != 0 && _Waiters.Count >= _MaximumPendingCount)
                 throw new AsyncLockCountExceededException();
             var waiter = new AsyncReaderWriterLockWaiter(this, type);
-            _Waiters.Add(waiter);
+            _Waiters.Insert(upgrade ? 0 : _Waiters.Count, waiter);
             return waiter;
         }
 

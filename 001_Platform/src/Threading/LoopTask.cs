@@ -69,7 +69,8 @@ namespace Platform.Threading
                     if (lasterror != null) { settings.RecoveryLogger?.Invoke(); lasterror = null; }
                 }
 
-                catch (OperationCanceledException)
+                // A cancellation of the worker's own, such as a timeout, is an error like any other.
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
                 {
                     await CleanupAsync(settings);
 
