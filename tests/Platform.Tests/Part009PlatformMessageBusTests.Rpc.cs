@@ -57,6 +57,19 @@ namespace Platform.Tests
         event EventHandler<int> Changed;
     }
 
+    public interface IBusShareService
+    {
+        IObservable<List<Part009PlatformMessageBusTests.BusItem>> Items { get; }
+        ISubject<int> Shared { get; }
+    }
+
+    public class BusShareService : IBusShareService
+    {
+        public readonly Subject<List<Part009PlatformMessageBusTests.BusItem>> ItemValues = new Subject<List<Part009PlatformMessageBusTests.BusItem>>();
+        public IObservable<List<Part009PlatformMessageBusTests.BusItem>> Items => ItemValues;
+        public ISubject<int> Shared { get; } = new Subject<int>();
+    }
+
     public class BusPartlyService : IBusPartlyService
     {
         public Task<string> PingAsync(string text) => Task.FromResult("pong:" + text);
@@ -87,6 +100,11 @@ namespace Platform.Tests
 
     public partial class Part009PlatformMessageBusTests
     {
+        public sealed class BusItem
+        {
+            public string Name { get; set; }
+        }
+
         private sealed class RpcHost : IAsyncDisposable
         {
             public readonly BusCalcService Service = new BusCalcService();
@@ -218,6 +236,40 @@ namespace Platform.Tests
             Assert.Equal("pong:x", await partly.PingAsync("x"));
             await Assert.ThrowsAsync<NotSupportedException>(() => partly.LocalAsync("x"));
             Assert.Throws<NotSupportedException>(() => partly.Label);
+        }
+
+        // Mends: an observable of a list of nested items builds and arrives; a value a client
+        // subject receives is not sent out again (else it goes back and forth without end).
+        [Fact]
+        public async Task Rpc_ListStreamsBuildAndSubjectsDoNotEcho()
+        {
+            var service = new BusShareService();
+            var builder = new MessageBusBuilder();
+            builder.AddServerService<IBusShareService>();
+            builder.AddClientService<IBusShareService>();
+            await using var host = await RpcHost.StartAsync((s, section) =>
+            {
+                builder.AddMessageBus(s, section);
+                s.AddSingleton<IBusShareService>(service);
+            });
+            var share = (IBusShareService)host.Client;
+
+            var items = share.Items.FirstAsync().ToTask();
+            service.ItemValues.OnNext(new List<BusItem> { new BusItem { Name = "a" } });
+            Assert.Equal("a", (await Within(items)).Single().Name);
+
+            var atServer = new List<object>();
+            using (host.Server.IncomingMessages.Where(m => m.Is("BusShare", "Shared")).Subscribe(m => { lock (atServer) atServer.Add(m.Message.GetContent()); }))
+            {
+                var atClient = share.Shared.FirstAsync().ToTask();
+                service.Shared.OnNext(5);
+                Assert.Equal(5, await Within(atClient));
+                share.Shared.OnNext(6);
+                bool Arrived() { lock (atServer) return atServer.Contains(6); }
+                for (var i = 0; i < 100 && !Arrived(); i++) await Task.Delay(50);
+                await Task.Delay(300);
+            }
+            lock (atServer) Assert.Equal(new object[] { 6 }, atServer);
         }
     }
 }

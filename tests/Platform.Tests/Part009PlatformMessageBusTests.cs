@@ -98,7 +98,7 @@ namespace Platform.Tests
             public int Port;
             public readonly Problems Problems = new Problems();
 
-            public static async Task<Pair> StartAsync(string scheme)
+            public static async Task<Pair> StartAsync(string scheme, string username = null)
             {
                 var pair = new Pair { Port = FreePort() };
                 var address = scheme == "tcp" ? $"tcp://127.0.0.1:{pair.Port}" : $"http://127.0.0.1:{pair.Port}/";
@@ -125,6 +125,7 @@ namespace Platform.Tests
                 }, pair.Problems);
                 pair.Client = ActivatorUtilities.CreateInstance<MessageBusClient<MessageBusClientSettings>>(cp);
                 pair.Client.LocalTopics = new Dictionary<string, string> { ["Chat"] = "2.0" };
+                pair.Client.Username = username;
                 pair.ClientConverter = cp.GetRequiredService<IMessageBusConverter>();
                 pair.ClientTask = pair.Client.RunAsync(pair.ClientStop.Token);
                 Assert.True(await pair.Client.IsConnected.WaitAsync(Wait, CancellationToken.None));
@@ -158,6 +159,17 @@ namespace Platform.Tests
             Assert.Equal("c1", toClient.RemoteInstance);
             Assert.Equal("2.0", toClient.RemoteTopics["Chat"]);
             Assert.True(await pair.Server.IsConnected.WaitAsync(Wait, CancellationToken.None));
+        }
+
+        // Mend: a login with a user name is authorized, one without is anonymous, on both sides.
+        [Theory]
+        [InlineData(null, false)]
+        [InlineData("user", true)]
+        public async Task Login_AuthorizedOnlyWithUserName(string username, bool authorized)
+        {
+            await using var pair = await Pair.StartAsync("tcp", username);
+            Assert.Equal(authorized, pair.ServerSide.IsAuthenticated);
+            Assert.Equal(authorized, pair.Client.Transports.Single().IsAuthenticated);
         }
 
         // Job 1: after the server restarts the client logs in again (its retry waits 10 s).
@@ -203,6 +215,19 @@ namespace Platform.Tests
             var text = new string('x', 100_000);
             await pair.Client.SendCommandAsync("Chat", "Say", text, CancellationToken.None);
             Assert.Equal(text, await Within(atServer));
+        }
+
+        // Mend: a TCP length prefix over the frame limit closes the connection instead of reading on.
+        [Fact]
+        public async Task Tcp_OversizeLengthPrefixClosesConnection()
+        {
+            await using var pair = await Pair.StartAsync("tcp");
+            using var raw = new TcpClient();
+            await raw.ConnectAsync(IPAddress.Loopback, pair.Port);
+            var stream = raw.GetStream();
+            await stream.WriteAsync(new byte[] { 0x7F, 0xFF, 0xFF, 0xF0, 1, 2, 3 });
+            async Task<int> ReadAsync() { try { return await stream.ReadAsync(new byte[1]); } catch (System.IO.IOException) { return 0; } }
+            Assert.Equal(0, await Within(ReadAsync()));
         }
 
         // Job 3: RPC with answer, remote error, timeout and a named host. Mends: a sync call after an

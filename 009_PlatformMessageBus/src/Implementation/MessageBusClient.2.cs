@@ -163,8 +163,8 @@ namespace Platform.MessageBus.Implementation
         public void RegisterEvent<TEvent>(Func<TEvent, CancellationToken, Task> handler, CancellationToken cancellationToken)
         {
             // Concat runs async handlers one at a time in arrival order; the next event waits for
-            // the previous task to finish.
-            AddDisposable(ServiceBus?.Events.OfType<TEvent>().Select(o => Observable.FromAsync(() => handler(o, cancellationToken))).Concat().ObserveOn(Scheduler.Default).Subscribe());
+            // the previous task to finish. A handler's failure is logged and ends only that event.
+            AddDisposable(ServiceBus?.Events.OfType<TEvent>().Select(o => Observable.FromAsync(() => handler(o, cancellationToken)).Catch((Exception ex) => { Logger?.LogWarning(new EventId(1, nameof(RegisterEvent)), ex, "{0} Event Handler Failed", ServiceName); return Observable.Empty<Unit>(); })).Concat().ObserveOn(Scheduler.Default).Subscribe());
         }
 
         protected Task SendCommandAsync(ICommand command)

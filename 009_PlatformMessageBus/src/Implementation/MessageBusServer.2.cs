@@ -123,10 +123,10 @@ namespace Platform.MessageBus.Implementation
         protected void RegisterCommand<TCommand>(Func<TCommand, CancellationToken, Task> command, CancellationToken cancellationToken = default)
         {
             // Concat runs the async handlers one at a time in arrival order, so a slow command
-            // delays the ones after it.
+            // delays the ones after it. A handler's failure is logged and ends only that command.
             var task = ServiceBus?.Commands
                 .OfType<TCommand>()
-                .Select(o => Observable.FromAsync(() => command(o, cancellationToken)))
+                .Select(o => Observable.FromAsync(() => command(o, cancellationToken)).Catch((Exception ex) => { Logger?.LogWarning(new EventId(1, nameof(RegisterCommand)), ex, "{0} Command Handler Failed", ServiceName); return Observable.Empty<System.Reactive.Unit>(); }))
                 .Concat()
                 .ObserveOn(Scheduler.Default)
                 .Subscribe();
@@ -147,13 +147,14 @@ namespace Platform.MessageBus.Implementation
         }
 
         /// <summary>
-        /// Async request handlers are serialized the same way as commands.
+        /// Async request handlers are serialized, and their failures logged, the same way as
+        /// commands.
         /// </summary>
         protected void RegisterRequest<TRequest>(Func<TRequest, CancellationToken, Task> request, CancellationToken cancellationToken = default)
         {
             var task = ServiceBus?.Requests
                 .OfType<TRequest>()
-                .Select(o => Observable.FromAsync(() => request(o, cancellationToken)))
+                .Select(o => Observable.FromAsync(() => request(o, cancellationToken)).Catch((Exception ex) => { Logger?.LogWarning(new EventId(1, nameof(RegisterRequest)), ex, "{0} Request Handler Failed", ServiceName); return Observable.Empty<System.Reactive.Unit>(); }))
                 .Concat()
                 .ObserveOn(Scheduler.Default)
                 .Subscribe();

@@ -39,7 +39,7 @@ namespace Platform.MessageBus.MiddleWare
                 var request = (incoming.Message as Message<LoginRequestContent>);
 
                 var IsSuccess = true;
-                if ( !string.IsNullOrEmpty( request.Content.Username ) )
+                if ( string.IsNullOrEmpty( request.Content.Username ) )
                 {
                     IsSuccess = false;
                 }

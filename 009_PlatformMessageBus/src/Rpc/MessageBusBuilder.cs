@@ -249,9 +249,7 @@ namespace Platform.MessageBus.Rpc {
         return;
       var topicName = info.DeclaringType.GetTopicName();
       var subjectName = info.GetSubjectName();
-      // This uses FullName instead of GetTypeName, unlike the other content types, so the type
-      // text can be written differently here.
-      var contentType = info.PropertyType.GenericTypeArguments[ 0 ].FullName;
+      var contentType = info.PropertyType.GenericTypeArguments[ 0 ].GetTypeName();
       this.MappingWriter.WriteLine( $"\t\t\tAddMapping<{contentType}>( \"{topicName}\", \"{subjectName}\", MessageType.Command );" );
     }
 

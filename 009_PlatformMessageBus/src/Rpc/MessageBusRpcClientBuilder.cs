@@ -180,20 +180,21 @@ namespace Platform.MessageBus.Rpc
 			var name = info.GetSubjectName ();
 			var typeName = info.PropertyType.GenericTypeArguments[ 0 ].GetTypeName ();
 			
-			// A subject property is two-way: incoming messages are fed into it and everything
-			// pushed into it is published. A locally pushed value is therefore also sent out, and
-			// an incoming one goes through the outgoing subscription as well.
+			// A subject property is two-way: its subscribers see incoming messages and what is
+			// pushed into it, and only what is pushed into it is published, so an incoming one is
+			// not sent out again.
 			StartWriter.WriteLine ( $"\t\t\tAddDisposable(IncomingMessages" );
 			StartWriter.WriteLine ( $"\t\t\t\t.Where(m => m.Is(\"{topicName}\", \"{name}\"))" );
 			StartWriter.WriteLine ( $"\t\t\t\t.Select(m => ({typeName})m.Message.GetContent())" );
-			StartWriter.WriteLine ( $"\t\t\t\t.Subscribe(m => Subject_{topicName}_{name}.OnNext(m)));" );
+			StartWriter.WriteLine ( $"\t\t\t\t.Subscribe(m => Incoming_{topicName}_{name}.OnNext(m)));" );
 			StartWriter.WriteLine ();
 
 			StartWriter.WriteLine ( $"\t\t\tAddDisposable(Subject_{topicName}_{name}.Parallel(m => ProcessOutgoingEventAsync(\"{topicName}\", \"{name}\", m, cancellationToken)).Subscribe());" );
 			StartWriter.WriteLine ();
 
-			BodyWriter.WriteLine ( $"\t\tISubject<{typeName}> {info.DeclaringType.GetTypeName ()}.{info.Name} => Subject_{topicName}_{name};" );
+			BodyWriter.WriteLine ( $"\t\tISubject<{typeName}> {info.DeclaringType.GetTypeName ()}.{info.Name} => Subject.Create<{typeName}>(Subject_{topicName}_{name}, Subject_{topicName}_{name}.Merge(Incoming_{topicName}_{name}));" );
 			BodyWriter.WriteLine ( $"\t\tprivate ISubject<{typeName}> Subject_{topicName}_{name} = new Subject<{typeName}>();" );
+			BodyWriter.WriteLine ( $"\t\tprivate ISubject<{typeName}> Incoming_{topicName}_{name} = new Subject<{typeName}>();" );
 			BodyWriter.WriteLine ();
 		}
 

@@ -229,8 +229,8 @@ namespace Platform.MessageBus.Rpc
 					return "void";
 				default:
 					// FullName is null for open generic parameters, and the short Name is used
-					// then.
-					if (!string.IsNullOrWhiteSpace(type.FullName)) return type.FullName;
+					// then. A nested type's "+" becomes the "." that C# writes.
+					if (!string.IsNullOrWhiteSpace(type.FullName)) return type.FullName.Replace('+', '.');
 					return type.Name;
 			}
 		}

@@ -15,6 +15,8 @@ namespace Platform.MessageBus.Implementation.Tcp
 {
     public class MessageBusTcpTransport : MessageBusTransport
     {
+        private const int MaxMessageSize = 16 * 1024 * 1024;
+
         private readonly ILogger Logger;
 
         private AsyncMonitor SendMonitor;
@@ -104,7 +106,7 @@ namespace Platform.MessageBus.Implementation.Tcp
             await ReadBufferAsync(4, cancellationToken);
 
             ReadSize = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(ReadBuffer, 0));
-            if (ReadSize < 0) throw new InvalidDataException("Invalid TCP message size");
+            if (ReadSize < 0 || ReadSize > MaxMessageSize) throw new InvalidDataException("Invalid TCP message size");
 
             await ReadBufferAsync(ReadSize, cancellationToken);
         }
