@@ -14,6 +14,8 @@ namespace Platform.MessageBus.Implementation.Http
 {
     public class MessageBusHttpTransport : MessageBusTransport
     {
+        private const int MaxMessageSize = 16 * 1024 * 1024;
+
         private readonly ILogger Logger;
 
         private Queue<MessageBusHttpMessage> SendQueue;
@@ -148,6 +150,7 @@ namespace Platform.MessageBus.Implementation.Http
                 if (result.EndOfMessage) break;
 
                 offset += result.Count;
+                if (offset > MaxMessageSize) throw new InvalidDataException("Invalid message size");
                 if (offset == ReadBuffer.Length) Array.Resize(ref ReadBuffer, ReadBuffer.Length + 2048);
             }
         }
