@@ -84,8 +84,10 @@ public class QueryChangeConnection : IQueryChangeConnection
 		// other adds or removes.
 		Logger?.LogInformation(new EventId(1, "AddNotificationAsync"), "Add notification {0} {1}", QueueName, notification.Sql.ReplaceNewLines(" "));
 
-		// Queue notification request with server
-		await notification.RequestNotificationAsync(true, cancellationToken);
+		// Queue notification request with server; a rejected request fails the add, while the
+		// notification stays listed, so a stop removes it and the loop retries it meanwhile
+		Exception exception = await notification.RequestNotificationAsync(true, cancellationToken);
+		if (exception is not null) throw exception;
 	}
 
 	public async Task RemoveNotificationAsync(IQueryChangeNotification notification, CancellationToken cancellationToken)

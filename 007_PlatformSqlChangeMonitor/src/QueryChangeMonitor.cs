@@ -170,6 +170,8 @@ namespace Platform.Sql.ChangeMonitor
 				return;
 			}
 			
+			// A subscribe event reports a rejected subscription, which re-arming would only repeat.
+			if (e.Type != SqlNotificationType.Subscribe)
 			{
 				Logger?.LogDebug(new EventId(4, nameof(OnDependencyChanged)), "Restart dependency for {0}", Name);
 				// Keeps retrying until the dependency is re-armed or Stop is called; each failed
@@ -182,8 +184,8 @@ namespace Platform.Sql.ChangeMonitor
             }
 
 			Logger?.LogDebug(new EventId(5, nameof(OnDependencyChanged)), "Raise notification for {0}", Name);
-			// Subscribers are notified only after the watch is re-armed, so a change made while
-			// they handle the notification still raises a new event.
+			// After a change, subscribers are notified only once the watch is re-armed, so a change
+			// made while they handle the notification still raises a new event.
 			RaiseNotification(e);
 		}
 

@@ -429,12 +429,14 @@ namespace Platform.Tests
                 var resource = new Resource();
                 lock (Resources) Resources.Add(resource);
                 AddDisposable(resource);
-                if (++StartCalls == 1) throw new InvalidOperationException("first start fails");
+                if (++StartCalls == 1) throw FirstFailure;
                 DuringStart?.Invoke();
                 return Task.CompletedTask;
             }
 
             public Action DuringStart;
+
+            public Exception FirstFailure = new InvalidOperationException("first start fails");
 
             public readonly AsyncAutoResetEvent Working = new AsyncAutoResetEvent(false);
 
@@ -525,6 +527,42 @@ namespace Platform.Tests
             Assert.True(task.Resources[1].IsDisposed);
             Assert.False(task.IsStarted.IsSet);
             Assert.Equal(new[] { true, false, true, false }, started);
+        }
+
+        class TimingOutCache : ModuleTaskCacheRepository<string>
+        {
+            public int Loads;
+
+            public TimingOutCache(ILoggerFactory loggerFactory) : base(loggerFactory) =>
+                RetryDelay = new ExponentialBackoffDelayAlgorithm(new SlotRecorder(), new ExponentialBackoffDelaySettings { SlotDuration = TimeSpan.FromMilliseconds(10) });
+
+            protected override Task<string> LoadCacheAsync(CancellationToken cancellationToken) =>
+                ++Loads == 1 ? throw new TaskCanceledException("inner timeout") : Task.FromResult("loaded");
+        }
+
+        [Fact]
+        public async Task ModuleTask_AndCache_CancellationNotOfTheirToken_FailsAndIsRetried()
+        {
+            // The first start and the first load time out inside, while the task's own token is not cancelled.
+            var capture = new Capture();
+            var task = new RetryingTask(null, new SlotRecorder()) { CanStartCalls = 2, FirstFailure = new TaskCanceledException("inner timeout") };
+            var cache = new TimingOutCache(LoggerFactory.Create(b => b.AddProvider(capture)));
+            using (var cts = new CancellationTokenSource())
+            {
+                var runs = Task.WhenAll(task.RunAsync(cts.Token), cache.RunAsync(cts.Token));
+
+                // The start is retried, so the work runs only on a started task.
+                Assert.True(await task.Working.WaitAsync(Long, CancellationToken.None));
+                Assert.True(task.IsStarted.IsSet);
+                Assert.Equal(2, task.StartCalls);
+
+                Assert.Equal("loaded", await cache.GetCleanCacheAsync(cts.Token).WaitAsync(Long));
+                Assert.Equal(2, cache.Loads);
+                lock (capture.Entries) Assert.Contains(capture.Entries, e => e.Text.Contains("Load cache failed"));
+
+                cts.Cancel();
+                await runs.WaitAsync(Long);
+            }
         }
 
         class TimerTask : ModuleTaskWithTimerAction

@@ -187,6 +187,18 @@ namespace Platform.Tests
         }
 
         [Fact]
+        public async Task Notifications_RejectedRegistrationFailsTheStart()
+        {
+            using var provider = NotificationServices();
+            var notification = provider.GetRequiredService<IQueryChangeNotificationFactory>().Create();
+            Stub.Fail("^SELECT Id FROM dbo.Locked$", 229, "The SELECT permission was denied");
+
+            var e = await Assert.ThrowsAsync<SqlException>(() => notification.StartAsync(Stub.ConnectionString, "SELECT Id FROM dbo.Locked", CancellationToken.None));
+            Assert.Equal(229, e.Number);
+            await notification.StopAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(20));
+        }
+
+        [Fact]
         public async Task Notifications_StopRules()
         {
             using var provider = NotificationServices();
@@ -195,11 +207,11 @@ namespace Platform.Tests
             var e = await Assert.ThrowsAsync<Exception>(() => never.StopAsync(CancellationToken.None));
             Assert.Equal("Notification connection not found", e.Message);
 
-            // Mend: a stop right after the start never meets a cleared cancellation source
+            // Mend: a stop right after the start never meets a cleared cancellation source (the start fails its registration)
             for (int i = 0; i < 30; i++)
             {
                 var n = factory.Create();
-                await n.StartAsync("Data Source=127.0.0.1,1;Connect Timeout=1;Encrypt=False;bogus=1", "SELECT 1", CancellationToken.None);
+                await Assert.ThrowsAsync<ArgumentException>(() => n.StartAsync("Data Source=127.0.0.1,1;Connect Timeout=1;Encrypt=False;bogus=1", "SELECT 1", CancellationToken.None));
                 await n.StopAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(20));
             }
         }

@@ -154,7 +154,7 @@ namespace Platform.Modules.Implementation
                 //  Run as interactive
                 else
                 {
-                    await RunInteractive(args);
+                    return await RunInteractive(args);
                 }
             }
             catch (Exception ex)
@@ -202,9 +202,8 @@ namespace Platform.Modules.Implementation
 
             //  Start the process elevated
             var info = new ProcessStartInfo(exe);
-            // The arguments are joined with spaces without quoting, so an argument that contains
-            // spaces is split in the new process.
-            info.Arguments = string.Join(" ", args.Where(a => a != ElevateFlag));
+            // Each argument is quoted, so one that contains spaces or quotes arrives unchanged.
+            info.Arguments = string.Join(" ", args.Where(a => a != ElevateFlag).Select(EscapeCommandLineArgument));
             info.UseShellExecute = System.OperatingSystem.IsWindows();
             info.Verb = "runas";
             try
@@ -239,7 +238,7 @@ namespace Platform.Modules.Implementation
             Logger?.FlushAsync().GetAwaiter().GetResult();
         }
 
-        private async Task RunInteractive(string[] args)
+        private async Task<int> RunInteractive(string[] args)
         {
             var version = Assembly.GetEntryAssembly().GetName();
             var folder = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
@@ -269,7 +268,7 @@ namespace Platform.Modules.Implementation
                 Console.WriteLine(ex.StackTrace);
                 // Waits for input so that the error stays visible before the console closes.
                 Console.ReadLine();
-                return;
+                return -1;
             }
 
             try
@@ -282,7 +281,7 @@ namespace Platform.Modules.Implementation
                 await (Logger?.FlushAsync() ?? Task.CompletedTask);
                 Console.WriteLine();
                 Console.WriteLine("Bye !");
-                return;
+                return 0;
             }
             catch (Exception ex)
             {
@@ -291,7 +290,7 @@ namespace Platform.Modules.Implementation
                 Console.WriteLine($"ERROR: {ex.Message}");
                 Console.WriteLine(ex.StackTrace);
                 Console.ReadLine();
-                return;
+                return -1;
             }
 
             // Waits for ENTER or ESC. In auto-exit mode, a null key means the host finished on its
@@ -337,6 +336,7 @@ namespace Platform.Modules.Implementation
             await (Logger?.FlushAsync() ?? Task.CompletedTask);
             Console.WriteLine();
             Console.WriteLine("Bye !");
+            return 0;
         }
 
         /// <summary>

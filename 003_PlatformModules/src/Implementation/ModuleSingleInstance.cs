@@ -133,6 +133,7 @@ namespace Platform.Modules.Implementation
 
                             //  Wait for process exit
                             ProcessExit.WaitOne();
+                            mutex.ReleaseMutex();
                             break;
                         }
                 }
@@ -144,6 +145,7 @@ namespace Platform.Modules.Implementation
 
                 //  Wait for process exit
                 ProcessExit.WaitOne();
+                mutex.ReleaseMutex();
             }
             catch (Exception ex)
             {

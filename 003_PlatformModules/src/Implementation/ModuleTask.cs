@@ -312,7 +312,8 @@ namespace Platform.Modules.Implementation
                     return true;
                 }
 
-                catch (OperationCanceledException)
+                // A cancellation not of this token (an inner timeout) is a failed start, retried.
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
                 {
                     try
                     {

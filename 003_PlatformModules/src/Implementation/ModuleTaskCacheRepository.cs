@@ -151,7 +151,8 @@ namespace Platform.Modules.Implementation
 					RetryDelay.Start();
 					break;
 				}
-				catch (OperationCanceledException)
+				// A cancellation not of this token (an inner timeout) is a failed load, retried.
+				catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 				{
 					break;
 				}

@@ -76,8 +76,9 @@ namespace Platform.Modules.Implementation
 				Notification.NotificationQueue = NotificationQueue;
 			}
 
-			await Notification.StartAsync(SqlConnectionString, queries, cancellationToken);
+			// Set first: a start that fails still leaves the notification added, for the cleanup to stop.
 			IsNotificationStarted = true;
+			await Notification.StartAsync(SqlConnectionString, queries, cancellationToken);
 
 			await base.OnStartAsync(cancellationToken);
 		}

@@ -349,8 +349,8 @@ END
                             command.CommandText = strCommand;
                             command.CommandTimeout = 480;
                             command.Transaction = transaction;
-                            using var reader = await command.ExecuteReaderAsync();
-                            if (await reader.ReadAsync())
+                            using var reader = await command.ExecuteReaderAsync(cancellationToken);
+                            if (await reader.ReadAsync(cancellationToken))
                             {
                                 var result = reader[0];
                                 return reader[0];
@@ -417,8 +417,8 @@ END
                             command.CommandText = strCommand;
                             command.CommandTimeout = 480;
                             command.Transaction = transaction;
-                            using var reader = await command.ExecuteReaderAsync();
-                            var result = await reader.ReadAsync() ? reader[0] : null;
+                            using var reader = await command.ExecuteReaderAsync(cancellationToken);
+                            var result = await reader.ReadAsync(cancellationToken) ? reader[0] : null;
                             reader.Close();
                             transaction.Commit();
                             return result;
@@ -536,7 +536,7 @@ END
 
         public async Task<long> GetFluentMigrationVersionAsync(CancellationToken cancellationToken = default(CancellationToken))
         {
-            var result = await GetResultAsync(SqlTools.GetFluentMigrationVersionQuery, false);
+            var result = await GetResultAsync(SqlTools.GetFluentMigrationVersionQuery, false, cancellationToken);
             if (result == null) return -1;
             return (long)result;
         }
