@@ -73,10 +73,18 @@ namespace Platform.EntityFramework.Implementation
             UserInput = input;
             ContextFactory = contextFactory;
             ContextSettingsMonitor = settings;
-            // Settings is a snapshot taken here so the defaults below apply before MigrateAsync
+            // Settings is a snapshot taken here so the default modes apply before MigrateAsync
             // runs. MigrateAsync reloads CurrentValue, so later changes to the monitored options
             // replace it.
             Settings = settings.CurrentValue;
+            SetDefaultModes();
+        }
+        #endregion
+
+        #region Methods
+
+        private void SetDefaultModes()
+        {
             // Unset modes fall back to backup on start, migrate on start and create the account on
             // request. An unconfigured instance therefore backs up, migrates without asking and
             // prompts for the login in a console.
@@ -84,9 +92,6 @@ namespace Platform.EntityFramework.Implementation
             Settings.DatabaseMigrationMode         = Settings.DatabaseMigrationMode        ?? DatabaseMigrationMode.MigrateOnStart;
             Settings.DatabaseAccountCreationMode   = Settings.DatabaseAccountCreationMode  ?? DatabaseAccountCreationMode.CreateOnRequest;
         }
-        #endregion
-
-        #region Methods
 
         /// <summary>
         /// On Windows a service has no visible console window. Elsewhere a zero console height is
@@ -211,9 +216,7 @@ namespace Platform.EntityFramework.Implementation
             // Reloads options on every run, so a reloaded configuration takes effect; unset modes
             // get the same defaults as in the constructor.
             Settings = ContextSettingsMonitor.CurrentValue;
-            Settings.DatabaseBackupMode            = Settings.DatabaseBackupMode           ?? DatabaseBackupMode.BackupOnStart;
-            Settings.DatabaseMigrationMode         = Settings.DatabaseMigrationMode        ?? DatabaseMigrationMode.MigrateOnStart;
-            Settings.DatabaseAccountCreationMode   = Settings.DatabaseAccountCreationMode  ?? DatabaseAccountCreationMode.CreateOnRequest;
+            SetDefaultModes();
             SqlTools = new SqlTools(Settings.GetConnectionString());
             Logger.LogInformation(new EventId(2, nameof(MigrateAsync)), "Environment       : {0}", Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT"));
             Logger.LogInformation(new EventId(2, nameof(MigrateAsync)), "Using database    : {0}", new SqlConnectionStringBuilder(Settings.GetConnectionString()) { ["Password"] = null }.ConnectionString);

@@ -17,6 +17,11 @@ namespace Platform.MessageBus.Implementation
     public abstract class MessageBusTransport 
         : IMessageBusTransport
     {
+        /// <summary>
+        /// The largest message a transport reads from its peer.
+        /// </summary>
+        protected const int MaxMessageSize = 16 * 1024 * 1024;
+
         private readonly ILogger Logger;
         protected readonly IMessageBusConverter MessagingConverter;
 

@@ -14,8 +14,6 @@ namespace Platform.MessageBus.Implementation.Http
 {
     public class MessageBusHttpTransport : MessageBusTransport
     {
-        private const int MaxMessageSize = 16 * 1024 * 1024;
-
         private readonly ILogger Logger;
 
         private Queue<MessageBusHttpMessage> SendQueue;

@@ -15,8 +15,6 @@ namespace Platform.MessageBus.Implementation.Tcp
 {
     public class MessageBusTcpTransport : MessageBusTransport
     {
-        private const int MaxMessageSize = 16 * 1024 * 1024;
-
         private readonly ILogger Logger;
 
         private AsyncMonitor SendMonitor;

@@ -34,8 +34,9 @@ namespace Microsoft.Extensions.DependencyInjection
             // Adds the verifier with AddSingleton rather than TryAdd, so each call appends another
             // registration. A single resolve of IBasicCredentialVerifier then returns the last one
             // added, so the scheme's options carry its own delegate.
-            builder.Services.AddSingleton<IBasicCredentialVerifier>(p => new FuncBasicCredentialVerifier(verify));
-            return builder.AddBasicAuthentication(authenticationScheme, displayName, o => { configureOptions?.Invoke(o); o.Verifier = p => new FuncBasicCredentialVerifier(verify); });
+            var verifier = new FuncBasicCredentialVerifier(verify);
+            builder.Services.AddSingleton<IBasicCredentialVerifier>(verifier);
+            return builder.AddBasicAuthentication(authenticationScheme, displayName, o => { configureOptions?.Invoke(o); o.Verifier = p => verifier; });
         }
 
         public static AuthenticationBuilder AddBasicAuthentication<TVerifier>(this AuthenticationBuilder builder) where TVerifier:IBasicCredentialVerifier => builder.AddBasicAuthentication<TVerifier>("Basic",_ => { });
