@@ -93,7 +93,7 @@ namespace Platform.Asp.FileTransfer
             // A request with no saved file section gets a 500 response, even if its form fields
             // were valid.
             if(!success)
-                return new StatusCodeResult(500);
+                return new StatusCodeResult(StatusCodes.Status500InternalServerError);
 
             Metadata = formAccumulator.GetResults();
             await OnCompleteAsync();

@@ -182,7 +182,7 @@ namespace Platform.Asp.FileTransfer
                 // checked here.
                 if (length > MaximumFileSize)
                 {                    
-                    return new StatusCodeResult(413);
+                    return new StatusCodeResult(StatusCodes.Status413PayloadTooLarge);
                 }
 
                 meta += $";length={length}";
@@ -277,7 +277,7 @@ namespace Platform.Asp.FileTransfer
             {
                 // A missing file with a non-zero offset returns 410 Gone. Offset 0 lets the first
                 // chunk create it.
-                return new StatusCodeResult(410);
+                return new StatusCodeResult(StatusCodes.Status410Gone);
             }
 
             // The chunk must start exactly at the current end of the file, otherwise the response

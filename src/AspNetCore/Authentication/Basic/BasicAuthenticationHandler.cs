@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Net.Http.Headers;
@@ -105,7 +106,7 @@ namespace Platform.AspNetCore.Authentication.Basic
                 return;
             }
 
-            Response.StatusCode = 401;
+            Response.StatusCode = StatusCodes.Status401Unauthorized;
             Response.Headers[HeaderNames.WWWAuthenticate] = Options.Challenge;
         }
     }
