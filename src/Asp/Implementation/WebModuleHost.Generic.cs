@@ -31,25 +31,25 @@ namespace Platform.Asp.Implementation
 
         public override void Initialize()
         {
-            var c = new ConfigurationBuilder();
+            var configurationBuilder = new ConfigurationBuilder();
 
-            BuildConfiguration(c);
+            BuildConfiguration(configurationBuilder);
 
-            Configuration = c.Build();
+            Configuration = configurationBuilder.Build();
 
             // Without an InstanceName setting, the machine name is used.
             Instance = Configuration["InstanceName"] ?? Environment.MachineName;
 
             // The factory receives the configuration built above, so AddWebHost must be called
             // before Initialize for its callback to run.
-            var whb = _WebHostBuilder?.Invoke(Configuration);
+            var webHostBuilder = _WebHostBuilder?.Invoke(Configuration);
 
             // The module's services go into the web host's container, so one provider serves both.
-            whb?.ConfigureServices(s => BuildServices(s));
+            webHostBuilder?.ConfigureServices(s => BuildServices(s));
 
-            whb?.UseStartup<TStartup>();
+            webHostBuilder?.UseStartup<TStartup>();
 
-            WebHost = whb.Build();
+            WebHost = webHostBuilder.Build();
 
             Provider = WebHost.Services;
 

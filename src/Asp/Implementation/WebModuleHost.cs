@@ -41,12 +41,12 @@ namespace Platform.Asp.Implementation
             BuildConfiguration(configurationBuilder);
             Configuration=configurationBuilder.Build();
             Instance=Configuration["InstanceName"]??System.Environment.MachineName;
-            var p = _WebHostBuilder?.Invoke(Configuration);
-            p?.ConfigureServices(s=> {
+            var webHostBuilder = _WebHostBuilder?.Invoke(Configuration);
+            webHostBuilder?.ConfigureServices(s=> {
                 BuildServices(s);
             });
-            // Throws if no web host builder was set, since p is then null.
-            WebHost=p.Build();
+            // Throws if no web host builder was set, since webHostBuilder is then null.
+            WebHost=webHostBuilder.Build();
             Provider=WebHost.Services;
             LoggingProvider.Initialize(Provider);
             // The service provider is published globally only after logging has been initialised
