@@ -38,7 +38,7 @@ namespace Platform.Asp
         /// </summary>
         public static ODataModelBuilder AddDbSet(this ODataModelBuilder builder, IEntityType entitytype)
         {
-            var etc = builder.AddEntityType(entitytype.ClrType);
+            var entityTypeConfiguration = builder.AddEntityType(entitytype.ClrType);
             var annotation = entitytype.FindAnnotation("Relational:TableName");
             var name = annotation?.Value?.ToString();
             if (name==null)
@@ -51,12 +51,12 @@ namespace Platform.Asp
             if (pk==null)
                 return builder;
 
-            var esc = builder.AddEntitySet(name, etc);
+            var entitySet = builder.AddEntitySet(name, entityTypeConfiguration);
             foreach (var k in pk.Properties)
             {
                 // Each property of a composite key is added, so the OData key keeps all of its
                 // parts.
-                esc.EntityType.HasKey(k.PropertyInfo);
+                entitySet.EntityType.HasKey(k.PropertyInfo);
             }
             return builder;
 
