@@ -142,15 +142,15 @@ namespace Platform.Asp.FileTransfer
 
                 foreach (var file in files)
                 { 
-                    using (var ms=new FileStream(GetUploadFilePath(file),FileMode.Open,FileAccess.Read,FileShare.Read))
+                    using (var partStream=new FileStream(GetUploadFilePath(file),FileMode.Open,FileAccess.Read,FileShare.Read))
                     {
                         // A failed append stops with 500, leaving the partial files and the
                         // half-written result in place.
-                        if (!await SaveFileAsync(ms))
+                        if (!await SaveFileAsync(partStream))
                         {
                             return new StatusCodeResult(StatusCodes.Status500InternalServerError);
                         }                        
-                        ms.Close();
+                        partStream.Close();
                     }
                 }
                 await CleanupFilesAsync();
