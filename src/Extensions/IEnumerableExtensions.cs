@@ -61,9 +61,9 @@ namespace Platform.Extensions
         /// </summary>
         public static T SingularOrDefault<T>(this IEnumerable<T> source, Func<T, bool> predicate)
         {
-            IEnumerable<T> instance = source.Where(predicate);
-            if (instance.Count() == 1)
-                return instance.First();
+            IEnumerable<T> matches = source.Where(predicate);
+            if (matches.Count() == 1)
+                return matches.First();
 
             return default;
         }
