@@ -316,10 +316,9 @@ namespace Platform.Extensions
 		{
 			source = source.Replace("\r\n", "\n").Replace("\r", "\n");
 			StringBuilder r = new StringBuilder();
-			var m = source.Split('\n');
 			// Each line is trimmed of surrounding whitespace before the prefix is added, so
 			// original indentation is lost.
-			foreach ( var line in m.Select(l=>l.Trim(new [] {'\r','\n','\t',' '} )) ) r.AppendLine( line.Insert( 0, prefix ) );
+			foreach ( var line in source.Split('\n').Select(l=>l.Trim(new [] {'\r','\n','\t',' '} )) ) r.AppendLine( line.Insert( 0, prefix ) );
 			return r.ToString();
 		}
 		/// <summary>
@@ -346,8 +345,7 @@ namespace Platform.Extensions
 		/// <returns></returns>
 		public static string ToString( this IEnumerable<string> source, string seperator )
 		{
-			var param = source.Where( s => !string.IsNullOrEmpty(s) ).ToArray();
-			return String.Join( seperator, param );
+			return String.Join( seperator, source.Where( s => !string.IsNullOrEmpty(s) ).ToArray() );
 		}
 		/// <summary>
 		/// 

@@ -21,8 +21,7 @@ namespace Platform.Extensions
 			// Only the first 8 bytes are used; shorter arrays are zero-padded on the right.
 			Array.Copy(source, data, Math.Min(source.Length, 8));
 			// Bytes are read big-endian, so {0,0,0,0,0,0,1,0} gives 256.
-			UInt64 l = BitConverter.ToUInt64( data.Reverse().ToArray(), 0);
-			return new decimal( l );
+			return new decimal( BitConverter.ToUInt64( data.Reverse().ToArray(), 0) );
 		}
 		/// <summary>
 		/// 
@@ -33,8 +32,7 @@ namespace Platform.Extensions
 		{
 			// Any fractional part is dropped, and negative or too-large values throw
 			// OverflowException.
-			ulong data = (ulong) version;
-			var b = BitConverter.GetBytes( data );
+			var b = BitConverter.GetBytes( (ulong) version );
 			Array.Reverse( b );
 			return b;
 		}
