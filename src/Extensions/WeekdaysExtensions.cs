@@ -53,19 +53,19 @@ namespace Platform.Extensions
 					if ( str.Length != 0 ) str.Append( "," );
 					// The index is mapped back to DayOfWeek, for example i = 0 gives Monday.
 					str.Append( System.Globalization.CultureInfo.CurrentUICulture.DateTimeFormat.GetShortestDayName((DayOfWeek)((i+1)%7) ) );
-					int s = 0;
-					int t = i+1;
+					int following = 0;
+					int next = i+1;
 					// Counts the consecutive selected days that follow this one.
-					while ( t < 7 && days[t] )
+					while ( next < 7 && days[next] )
 					{
-						t++;
-						s++;
+						next++;
+						following++;
 					}
 					// Only runs of three or more days are collapsed, for example "Mon-Wed"; two
 					// adjacent days stay comma separated.
-					if ( s >= 2 )
+					if ( following >= 2 )
 					{
-						i += s;
+						i += following;
 						str.Append( "-" );
 						str.Append( System.Globalization.CultureInfo.CurrentUICulture.DateTimeFormat.GetShortestDayName((DayOfWeek)((i+1)%7) ) );
 					}
