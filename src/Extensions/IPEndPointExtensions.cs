@@ -60,7 +60,7 @@ namespace Platform.Extensions
             // The scheme goes into the pattern unescaped; group 1 is the host, either bracketed or
             // without colons or brackets, and group 4 is the optional ":port".
             Regex regex = new Regex(string.Format("^{0}://((\\[[^\\]]+\\])|([^\\[\\]:]+))(:\\d+)?", scheme));
-            var endpoints = new System.Collections.Generic.List<IPEndPoint>();
+            var endpoints = new List<IPEndPoint>();
             foreach (string value in sources)
             {
                 Match match = regex.Match(value);

@@ -25,7 +25,7 @@ namespace Platform.Extensions
             // Socket.Poll takes microseconds, so the millisecond timeout is scaled by 1000 (250 ms
             // becomes 250000). A timeout of -1 skips the poll and the send blocks as Socket.SendTo
             // normally does.
-            if (timeout != -1 && !socket.Poll(timeout*1000, SelectMode.SelectWrite))
+            if (timeout != Timeout.Infinite && !socket.Poll(timeout*1000, SelectMode.SelectWrite))
             {
                 // Raised only when the socket did not become writable within the limit; nothing
                 // has been sent at this point.
@@ -49,7 +49,7 @@ namespace Platform.Extensions
         public static int ReceiveFrom(this Socket socket, byte[] buffer, int offset, int size, SocketFlags flags, ref EndPoint endpoint, int timeout)
         {
             // Same millisecond-to-microsecond scaling as SendTo; -1 means wait without a limit.
-            if (timeout != -1 && !socket.Poll(timeout*1000, SelectMode.SelectRead))
+            if (timeout != Timeout.Infinite && !socket.Poll(timeout*1000, SelectMode.SelectRead))
             {
                 // Raised only when no data became readable within the limit; the endpoint argument
                 // is left unchanged in that case.
