@@ -13,7 +13,7 @@ namespace Platform.Logging
         /// <summary>
         /// Registers a PlatformDebugLogger provider.
         /// </summary>
-        /// <param name="builder">The ILoggerFactory instance.</param>
+        /// <param name="builder">The logging builder.</param>
         /// <param name="section">A configuration section for logging options.</param>
         public static ILoggingBuilder AddPlatformebugLogger(this ILoggingBuilder builder, IConfigurationSection section)
         {

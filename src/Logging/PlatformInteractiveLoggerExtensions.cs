@@ -13,25 +13,25 @@ namespace Platform.Logging
         /// <summary>
         /// Registers a PlatformInteractiveLogger provider.
         /// </summary>
-        /// <param name="loggerFactory">The ILoggerFactory instance.</param>
+        /// <param name="builder">The logging builder.</param>
         /// <param name="section">A configuration section for logging options.</param>
-        public static ILoggingBuilder AddPlatformInteractiveLogger(this ILoggingBuilder loggerFactory, IConfigurationSection section)
+        public static ILoggingBuilder AddPlatformInteractiveLogger(this ILoggingBuilder builder, IConfigurationSection section)
         {
             // Provider construction reads the section and may throw; the failure is written to the
             // simple file log so one bad output never stops application startup.
             try
             {
                 var provider = new PlatformInteractiveLoggerProvider(section);
-                loggerFactory.AddProvider(provider);
+                builder.AddProvider(provider);
             }
             catch (Exception e)
             {
                 SimpleFileLogger.WriteLine("Failed to add Platform Interactive Logger: {0}", e.Message);
             }
 
-            // The factory is returned even after a failure, so chained registrations for other
+            // The builder is returned even after a failure, so chained registrations for other
             // outputs still run.
-            return loggerFactory;
+            return builder;
         }
     }
 }
