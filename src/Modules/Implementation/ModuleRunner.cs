@@ -240,11 +240,11 @@ namespace Platform.Modules.Implementation
 
         private async Task<int> RunInteractive(string[] args)
         {
-            var version = Assembly.GetEntryAssembly().GetName();
+            var assemblyName = Assembly.GetEntryAssembly().GetName();
             var folder = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
 
-            Console.Title = $"{Host.Name} v{version.Version}";
-            Console.WriteLine("{0} v{1}", Host.Name, version.Version);
+            Console.Title = $"{Host.Name} v{assemblyName.Version}";
+            Console.WriteLine("{0} v{1}", Host.Name, assemblyName.Version);
             Console.WriteLine("Data Path={0}", folder);
             Console.WriteLine("press DEL to clear screen ...");
             Console.WriteLine("press ENTER or ESC to exit ...");
@@ -350,42 +350,42 @@ namespace Platform.Modules.Implementation
                 return Console.ReadKey(true);
             }
 
-            using (var cancel1 = new CancellationTokenSource())
-            using (var cancel2 = new CancellationTokenSource())
+            using (var hostWaitCancel = new CancellationTokenSource())
+            using (var keyReadCancel = new CancellationTokenSource())
             {
-                var task1 = Host.WaitAsync(null, cancel1.Token);
-                var task2 = ModuleExtensions.ReadKeyAsync(null, cancel2.Token);
+                var hostWait = Host.WaitAsync(null, hostWaitCancel.Token);
+                var keyRead = ModuleExtensions.ReadKeyAsync(null, keyReadCancel.Token);
 
                 // The losing task is cancelled and awaited, so nothing is still reading the
                 // console or waiting on the host after return. Its cancellation is swallowed
                 // below.
-                var task = await Task.WhenAny(task1, task2);
+                var first = await Task.WhenAny(hostWait, keyRead);
                 try
                 {
-                    if (task == task1)
+                    if (first == hostWait)
                     {
-                        cancel2.Cancel();
-                        await task2;
+                        keyReadCancel.Cancel();
+                        await keyRead;
                     }
-                    if (task == task2)
+                    if (first == keyRead)
                     {
-                        cancel1.Cancel();
-                        await task1;
+                        hostWaitCancel.Cancel();
+                        await hostWait;
                     }
                 }
                 catch (OperationCanceledException)
                 {
                 }
 
-                if (task == task1)
+                if (first == hostWait)
                 {
                     // Awaited again so that a failure of the host wait is rethrown rather than
                     // lost.
-                    await task1;
+                    await hostWait;
                     return null;
                 }
 
-                return await task2;
+                return await keyRead;
             }
         }
 
