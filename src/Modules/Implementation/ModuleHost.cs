@@ -212,7 +212,7 @@ namespace Platform.Modules.Implementation
 
                 // Only the exact string true, in any case, enables single instance; a missing or
                 // unparsable value means no lock.
-                if (bool.TryParse(Configuration["SingleInstance"], out var flag) && flag)
+                if (bool.TryParse(Configuration["SingleInstance"], out var isSingleInstance) && isSingleInstance)
                 {
                     logger.Information("Waiting max 5s to force single intance");
                     await SingleIntance.StartAsync(Name, TimeSpan.FromSeconds(5), CancellationToken.None);

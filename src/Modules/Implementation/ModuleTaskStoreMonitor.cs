@@ -44,9 +44,9 @@ namespace Platform.Modules.Implementation
 		protected override Task OnWorkAsync(CancellationToken cancellationToken)
 		{
 			RetryDelay.Start();
-			// A delay of -1 waits indefinitely, so the task stays running until the token is
+			// An infinite delay, so the task stays running until the token is
 			// cancelled.
-			return Task.Delay(-1, cancellationToken);
+			return Task.Delay(Timeout.Infinite, cancellationToken);
 		}
 
 		/// <summary>
