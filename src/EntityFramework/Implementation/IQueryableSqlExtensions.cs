@@ -34,7 +34,6 @@ namespace Platform.EntityFramework.Implementation
         /// The query context factory's non-public Dependencies property, which holds the current context.
         /// </summary>
         private static readonly PropertyInfo DependenciesProperty = typeof(RelationalQueryContextFactory).GetProperty("Dependencies", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly PropertyInfo QueryContextFactoryDependenciesProperty = DependenciesProperty;
 
         public static string GetConnectionString(this DbContext context)
         {
@@ -54,22 +53,22 @@ namespace Platform.EntityFramework.Implementation
 
         public static DbContext GetDbContext(this IQueryable query)
         {
-            return query.GetDbContext2();
+            return query.GetDbContextFromDependencies();
         }
 
         /// <summary>
         /// Reads CurrentContext from the factory's Dependencies object by name. If that value is
         /// not an ICurrentDbContext, the as-cast yields null and the return line throws.
         /// </summary>
-        private static DbContext GetDbContext2(this IQueryable query)
+        private static DbContext GetDbContextFromDependencies(this IQueryable query)
         {
             var queryCompiler = (QueryCompiler)QueryCompilerField.GetValue(query.Provider);
 
             var queryContextFactory = (RelationalQueryContextFactory)queryCompiler.GetType().GetField("_queryContextFactory", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(queryCompiler);
 
-            var _dependcncies = QueryContextFactoryDependenciesProperty.GetValue(queryContextFactory);
-            var _currentDbContext = _dependcncies.GetType().GetProperty("CurrentContext", BindingFlags.Instance | BindingFlags.Public).GetValue(_dependcncies) as ICurrentDbContext;
-            return _currentDbContext.Context;
+            var dependencies = DependenciesProperty.GetValue(queryContextFactory);
+            var currentDbContext = dependencies.GetType().GetProperty("CurrentContext", BindingFlags.Instance | BindingFlags.Public).GetValue(dependencies) as ICurrentDbContext;
+            return currentDbContext.Context;
         }
 
 
@@ -83,7 +82,7 @@ namespace Platform.EntityFramework.Implementation
             if (!(query is EntityQueryable<TEntity>) && !(query is InternalDbSet<TEntity>))
                 throw new ArgumentException("Invalid query");
 
-            return GetSql2<TEntity>(query);
+            return GetSqlFromQueryString<TEntity>(query);
         }
 
         /// <summary>
@@ -91,7 +90,7 @@ namespace Platform.EntityFramework.Implementation
         /// JOIN that have none, e.g. "FROM [Orders] AS [o]" becomes "FROM [dbo].[Orders] AS [o]" and
         /// "FROM [sales].[Items]" stays. Matching is case-sensitive.
         /// </summary>
-        private static string GetSql2<TEntity>(IQueryable<TEntity> query) where TEntity : class
+        private static string GetSqlFromQueryString<TEntity>(IQueryable<TEntity> query) where TEntity : class
         {
             var sql = query.ToQueryString();
                        
