@@ -40,12 +40,12 @@ namespace Platform.EntityFramework.Implementation
         {
             // A value set on this instance takes precedence over the static default shared by all
             // instances.
-            string connectinString = ConnectionString ?? DefaultConnectionString;
+            string connectionString = ConnectionString ?? DefaultConnectionString;
 
             // Fails when neither this instance nor the static default holds a connection string.
-            if (connectinString == null) throw new ApplicationException(@"Default connection string not set from code");
+            if (connectionString == null) throw new ApplicationException(@"Default connection string not set from code");
 
-            return connectinString;
+            return connectionString;
         }
     }
 }

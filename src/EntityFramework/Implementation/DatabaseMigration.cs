@@ -110,8 +110,8 @@ namespace Platform.EntityFramework.Implementation
         protected virtual async Task BackupDatabase(CancellationToken cancellationToken = default)
         {
             Logger.LogDebug(new EventId(1, nameof(BackupDatabase)), $"{MigrationName} Create backup of database");
-            var context = new SqlTools(Settings.GetConnectionString());
-            await context.BackupCatalogIfExistsAsync(MigrationName, cancellationToken);
+            var sqlTools = new SqlTools(Settings.GetConnectionString());
+            await sqlTools.BackupCatalogIfExistsAsync(MigrationName, cancellationToken);
         }
 
         /// <summary>

@@ -24,9 +24,9 @@ namespace Platform.EntityFramework.Implementation
             // Only the generic Configure overload runs here, on a fresh builder per scope.
             builder.AddScoped(p =>
             {
-                var builder2 = new DbContextOptionsBuilder<TContext>();
-                p.GetService<IDatabaseContextConfigure<TContext>>().Configure(builder2);
-                return builder2;
+                var optionsBuilder = new DbContextOptionsBuilder<TContext>();
+                p.GetService<IDatabaseContextConfigure<TContext>>().Configure(optionsBuilder);
+                return optionsBuilder;
             });
 
             builder.AddScoped(p =>
