@@ -310,7 +310,6 @@ END
                             using var reader = command.ExecuteReader();
                             if (reader.Read())
                             {
-                                var result = reader[0];
                                 return reader[0];
                             }
                             return null;
@@ -352,7 +351,6 @@ END
                             using var reader = await command.ExecuteReaderAsync(cancellationToken);
                             if (await reader.ReadAsync(cancellationToken))
                             {
-                                var result = reader[0];
                                 return reader[0];
                             }
                             return null;

@@ -48,7 +48,6 @@ namespace Platform.EntityFramework.Implementation
                     // null.
                     if (await reader.ReadAsync(cancellationToken))
                     {
-                        object value = reader[0];
                         return reader[0]; //return first item 
                     }
 
@@ -149,8 +148,7 @@ namespace Platform.EntityFramework.Implementation
         public static IMigrator GetMigrator(this DatabaseFacade database)
         {
             // Resolves the migrator from the context's internal service provider.
-            var migrator = database.GetService<IMigrator>();
-            return migrator;
+            return database.GetService<IMigrator>();
         }
     }
 }

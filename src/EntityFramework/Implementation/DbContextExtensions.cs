@@ -41,7 +41,6 @@ namespace Platform.EntityFramework.Implementation
                     using var reader = await command.ExecuteReaderAsync(cancellationToken);
                     if (await reader.ReadAsync(cancellationToken))
                     {
-                        var value = reader[0];
                         return reader[0];
                     }
                     return null;
