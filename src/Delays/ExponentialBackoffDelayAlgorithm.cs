@@ -36,14 +36,14 @@ namespace Platform.Delays
 			var slot = Random.Next( 0, CurrentSlot );
 			// Delay is 2^slot slot durations; for example slot 3 with a 1-second slot gives 8
 			// seconds.
-			var seconds = TimeSpan.FromSeconds( Math.Pow( 2, slot ) * Settings.GetSlotDuration().TotalSeconds);
+			var delay = TimeSpan.FromSeconds( Math.Pow( 2, slot ) * Settings.GetSlotDuration().TotalSeconds);
 			var minimumDelay = Settings.GetMinimumDelay();
 			var maximumDelay = Settings.GetMaximumDelay();
 			// The optional minimum and maximum clamp the result; the maximum is applied last and
 			// wins if they conflict.
-			if ( minimumDelay != null && seconds < minimumDelay ) seconds = minimumDelay.Value;
-			if ( maximumDelay != null && seconds > maximumDelay ) seconds = maximumDelay.Value;
-			return seconds;
+			if ( minimumDelay != null && delay < minimumDelay ) delay = minimumDelay.Value;
+			if ( maximumDelay != null && delay > maximumDelay ) delay = maximumDelay.Value;
+			return delay;
 		}
 
 		public void Start()
