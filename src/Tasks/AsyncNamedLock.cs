@@ -110,7 +110,7 @@ namespace Platform.Tasks
         /// </summary>
         public async Task<IDisposable> LockReadAsync(CancellationToken cancellationToken)
         {
-            return await this.EnterAsync((Object)null, AsyncReaderWriterLockType.Read, cancellationToken);
+            return await this.EnterAsync(null, AsyncReaderWriterLockType.Read, cancellationToken);
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace Platform.Tasks
         /// <returns>A task that will complete when exclusive access has been entered.</returns>
         public async Task<IDisposable> LockWriteAsync(CancellationToken cancellationToken)
         {
-            return await this.EnterAsync((Object)null, AsyncReaderWriterLockType.Write, cancellationToken);
+            return await this.EnterAsync(null, AsyncReaderWriterLockType.Write, cancellationToken);
         }
 
         /// <summary>

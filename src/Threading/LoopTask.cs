@@ -38,7 +38,7 @@ namespace Platform.Threading
 
             // Holds the message and stack of the last logged error so the same failure repeated
             // each cycle is logged once.
-            var lasterror = (string)null;
+            string lasterror = null;
 
             settings.StartedLogger?.Invoke();
 

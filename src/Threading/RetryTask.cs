@@ -29,7 +29,7 @@ namespace Platform.Threading
         {
             var delay = settings.MinimumDelay;
 
-            var lasterror = (string)null;
+            string lasterror = null;
 
             while (true)
             {
