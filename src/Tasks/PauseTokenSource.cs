@@ -25,20 +25,20 @@ namespace Platform.Tasks
                 }
                 else
                 {
-                    TaskCompletionSource<bool> results;
+                    TaskCompletionSource<bool> paused;
 
                     do
                     {
-                        results = this._Paused;
+                        paused = this._Paused;
 
-                        if (results == null)
+                        if (paused == null)
                         {
                             return;
                         }
-                    } while (Interlocked.CompareExchange(ref this._Paused, null, results) != results);
+                    } while (Interlocked.CompareExchange(ref this._Paused, null, paused) != paused);
 
                     // Completing the detached source releases every waiter captured while paused.
-                    results.SetResult(true);
+                    paused.SetResult(true);
                 }
             }
         }
@@ -47,17 +47,17 @@ namespace Platform.Tasks
 
         internal async Task WaitWhilePausedAsync(CancellationToken cancellationToken)
         {
-            var local = this._Paused;
+            var paused = this._Paused;
 
             // Returns immediately when not paused or already cancelled.
-            if ((!cancellationToken.IsCancellationRequested) && (local != null))
+            if ((!cancellationToken.IsCancellationRequested) && (paused != null))
             {
                 var cancellableSource = new TaskCompletionSource<bool>();
 
                 using (cancellationToken.Register(() => cancellableSource.TrySetResult(true)))
                 {
                     // Cancellation only ends the wait. It never throws.
-                    await Task.WhenAny(local.Task, cancellableSource.Task);
+                    await Task.WhenAny(paused.Task, cancellableSource.Task);
                 }
             }
         }
