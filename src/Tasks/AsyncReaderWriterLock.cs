@@ -18,7 +18,7 @@ namespace Platform.Tasks
         /// <summary>
         /// A queued request: the lock type it wants, and the source completed when it is granted.
         /// </summary>
-        private class CompletionFlag
+        private class LockRequest
         {
             public AsyncReaderWriterLockType LockType { get; set; }
 
@@ -27,7 +27,7 @@ namespace Platform.Tasks
 
         private readonly Int32 _MaximumReadTasks;
         private readonly Int32 _MaximumPendingTasks;
-        private readonly Queue<CompletionFlag> _Queue;
+        private readonly Queue<LockRequest> _Queue;
         /// <summary>
         /// The number of active readers. Canceled grants are subtracted back in Release.
         /// </summary>
@@ -48,7 +48,7 @@ namespace Platform.Tasks
 
             this._MaximumReadTasks = maximumReadTasks;
             this._MaximumPendingTasks = maximumPendingTasks;
-            this._Queue = new Queue<CompletionFlag>();
+            this._Queue = new Queue<LockRequest>();
         }
 
         /// <summary>
@@ -297,21 +297,21 @@ namespace Platform.Tasks
                     throw new AsyncLockCountExceededException();
                 }
 
-                var tcs = new CompletionFlag()
+                var request = new LockRequest()
                 {
                     LockType = type
                 };
 
-                this._Queue.Enqueue(tcs);
+                this._Queue.Enqueue(request);
 
-                return tcs.Source;
+                return request.Source;
             }
         }
 
         /// <summary>
         /// Notifies the next pending wait handlers of activity change.
         /// </summary>
-        private IEnumerable<CompletionFlag> SchedulePendingTasks()
+        private IEnumerable<LockRequest> SchedulePendingTasks()
         {
             // No readers and an empty queue return the lock to idle.
             while ((this._ReadCount == 0) && (this._Queue.Count == 0))
@@ -379,7 +379,7 @@ namespace Platform.Tasks
 
             while (true)
             {
-                List<CompletionFlag> subjects = null;
+                List<LockRequest> granted = null;
 
                 lock (this._Queue)
                 {
@@ -398,13 +398,13 @@ namespace Platform.Tasks
                         }
                     }
 
-                    subjects = this.SchedulePendingTasks().ToList();
+                    granted = this.SchedulePendingTasks().ToList();
                     first = false;
                 }
 
                 // Sources are completed outside the lock so continuations do not run while the
                 // queue is locked.
-                var cancelled = subjects.Where((tcs) => !tcs.Source.TrySetComplete()).ToList();
+                var cancelled = granted.Where(request => !request.Source.TrySetComplete()).ToList();
 
                 if (cancelled.Count == 0)
                 {
