@@ -15,7 +15,7 @@ namespace Platform.Logging
         /// </summary>
         /// <param name="builder">The logging builder.</param>
         /// <param name="section">A configuration section for logging options.</param>
-        public static ILoggingBuilder AddPlatformebugLogger(this ILoggingBuilder builder, IConfigurationSection section)
+        public static ILoggingBuilder AddPlatformDebugLogger(this ILoggingBuilder builder, IConfigurationSection section)
         {
             // Provider construction reads the section and may throw; the failure is written to the
             // simple file log so one bad output never stops application startup.

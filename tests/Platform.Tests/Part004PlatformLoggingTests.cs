@@ -131,7 +131,7 @@ namespace Platform.Tests
             {
                 LogThrough(b => b.AddPlatformConsoleLogger(Logging(("Console:IsEnabled", "true"))), "to console");
                 LogThrough(b => b.AddPlatformInteractiveLogger(Logging(("Interactive:IsEnabled", "true"))), "to interactive");
-                LogThrough(b => b.AddPlatformebugLogger(Logging(("Debug:IsEnabled", "true"))), "to debug");
+                LogThrough(b => b.AddPlatformDebugLogger(Logging(("Debug:IsEnabled", "true"))), "to debug");
             }
             finally
             {

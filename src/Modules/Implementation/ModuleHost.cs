@@ -32,7 +32,7 @@ namespace Platform.Modules.Implementation
         protected readonly List<IModule> _Modules = new List<IModule>();
         protected readonly Subject<ModuleHostState> StateSubject = new Subject<ModuleHostState>();
 
-        protected readonly ModuleSingleInstance SingleIntance = new ModuleSingleInstance();
+        protected readonly ModuleSingleInstance SingleInstance = new ModuleSingleInstance();
 
         /// <summary>
         /// Lowest-priority settings; every later configuration source overrides them. Edits must be
@@ -215,7 +215,7 @@ namespace Platform.Modules.Implementation
                 if (bool.TryParse(Configuration["SingleInstance"], out var isSingleInstance) && isSingleInstance)
                 {
                     logger.Information("Waiting max 5s to force single intance");
-                    await SingleIntance.StartAsync(Name, TimeSpan.FromSeconds(5), CancellationToken.None);
+                    await SingleInstance.StartAsync(Name, TimeSpan.FromSeconds(5), CancellationToken.None);
                 }
 
                 StateSubject.OnNext(ModuleHostState.Starting);
@@ -314,7 +314,7 @@ namespace Platform.Modules.Implementation
             {
                 // Released only after a successful stop; an earlier failure rethrows and leaves
                 // the instance held.
-                await SingleIntance.StopAsync();
+                await SingleInstance.StopAsync();
             }
             catch (Exception e)
             {
