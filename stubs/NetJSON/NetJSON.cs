@@ -1,5 +1,5 @@
 // Stand-in for the NetJSON serializer (NetJSON.NetJSON), which is not to be had here: the message bus
-// converter (009 MessageBusConverter) calls only UseEnumString, Serialize<T> and Deserialize<T>(string),
+// converter (MessageBusConverter) calls only UseEnumString, Serialize<T> and Deserialize<T>(string),
 // and this class hands them on to System.Text.Json (property names as declared, enums as names when
 // UseEnumString is set, unknown properties ignored).
 using System.Text.Json;
