@@ -107,7 +107,6 @@ namespace Platform.MessageBus.Rpc
         {
             var topicName = info.DeclaringType.GetTopicName();
             var subjectName = info.GetSubjectName();
-            var memberType = info.PropertyType.GenericTypeArguments[0].GetTypeName();
 
             StartWriter.WriteLine($"\t\t\tAddDisposable( Service_{topicName}.{info.Name}.Parallel( m => ProcessOutgoingEventAsync(\"{topicName}\",\"{subjectName}\", m, cancellationToken)).Subscribe());");
             StartWriter.WriteLine();
@@ -171,7 +170,6 @@ namespace Platform.MessageBus.Rpc
             var topicName = info.DeclaringType.GetTopicName();
             var subjectName = info.GetSubjectName();
             var subjectTimeout = info.GetSubjectTimeout();
-            var isAsync = info.ReturnType.Name.StartsWith( "Task" );
             var hasResult = info.ReturnType.Name != "Task" && info.ReturnType.Name != "Void";
 
             var contentParameters = info.GetContentParameters( subject );
@@ -206,17 +204,16 @@ namespace Platform.MessageBus.Rpc
 
             var returnType = info.GetCallbackReturnType();
 
-            var istaskwithresult = returnType.Name.StartsWith( "Task" );
-            var hasresponse = ( returnType.Name != "Task" ) && ( returnType.Name != "Void" );
+            var isAsync = returnType.Name.StartsWith( "Task" );
 
             var parameters = info.GetParameters().ToArray();
             var contentParameters = info.GetContentParameters( subject ).ToArray();
 
-            var contentType = subject?.MessageType ?? Abstract.MessageType.None;
-            if ( contentType == Abstract.MessageType.None ) contentType = Abstract.MessageType.Request;
+            var messageType = subject?.MessageType ?? Abstract.MessageType.None;
+            if ( messageType == Abstract.MessageType.None ) messageType = Abstract.MessageType.Request;
 
             var parameterlist = string.Join( ", ", parameters.Select( p => p.Name ) );
-            if ( istaskwithresult )
+            if ( isAsync )
             {
                 StartWriter.WriteLine($"\t\t\tService_{topicName}.{info.Name} = async ({parameterlist}) => {{");
             }
@@ -231,20 +228,20 @@ namespace Platform.MessageBus.Rpc
             }
             else if ( contentParameters.Length > 1 )
             {
-                StartWriter.WriteLine( $"\t\t\t\tvar content = new {contentType}_{topicName}_{subjectName} {{ {contentParameters.CreateParameterAssignment()} }};" );
+                StartWriter.WriteLine( $"\t\t\t\tvar content = new {messageType}_{topicName}_{subjectName} {{ {contentParameters.CreateParameterAssignment()} }};" );
             }
 
             StartWriter.Write( $"\t\t\t\t" );
-            if ( contentType != Abstract.MessageType.Command )
+            if ( messageType != Abstract.MessageType.Command )
             {
                 StartWriter.Write( $"var result = " );
             }
-            if ( istaskwithresult )
+            if ( isAsync )
             {
                 StartWriter.Write( $"await " );
             }
 
-            if ( contentType == Abstract.MessageType.Command )
+            if ( messageType == Abstract.MessageType.Command )
             {
                 if ( info.GetHostNameParameter( subject ) == null )
                 {
@@ -293,7 +290,7 @@ namespace Platform.MessageBus.Rpc
                 StartWriter.Write( $"{info.GetCancellationParameter().Name} )" );
             }
 
-            if ( istaskwithresult )
+            if ( isAsync )
             {
                 StartWriter.WriteLine(";");
             }
@@ -302,7 +299,7 @@ namespace Platform.MessageBus.Rpc
                 StartWriter.WriteLine(".GetAwaiter().GetResult();");
             }
 
-            if ( contentType == Abstract.MessageType.Request )
+            if ( messageType == Abstract.MessageType.Request )
             {
                 if ( returnType.Name == "Task`1")
                 {
