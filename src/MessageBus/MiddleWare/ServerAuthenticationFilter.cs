@@ -38,21 +38,21 @@ namespace Platform.MessageBus.MiddleWare
             {
                 var request = (incoming.Message as Message<LoginRequestContent>);
 
-                var IsSuccess = true;
+                var isSuccess = true;
                 if ( string.IsNullOrEmpty( request.Content.Username ) )
                 {
-                    IsSuccess = false;
+                    isSuccess = false;
                 }
 
-                incoming.Transport.IsAuthenticated = IsSuccess;
+                incoming.Transport.IsAuthenticated = isSuccess;
                 incoming.Transport.RemoteHostName = request.Content.HostName;
                 incoming.Transport.RemoteInstance = request.Content.Instance;
                 incoming.Transport.RemoteTopics = request.Content.Topics;
                 incoming.Transport.IsConnected = true;
                 ( (Implementation.MessageBusBase)bus ).UpdateTransport( incoming.Transport );
 
-                var login = new LoginResponseContent { IsSuccess = IsSuccess, HostName = bus.LocalHostName, Instance = bus.LocalInstance, Topics = bus.LocalTopics };
-                Logger.Debug( $"Received Login Request {IsSuccess}" );
+                var login = new LoginResponseContent { IsSuccess = isSuccess, HostName = bus.LocalHostName, Instance = bus.LocalInstance, Topics = bus.LocalTopics };
+                Logger.Debug( $"Received Login Request {isSuccess}" );
 
                 var response = new Message<LoginResponseContent>( MessageType.Response, Topic, Subject, incoming.Message.Header.RequestId, login );
                 await bus.SendMessageAsync( new[] { incoming.Transport }, response, cancellationToken );
