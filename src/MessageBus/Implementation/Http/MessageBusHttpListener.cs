@@ -23,8 +23,8 @@ namespace Platform.MessageBus.Implementation.Http
 
         public Task ListenAsync(MessageBusBase messageBus, string[] addresses, CancellationToken cancellationToken)
         {
-            var endpints = addresses.Where(a => a.StartsWith("http://") || a.StartsWith("https://"));
-            if (endpints.Any()) WorkerTask = Task.Run(() => RunListenerAsync(messageBus, endpints.ToArray(), cancellationToken));
+            var endpoints = addresses.Where(a => a.StartsWith("http://") || a.StartsWith("https://"));
+            if (endpoints.Any()) WorkerTask = Task.Run(() => RunListenerAsync(messageBus, endpoints.ToArray(), cancellationToken));
             return Task.CompletedTask;
         }
 
