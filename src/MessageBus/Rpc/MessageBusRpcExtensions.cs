@@ -249,7 +249,7 @@ namespace Platform.MessageBus.Rpc
 		internal static string CreateMethodReturnDeclaration(this Type type)
 		{
 			// We don't support async void methods
-			if (type.Name.StartsWith("Task")) return ($"async ") + GetTypeName(type);
+			if (type.Name.StartsWith("Task")) return "async " + GetTypeName(type);
 			return GetTypeName(type);
 		}
 
