@@ -124,13 +124,13 @@ namespace Platform.MessageBus.Implementation
         {
             // Concat runs the async handlers one at a time in arrival order, so a slow command
             // delays the ones after it. A handler's failure is logged and ends only that command.
-            var task = ServiceBus?.Commands
+            var subscription = ServiceBus?.Commands
                 .OfType<TCommand>()
                 .Select(o => Observable.FromAsync(() => command(o, cancellationToken)).Catch((Exception ex) => { Logger?.LogWarning(new EventId(1, nameof(RegisterCommand)), ex, "{0} Command Handler Failed", ServiceName); return Observable.Empty<System.Reactive.Unit>(); }))
                 .Concat()
                 .ObserveOn(Scheduler.Default)
                 .Subscribe();
-            AddDisposable(task);
+            AddDisposable(subscription);
         }
         
         /// <summary>
@@ -139,11 +139,11 @@ namespace Platform.MessageBus.Implementation
         /// </summary>
         protected void RegisterCommand<TCommand>(Action<TCommand> command, CancellationToken cancellationToken = default)
         {
-            var task = ServiceBus?.Commands
+            var subscription = ServiceBus?.Commands
                 .OfType<TCommand>()
                 .ObserveOn(Scheduler.Default)
                 .Subscribe(command);
-            AddDisposable(task);
+            AddDisposable(subscription);
         }
 
         /// <summary>
@@ -152,22 +152,22 @@ namespace Platform.MessageBus.Implementation
         /// </summary>
         protected void RegisterRequest<TRequest>(Func<TRequest, CancellationToken, Task> request, CancellationToken cancellationToken = default)
         {
-            var task = ServiceBus?.Requests
+            var subscription = ServiceBus?.Requests
                 .OfType<TRequest>()
                 .Select(o => Observable.FromAsync(() => request(o, cancellationToken)).Catch((Exception ex) => { Logger?.LogWarning(new EventId(1, nameof(RegisterRequest)), ex, "{0} Request Handler Failed", ServiceName); return Observable.Empty<System.Reactive.Unit>(); }))
                 .Concat()
                 .ObserveOn(Scheduler.Default)
                 .Subscribe();
-            AddDisposable(task);
+            AddDisposable(subscription);
         }
 
         protected void RegisterRequest<TRequest>(Action<TRequest> request, CancellationToken cancellationToken = default)
         {
-            var task = ServiceBus?.Requests
+            var subscription = ServiceBus?.Requests
                 .OfType<TRequest>()
                 .ObserveOn(Scheduler.Default)
                 .Subscribe(request);
-            AddDisposable(task);
+            AddDisposable(subscription);
         }
 
         /// <summary>
